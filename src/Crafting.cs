@@ -55,8 +55,8 @@ public static class Crafting
 
     internal static void Init()
     {
-        Recipes.Add(new Recipe { Name = "4 Planks", ResultBlock = Voxel.Block.Planks, Count = 4, Blocks = [(Voxel.Block.Leaves, 1)] });
-        Recipes.Add(new Recipe { Name = "2 Sticks", Result = "stick", Count = 2, Blocks = [(Voxel.Block.Wood, 2)] });
+        Recipes.Add(new Recipe { Name = "4 Planks", ResultBlock = Voxel.Block.Planks, Count = 4, Blocks = [(Voxel.Block.Log, 1)] });
+        Recipes.Add(new Recipe { Name = "2 Sticks", Result = "stick", Count = 2, Blocks = [(Voxel.Block.Planks, 2)] });
         Recipes.Add(new Recipe { Name = "4 Torches", ResultBlock = Voxel.Block.Torch, Count = 4,
             Items = [("stick", 1), ("coal", 1)] });
         // Tools with a material use that item; the others use a block from stock. Swords take 1
@@ -203,7 +203,7 @@ public static class Crafting
     static void Defaults(StartOfRound s, GameObject prefab, Vector3 pos, float yaw)
     {
         var auto = prefab.GetComponent<AutoParentToShip>();
-        auto.unlockableID = prefab.GetComponentInChildren<PlaceableShipObject>().unlockableID;
+        auto.unlockableID = prefab.GetComponentInChildren<PlaceableShipObject>(true).unlockableID;
         auto.overrideOffset = true;
         auto.positionOffset = Floor(s.elevatorTransform, pos);
         auto.rotationOffset = new Vector3(0, yaw, 0);

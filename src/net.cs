@@ -47,7 +47,7 @@ namespace MineCompany
                 messaging.UnregisterNamedMessageHandler(name);
         }
 
-        public static void Edit(BlockGroup g, Vector3Int p, Block b, bool mined)
+        public static void Edit(BlockGroup g, Vector3Int p, Block b, bool mined = false)
         {
             if (g == null) return;
             var old = g.Get(p);

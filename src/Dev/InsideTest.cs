@@ -49,7 +49,7 @@ internal static class InsideTest
             Vector3Int cell = default;
             Vector3Int dir = default;
             bool exposed = false;
-            foreach (var kv in ore.Cells.Where(kv => kv.Value.IsOre()))
+            foreach (var kv in ore.Cells.Where(kv => Blocks.IsOre(kv.Value)))
             {
                 foreach (Vector3Int n in new[] { Vector3Int.right, Vector3Int.left, new(0, 0, 1), new(0, 0, -1) })
                 {

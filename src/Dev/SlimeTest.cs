@@ -59,7 +59,7 @@ internal static class SlimeTest
             Vector3 onPlayer = p.transform.position;
             while (t < 45)
             {
-                if (hunt < 0 && slime.currentBehaviourStateIndex == (int)BigSlimeAI.BS.Hunt) hunt = t;
+                if (hunt < 0 && slime.currentBehaviourStateIndex == BigSlimeAI.Hunt) hunt = t;
                 if (swallow < 0 && slime.Carried == p)
                 {
                     swallow = t;

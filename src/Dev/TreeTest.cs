@@ -21,7 +21,7 @@ internal static class TreeTest
         AutoTest.Shot("10-tree");
         // Spawned one unit above the player and not owned, so the player has to pick it up through
         // the normal grab path.
-        McTool sword = (McTool)Content.Spawn(Content.Get("iron_sword"), p.transform.position + Vector3.up, 0, owned: false);
+        McTool sword = (McTool)Content.Spawn(Content.Get("iron_sword"), p.transform.position + Vector3.up, 0, inside: false);
         yield return null;
         yield return ItemTest.Grab(p, sword);
         yield return AutoTest.Stand(p, c, 2);

@@ -5,7 +5,6 @@ using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;
-using MineCompany.Core;
 using MineCompany.Mobs;
 using MineCompany.Voxel;
 using Unity.Netcode;
@@ -24,11 +23,11 @@ public class Def
     public Kind Kind;
     public int Tier;
     public int Min, Max;
-    public bool Tool;
+    public bool Tool => Kind != Kind.Material;
     public bool Shovelish => Kind is Kind.Pickaxe or Kind.Sword;
     public bool Scrap;
     public int Rarity;
-    public bool Shop;
+    public bool Shop => Kind is Kind.Pearl or Kind.Totem or Kind.Tnt or Kind.Bow or Kind.Shield;
     public int Price;
     public string Info;
     public float Weight;
@@ -507,7 +506,7 @@ public static class Content
     private static readonly (string Id, int Weight)[] ChestLoot =
         { ("stick", 30), ("coal", 28), ("raw_iron", 18), ("raw_gold", 7), ("iron_ingot", 8), ("gold_ingot", 5), ("diamond", 4) };
 
-    public static GrabbableObject Spawn(Def d, Vector3 pos, int value, bool inside = false)
+    public static GrabbableObject Spawn(Def d, Vector3 pos, int value = -1, bool inside = false)
     {
         // Only the server instantiates and spawns network objects; clients get null and must not
         // act on the result.

@@ -5,7 +5,7 @@ namespace MineCompany.Items
 {
     internal static class ItemMesh
     {
-        public static Mesh Build(Texture2D tex, float pixel)
+        public static Mesh Build(Texture2D tex, float pixel = 1f / 16f)
         {
             var w = tex.width; var h = tex.height;
             var px = tex.GetPixels32();

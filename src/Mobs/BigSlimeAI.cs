@@ -613,7 +613,7 @@ public class BigSlimeAI : EnemyAI
         Type.canDie = true;
         Type.stunTimeMultiplier = 1f;
         Type.doorSpeedMultiplier = 1f;
-        Type.SizeLimit = NavSizeLimit.NoLimits;
+        Type.SizeLimit = NavSizeLimit.NoLimit;
         ai.enemyType = Type;
 
         // A rarity of 0 or less leaves it unregistered, so it never spawns.

@@ -205,7 +205,7 @@ public class CreeperAI : EnemyAI
         {
             // Only players on the same side of the facility wall count: inside-factory players
             // match an indoor creeper.
-            if (!PlayerIsTargetable(player, false, false, true) || player.isInsideFactory != isOutside)
+            if (!PlayerIsTargetable(player, false, false, true) || player.isInsideFactory == isOutside)
                 continue;
             var distance = Vector3.Distance(player.transform.position, transform.position);
             if (distance < bestDistance) { bestDistance = distance; best = player; }
@@ -509,7 +509,7 @@ public class CreeperAI : EnemyAI
         Plugin.Log.LogInfo($"Registered the creeper (rarity {Plugin.CreeperRarity})");
     }
 
-    internal static Transform Part(Transform parent, string name, Mesh mesh, Vector3 at)
+    internal static Transform Part(Transform parent, string name, Mesh mesh, Vector3 at = default)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);
@@ -550,7 +550,7 @@ internal class CreeperMesh
     public CreeperMesh(float pixel, int textureHeight = 32) { px = pixel; texH = textureHeight; }
 
     /// <summary>Box with Minecraft's unwrap: `min` is the min corner in pixels, `size` its dimensions, (u,v) the texture origin of the "net".</summary>
-    public void Box(Vector3 min, Vector3 size, int u, int vv)
+    public void Box(Vector3 min, Vector3 size, int u = 0, int vv = 0)
     {
         float x0 = min.x, y0 = min.y, z0 = min.z;
         float x1 = min.x + size.x, y1 = min.y + size.y, z1 = min.z + size.z;

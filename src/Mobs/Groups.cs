@@ -15,7 +15,7 @@ internal static class Groups
     internal static bool IsFree(EnemyAI e) { return free.Contains(e); }
 
     /// <summary>Spawns one that is marked free and does not count toward the power level.</summary>
-    internal static EnemyAI SpawnFree(EnemyType type, Vector3 pos, float yRot)
+    internal static EnemyAI SpawnFree(EnemyType type, Vector3 pos, float yRot = 0f)
     {
         if (!RoundManager.Instance.SpawnEnemyGameObject(pos, yRot, -1, type).TryGet(out NetworkObject obj)) return null;
         EnemyAI a = obj.GetComponent<EnemyAI>();

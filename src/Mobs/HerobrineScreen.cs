@@ -143,7 +143,7 @@ namespace MineCompany.Mobs
         }
 
         // Turns a player's body (yaw) and camera (pitch) to face a point.
-        internal static void Aim(PlayerControllerB p, Vector3 at, float t)
+        internal static void Aim(PlayerControllerB p, Vector3 at, float t = 1f)
         {
             var cam = p.gameplayCamera.transform;
             Vector3 d = at - cam.position;

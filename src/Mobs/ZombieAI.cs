@@ -100,7 +100,7 @@ namespace MineCompany.Mobs
             if (isEnemyDead || StartOfRound.Instance.allPlayersDead) return;
             // A feud takes priority over every state this tick, and it runs at chase speed. The
             // base interval still runs so movement keeps syncing.
-            if (Feuds.Fight(this, DoorReach)) { agent.speed = ChaseSpeed; base.DoAIInterval(); return; }
+            if (Feuds.Fight(this, DoorReach, 1f)) { agent.speed = ChaseSpeed; base.DoAIInterval(); return; }
             // A subclass that handles the tick itself skips the state machine, but
             // base.DoAIInterval still runs.
             if (CustomAI()) { base.DoAIInterval(); return; }

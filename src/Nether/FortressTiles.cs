@@ -142,7 +142,7 @@ internal static class FortressTiles
         tile.TileBoundsOverride = new Bounds((a + b) / 2, b - a);
         tile.AllowRotation = true;
         // Each room shape appears at most once in a dungeon.
-        tile.RepeatMode = TileRepeatMode.DoNotRepeat;
+        tile.RepeatMode = TileRepeatMode.Disallow;
         return (go, new Voxels(min, max));
     }
 
@@ -540,7 +540,7 @@ internal static class FortressTiles
         // Steps of bricks under the walkable row.
         for (int z = -2; z <= 1; z++)
             for (int y = 0; y < z + 2; y++) v.Fill(-1, y, z, 1, y, z, "nether_bricks");
-        v.Fill(-1, 0, 2, 1, 3, 4); // the platform above the top step
+        v.Fill(-1, 0, 2, 1, 3, 4, "nether_bricks"); // the platform above the top step
 
         VoxelMesh m = new();
         // Eight half-block steps each rise and run half a block, for a total of 4 blocks up over 4

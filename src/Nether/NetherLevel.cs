@@ -6,6 +6,7 @@ using System.Reflection;
 using HarmonyLib;
 using LethalLevelLoader;
 using UnityEngine;
+using Patches = LethalLevelLoader.Patches;   // HarmonyLib has a Patches too
 
 namespace MineCompany.Nether;
 

@@ -190,7 +190,7 @@ internal static class NetherWorld
     {
         if (mats.TryGetValue(tex, out var m)) return m;
         m = new Material(Crafting.BlockMaterial()) { name = "MC_" + tex };
-        var t = McAssets.Texture(tex);
+        var t = McAssets.Texture(tex, true);
         m.SetTexture("_BaseColorMap", t); m.SetTexture("_MainTex", t);
         if (Cutout.Contains(tex)) McAssets.Cutout(m);
         // A texture taller than it is wide is taken as stacked square frames. The scale of
@@ -301,7 +301,7 @@ internal static class NetherWorld
         for (int i = 0; i < N; i++)
             for (int j = 0; j < N; j++)
                 if (H[i, j] < Lava)
-                    vm.Top(World(i, Lava - .12f, j), "lava_still", true);
+                    vm.Top(World(i, Lava - 1.12f, j), "lava_still", true);   // Top adds the block: the surface is at LavaY
         vm.Apply(go, false);
         // Keep actors on solid ground. One volume covers the sea.
         var volume = new GameObject("LavaNoWalk");

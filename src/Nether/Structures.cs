@@ -18,6 +18,7 @@ namespace MineCompany.Nether
         static readonly List<(Vector3Int at, string tex)> plants = new();
         static readonly HashSet<Vector2Int> taken = new();
         static int fungi, pillars, arches, falls;
+        const int S = N;   // the grid is N columns a side
         static Vector3 FireDoorBottom;
         internal static string Summary => $"{fungi} huge crimson fungi, {pillars} basalt pillars, {arches} arches, {falls} lavafalls";
         internal static bool Blocked(int i, int j) => taken.Contains(new Vector2Int(i, j));
@@ -430,7 +431,7 @@ namespace MineCompany.Nether
             var obj = new GameObject("NetherLight");
             obj.transform.SetParent(Root.transform, false);
             obj.transform.position = at;
-            var light = obj.AddHDLight(HDLightTypeAndShape.PointLight);
+            var light = obj.AddHDLight(HDLightTypeAndShape.Point);
             light.SetColor(c);
             light.SetIntensity(lumens, LightUnit.Lumen);
             light.SetRange(range);

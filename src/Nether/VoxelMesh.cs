@@ -47,7 +47,7 @@ internal class VoxelMesh
         Quad(a, b, d, e, dir, tex, glow);
     }
 
-    public void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 normal, string tex, bool glow)
+    public void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 normal, string tex, bool glow = false)
         => Quad(a, b, c, d, normal, tex, glow, Vector2.zero, Vector2.one);
 
     public void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 normal, string tex, bool glow, Vector2 uv0, Vector2 uv1)

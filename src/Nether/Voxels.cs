@@ -46,10 +46,10 @@ namespace MineCompany.Nether
         /// <summary>Maps voxel-unit coordinates to local metres.</summary>
         public static Vector3 At(float x, float y, float z) => new Vector3(x * B, y * B, z * B);
 
-        public void Fill(int x0, int y0, int z0, int x1, int y1, int z1, string tex)
+        public void Fill(int x0, int y0, int z0, int x1, int y1, int z1, string tex = null)
         {
             // The bounds may be given in either order, and both ends are included, so
-            // Fill(0,0,0,1,0,0) sets two cells.
+            // Fill(0,0,0,1,0,0) sets two cells; no texture clears them.
             for (int x = Mathf.Min(x0, x1); x <= Mathf.Max(x0, x1); x++)
             for (int y = Mathf.Min(y0, y1); y <= Mathf.Max(y0, y1); y++)
             for (int z = Mathf.Min(z0, z1); z <= Mathf.Max(z0, z1); z++)

@@ -48,7 +48,7 @@ namespace MineCompany.Voxel
                 if (names[i] == "grass_block_side")
                 {
                     // The grass sides: dirt with the green edge drawn over the top of it.
-                    var over = McAssets.JarFile("assets/minecraft/textures/block/grass_block_side_overlay.png") != null
+                    var over = !Plugin.ForceFallbackArt && McAssets.JarFile("assets/minecraft/textures/block/grass_block_side_overlay.png") != null
                         ? Resize(McAssets.Texture("grass_block_side_overlay", false)) : null;
                     // The tinted overlay is blended over the dirt pixels in px, which become the
                     // side tile; without an overlay the side stays untinted dirt.

@@ -265,7 +265,7 @@ namespace MineCompany.Voxel
                         var glow = new GameObject("Light");
                         glow.transform.SetParent(rod.transform, false);
                         glow.transform.localPosition = Vector3.up * 0.4f * k;
-                        var l = glow.AddHDLight(HDLightTypeAndShape.PointLight);
+                        var l = glow.AddHDLight(HDLightTypeAndShape.Point);
                         // -1 leaves the colour temperature unused so the light takes the given
                         // colour.
                         l.SetColor(new Color(1f, 0.72f, 0.42f), -1);

@@ -1,0 +1,13 @@
+// Stand-in for Unity.Collections' Allocator (Unity.Collections). Plain: the replacement's buffers
+// live on the managed heap, so the allocator a caller names is accepted and otherwise ignored.
+namespace Unity.Collections;
+
+/// <summary>Which native allocator a buffer would use; only a label here.</summary>
+public enum Allocator
+{
+    Invalid = 0,
+    None = 1,
+    Temp = 2,
+    TempJob = 3,
+    Persistent = 4,
+}
