@@ -47,11 +47,10 @@ Console.WriteLine("Moons: " + string.Join(", ", round.levels.Select(l => l.Plane
 if (moon != null)
 {
     if (!round.RouteTo(moon)) { Console.WriteLine($"No moon named {moon}"); return 1; }
-    var level = round.currentLevel;
-    Console.WriteLine($"Routed to {level.PlanetName}; inside: " + string.Join(", ", level.Enemies.Select(e => $"{e.enemyType.enemyName} {e.rarity}"))
-        + "; outside: " + string.Join(", ", level.OutsideEnemies.Select(e => $"{e.enemyType.enemyName} {e.rarity}")));
     round.StartGame();
-    Console.WriteLine($"Landed: {round.shipHasLanded} on {round.currentLevel.PlanetName}");
+    var level = round.currentLevel;
+    Console.WriteLine($"Landed: {round.shipHasLanded} on {level.PlanetName}; inside: " + string.Join(", ", level.Enemies.Select(e => $"{e.enemyType.enemyName} {e.rarity}"))
+        + "; outside: " + string.Join(", ", level.OutsideEnemies.Select(e => $"{e.enemyType.enemyName} {e.rarity}")));
 }
 EngineLoop.Run(seconds, 1f / 30);
 GameNetworkManager.Instance.SaveGame();
