@@ -122,7 +122,7 @@ public class EnemyAI : NetworkBehaviour
     public Animator creatureAnimator;
     public AudioClip dieSFX;
     public GameObject[] allAINodes = new GameObject[0];
-    public AISearchRoutine currentSearch;
+    public AISearchRoutine currentSearch = new();
     public bool removedPowerLevel;
     public float stunNormalizedTimer;
     public bool inSpecialAnimation;

@@ -1,5 +1,5 @@
 // Stand-in for the game's player controller (GameNetcodeStuff.PlayerControllerB) and its helpers.
-// Plain: fields the plug-in reads, DamagePlayer lowers health and KillPlayer kills; Harmony targets are NoInlining.
+// Plain: fields the plug-in reads, DamagePlayer lowers health, KillPlayer kills, BeginGrabObject takes the prop in view; Harmony targets are NoInlining.
 using System.Runtime.CompilerServices;
 using TMPro;
 using Unity.Netcode;
@@ -123,7 +123,25 @@ namespace GameNetcodeStuff
             if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.EquipItem();
         }
 
-        public void BeginGrabObject() { }
+        public float grabDistance = 3f;
+        public int interactableObjectsMask = 832;
+
+        /// The grab key: the prop the camera looks at (tag PhysicsProp) goes into the first empty slot, in hand.
+        public void BeginGrabObject()
+        {
+            var cam = gameplayCamera.transform;
+            if (!Physics.Raycast(cam.position, cam.forward, out var hit, grabDistance, interactableObjectsMask)
+                || hit.collider.gameObject.layer == 8 || !hit.collider.CompareTag("PhysicsProp")) return;
+            var g = hit.collider.GetComponent<GrabbableObject>();
+            int slot = System.Array.IndexOf(ItemSlots, null);
+            if (g == null || !g.grabbable || g.isHeld || slot < 0) return;
+            g.playerHeldBy = this;
+            g.isHeld = true;
+            g.hasBeenHeld = true;
+            g.parentObject = transform.Find("HolderServer");
+            g.GrabItem();
+            SwitchToItemSlot(slot, g);
+        }
 
         /// Drops the held item at the player's feet.
         public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default,

@@ -284,7 +284,6 @@ public class RoundManager : NetworkBehaviour
         SceneManager.LoadScene(newLevel.sceneName, LoadSceneMode.Additive);
         loadedScene = newLevel.sceneName;
         var scene = SceneManager.GetSceneByName(newLevel.sceneName);
-        if (GameStock.IsStockScene(newLevel.sceneName)) GameStock.DressMoon(scene);
         outsideAINodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
 
         // The interior.

@@ -1,8 +1,9 @@
 // The game stand-in's own stock content (not a game class): the least of the game's data that the plug-in reads,
 // as blank placeholders — the items "Shovel" and "Toy cube", the vanilla moons (Experimentation's scene is
 // "Level1Experimentation"), the Facility flow "Level1Flow" with the pieces its tiles spawn (SteelDoorMapModel,
-// EntranceTeleportA/B, LungApparatus, BreakerBox, VentEntrance, map hazards, scrap groups), and the moon dressing
-// (outside AI nodes and the two outside doors) that a vanilla moon scene holds.
+// EntranceTeleportA/B, LungApparatus, BreakerBox, VentEntrance, map hazards, scrap groups; each tile with a floor
+// and the wall and floor materials the Nether re-skins), and the moon dressing (flat terrain, outside AI nodes and
+// the two outside doors) that a vanilla moon scene holds.
 using System.Collections.Generic;
 using System.Linq;
 using DunGen;
@@ -14,6 +15,9 @@ using UnityEngine.SceneManagement;
 public static class GameStock
 {
     private static bool built;
+
+    // A stock moon's scene is dressed while it is being built, so it is whole when sceneLoaded is raised.
+    static GameStock() => SceneManager.sceneBuilding += scene => { if (IsStockScene(scene.name)) DressMoon(scene); };
     private static AllItemsList allItems;
     private static SelectableLevel[] levels;
     private static UnlockablesList unlockables;
@@ -72,6 +76,7 @@ public static class GameStock
         if (built) return;
         built = true;
         var lit = new Material(Shader.Find("HDRP/Lit")) { name = "ShovelMat" };
+        var facility = new[] { new Material(lit) { name = "BrickWall" }, new Material(lit) { name = "TileFloor" } };
 
         // Items.
         var shovelPrefab = Prefab("Shovel", true);
@@ -126,7 +131,10 @@ public static class GameStock
         var entranceA = Entrance("EntranceTeleportA", 0);
         var entranceB = Entrance("EntranceTeleportB", 1);
         var lung = Prefab("LungApparatus", true);
-        lung.AddComponent<LungProp>();
+        var lungItem = ScriptableObject.CreateInstance<Item>();
+        lungItem.name = lungItem.itemName = "Apparatus";
+        lungItem.isScrap = true;
+        lung.AddComponent<LungProp>().itemProperties = lungItem;
         var breaker = Prefab("BreakerBox", true);
         breaker.AddComponent<BreakerBox>();
         var vent = Prefab("VentEntrance", true);
@@ -136,6 +144,7 @@ public static class GameStock
         var blocker = Prefab("WallBlocker");
         var connector = Prefab("DoorConnector");
         Child(connector, "DoorSpawn", Vector3.zero).AddComponent<SpawnSyncedObject>().spawnPrefab = doorPrefab;
+        var frame = Prefab("DoorFrame");  // a doorway with no door
         GameObject Tile(string name, params (string name, GameObject spawn)[] spawns)
         {
             var t = Prefab(name);
@@ -147,9 +156,18 @@ public static class GameStock
                 var d = Child(t, "Doorway" + side, new Vector3(x, 0f, 0f)).AddComponent<Doorway>();
                 d.transform.localRotation = Quaternion.Euler(0f, x < 0 ? -90f : 90f, 0f);
                 d.ConnectorPrefabWeights.Add(new GameObjectWeight(connector, 1f));
+                d.ConnectorPrefabWeights.Add(new GameObjectWeight(frame, 1f));
                 d.BlockerPrefabWeights.Add(new GameObjectWeight(blocker, 1f));
                 tile.AllDoorways.Add(d);
             }
+            // The room's floor (layer 8, "Room"), its top at the tile's floor.
+            var floor = Child(t, "Floor", Vector3.zero);
+            floor.layer = 8;
+            var floorBox = floor.AddComponent<BoxCollider>();
+            floorBox.center = new Vector3(0f, -0.1f, 0f);
+            floorBox.size = new Vector3(16f, 0.2f, 16f);
+            // The Facility's wall and floor surfaces, by their material names (the Nether re-skins them).
+            Child(t, "Walls", Vector3.zero).AddComponent<MeshRenderer>().sharedMaterials = facility;
             Child(t, "AINode", new Vector3(0f, 0f, 4f)).tag = "AINode";
             Child(t, "AINode", new Vector3(0f, 0f, -4f)).tag = "AINode";
             var scrap = Child(t, "ScrapSpawn", new Vector3(3f, 0.5f, 3f)).AddComponent<RandomScrapSpawn>();
@@ -226,11 +244,19 @@ public static class GameStock
         return go;
     }
 
-    /// What a vanilla moon scene holds that the plug-in reads: outside AI nodes and the main entrance and fire exit.
+    /// What a vanilla moon scene holds that the plug-in reads: the ground (a flat 400 m square of terrain, layer 8),
+    /// outside AI nodes and the main entrance and fire exit.
     public static void DressMoon(Scene scene)
     {
         var root = new GameObject("Environment");
         SceneManager.MoveGameObjectToScene(root, scene);
+        var ground = new Mesh { name = "Terrain" };
+        ground.vertices = new[] { new Vector3(-200f, 0f, -200f), new Vector3(-200f, 0f, 200f), new Vector3(200f, 0f, 200f), new Vector3(200f, 0f, -200f) };
+        ground.triangles = new[] { 0, 1, 2, 0, 2, 3 };
+        var terrain = Child(root, "Terrain", Vector3.zero);
+        terrain.layer = 8;
+        terrain.AddComponent<MeshFilter>().sharedMesh = ground;
+        terrain.AddComponent<MeshCollider>().sharedMesh = ground;
         for (int i = 0; i < 8; i++)
         {
             float a = i * Mathf.PI / 4f;

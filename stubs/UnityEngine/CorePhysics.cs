@@ -1,5 +1,7 @@
 // Stand-in for the Unity engine's physics (UnityEngine): Physics, LayerMask, RaycastHit, Collider family,
-// Rigidbody, CharacterController, Terrain. No physics: every query answers "no hit"; bodies do not move.
+// Rigidbody, CharacterController, Terrain. Bodies do not move. Raycast and RaycastAll answer with the hits
+// against enabled box colliders (oriented boxes) and mesh colliders (front faces of their triangles); every
+// other query, and every other collider, answers "no hit".
 using System;
 using System.Collections.Generic;
 
@@ -73,12 +75,42 @@ namespace UnityEngine
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
+        public static bool queriesHitBackfaces { get; set; }
+
+        // The ray test: every enabled collider on the masked layers (triggers only when asked), nearest first.
+        static bool Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, List<RaycastHit> all, out RaycastHit nearest)
+        {
+            nearest = default;
+            float len = direction.magnitude;
+            if (len < 1e-6f || !(maxDistance > 0f)) return false;
+            var dir = direction / len;
+            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool found = false;
+            var list = Collider.s_all;
+            for (int i = list.Count - 1; i >= 0; i--)
+            {
+                var c = list[i];
+                if (c.m_destroyed) { list[i] = list[list.Count - 1]; list.RemoveAt(list.Count - 1); continue; }
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0 || (c.isTrigger && !triggers)) continue;
+                if (!c.gameObject.activeInHierarchy || c.gameObject.IsAsset) continue;
+                if (!c.Cast(origin, dir, maxDistance, out var h)) continue;
+                all?.Add(h);
+                if (!found || h.distance < nearest.distance) { nearest = h; found = true; }
+            }
+            return found;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, null, out _);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
+        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction, null, out _);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var all = new List<RaycastHit>();
+            Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, all, out _);
+            return all.ToArray();
+        }
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
@@ -111,6 +143,9 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // Every collider made (the ray test's list; destroyed ones are dropped as it meets them).
+        internal static readonly List<Collider> s_all = new List<Collider>();
+        public Collider() => s_all.Add(this);
         internal bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
@@ -122,7 +157,40 @@ namespace UnityEngine
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Cast(ray.origin, ray.direction.normalized, maxDistance, out hitInfo);
+
+        // This collider's hit along a unit world direction (no hit unless the shape overrides it).
+        internal virtual bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit) { hit = default; return false; }
+
+        // The ray in this transform's local space; the local direction is not normalised, so a distance along
+        // it is the world distance.
+        internal void ToLocal(Vector3 origin, Vector3 dir, out Vector3 lo, out Vector3 ld)
+        {
+            lo = transform.InverseTransformPoint(origin);
+            ld = transform.InverseTransformPoint(origin + dir) - lo;
+        }
+
+        internal bool Hit(float t, Vector3 origin, Vector3 dir, Vector3 worldNormal, out RaycastHit hit)
+        {
+            hit = new RaycastHit { point = origin + dir * t, normal = worldNormal.normalized, distance = t, collider = this };
+            return true;
+        }
+
+        // Slab test of a local ray against a box: entry distance, and the axis and side it enters through.
+        internal static bool Slab(Vector3 lo, Vector3 ld, Vector3 min, Vector3 max, out float tin, out int axis, out float side)
+        {
+            tin = float.NegativeInfinity; axis = -1; side = 0f;
+            float tout = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(ld[i]) < 1e-9f) { if (lo[i] < min[i] || lo[i] > max[i]) return false; continue; }
+                float t1 = (min[i] - lo[i]) / ld[i], t2 = (max[i] - lo[i]) / ld[i], s = -1f;
+                if (t1 > t2) { (t1, t2) = (t2, t1); s = 1f; }
+                if (t1 > tin) { tin = t1; axis = i; side = s; }
+                if (t2 < tout) tout = t2;
+            }
+            return axis >= 0 && tin <= tout && tout >= 0f;
+        }
 
         // World bounds of a local box.
         internal Bounds WorldBox(Vector3 center, Vector3 size)
@@ -141,6 +209,17 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         public override Bounds bounds => WorldBox(center, size);
+
+        // A ray that starts inside the box does not hit it.
+        internal override bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            ToLocal(origin, dir, out var lo, out var ld);
+            if (!Slab(lo, ld, center - size * 0.5f, center + size * 0.5f, out float t, out int axis, out float side) || t < 0f || t > maxDistance) return false;
+            var n = Vector3.zero;
+            n[axis] = side;
+            return Hit(t, origin, dir, transform.TransformDirection(n), out hit);
+        }
     }
 
     public class SphereCollider : Collider
@@ -169,10 +248,46 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        Mesh m_mesh;
+        Vector3[] m_verts;
+        int[] m_tris;
+        // As in Unity, the collider keeps the mesh's shape from when it was assigned.
+        public Mesh sharedMesh { get => m_mesh; set { m_mesh = value; m_verts = value?.vertices; m_tris = value?.triangles; } }
         public bool convex { get; set; }
         public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
         public override Bounds bounds => sharedMesh != null ? WorldBox(sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
+
+        // Ray against each triangle (Moller-Trumbore) in local space; only front faces unless queriesHitBackfaces.
+        internal override bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            if (m_mesh == null || m_tris == null) return false;
+            ToLocal(origin, dir, out var lo, out var ld);
+            var bb = m_mesh.bounds;
+            if (!Slab(lo, ld, bb.min - Vector3.one * 1e-3f, bb.max + Vector3.one * 1e-3f, out float tb, out _, out _) || tb > maxDistance) return false;
+            float best = maxDistance;
+            int bi = -1;
+            for (int i = 0; i + 2 < m_tris.Length; i += 3)
+            {
+                Vector3 a = m_verts[m_tris[i]], e1 = m_verts[m_tris[i + 1]] - a, e2 = m_verts[m_tris[i + 2]] - a;
+                var p = Vector3.Cross(ld, e2);
+                float det = Vector3.Dot(e1, p);
+                if (det < 1e-12f && !(Physics.queriesHitBackfaces && det < -1e-12f)) continue;
+                float inv = 1f / det;
+                var s = lo - a;
+                float u = Vector3.Dot(s, p) * inv;
+                if (u < 0f || u > 1f) continue;
+                var q = Vector3.Cross(s, e1);
+                float v = Vector3.Dot(ld, q) * inv;
+                if (v < 0f || u + v > 1f) continue;
+                float t = Vector3.Dot(e2, q) * inv;
+                if (t >= 0f && t <= best) { best = t; bi = i; }
+            }
+            if (bi < 0) return false;
+            var tr = transform;
+            Vector3 wa = tr.TransformPoint(m_verts[m_tris[bi]]);
+            return Hit(best, origin, dir, Vector3.Cross(tr.TransformPoint(m_verts[m_tris[bi + 1]]) - wa, tr.TransformPoint(m_verts[m_tris[bi + 2]]) - wa), out hit);
+        }
     }
 
     public class CharacterController : Collider
