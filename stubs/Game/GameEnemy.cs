@@ -7,9 +7,9 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 
-public enum NavSizeLimit { NoLimit, MediumSpaces, SmallSpaces }
+public enum NavSizeLimit { NoLimit }
 
-public enum ThreatType { Player, RadMech, ForestGiant, EyelessDog, BaboonHawk, Item }
+public enum ThreatType { ForestGiant }
 
 public interface IHittable
 {
@@ -51,7 +51,6 @@ public class SpawnableEnemyWithRarity
 {
     public EnemyType enemyType;
     public int rarity;
-    public SpawnableEnemyWithRarity() { }
     public SpawnableEnemyWithRarity(EnemyType enemyType, int rarity) { this.enemyType = enemyType; this.rarity = rarity; }
 }
 
@@ -89,7 +88,6 @@ public class ScanNodeProperties : MonoBehaviour
     public bool requiresLineOfSight = true;
     public string headerText;
     public string subText;
-    public int scrapValue;
     public int creatureScanID = -1;
     public int nodeType;
 }
@@ -108,9 +106,7 @@ public class EnemyAI : NetworkBehaviour
     public bool isOutside;
     public int enemyHP = 3;
     public int currentBehaviourStateIndex;
-    public int previousBehaviourStateIndex;
     public EnemyBehaviourState[] enemyBehaviourStates = new EnemyBehaviourState[0];
-    public EnemyBehaviourState currentBehaviourState;
     public float AIIntervalTime = 0.2f;
     public float updatePositionThreshold = 1f;
     public float syncMovementSpeed = 0.22f;
@@ -119,14 +115,9 @@ public class EnemyAI : NetworkBehaviour
     public Transform eye;
     public AudioSource creatureSFX;
     public AudioSource creatureVoice;
-    public Animator creatureAnimator;
-    public AudioClip dieSFX;
     public GameObject[] allAINodes = new GameObject[0];
     public AISearchRoutine currentSearch = new();
     public bool removedPowerLevel;
-    public float stunNormalizedTimer;
-    public bool inSpecialAnimation;
-    public float openDoorSpeedMultiplier = 1f;
     private float updateDestinationInterval;
 
     public virtual void Awake() { }
@@ -147,7 +138,6 @@ public class EnemyAI : NetworkBehaviour
     public virtual void Update()
     {
         if (isEnemyDead) return;
-        if (stunNormalizedTimer > 0f) stunNormalizedTimer -= Time.deltaTime;
         updateDestinationInterval -= Time.deltaTime;
         if (updateDestinationInterval <= 0f)
         {
@@ -171,8 +161,6 @@ public class EnemyAI : NetworkBehaviour
 
     public virtual void OnCollideWithPlayer(Collider other) { }
 
-    public virtual void OnCollideWithEnemy(Collider other, EnemyAI collidedEnemy = null) { }
-
     public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) { }
 
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
@@ -194,15 +182,10 @@ public class EnemyAI : NetworkBehaviour
 
     public void KillEnemyServerRpc(bool destroy) => KillEnemy(destroy);
 
-    public void SwitchToBehaviourState(int stateIndex) => SwitchToBehaviourStateOnLocalClient(stateIndex);
-
-    public void SwitchToBehaviourStateOnLocalClient(int stateIndex)
+    public void SwitchToBehaviourState(int stateIndex)
     {
         if (stateIndex == currentBehaviourStateIndex) return;
-        previousBehaviourStateIndex = currentBehaviourStateIndex;
         currentBehaviourStateIndex = stateIndex;
-        if (enemyBehaviourStates != null && stateIndex >= 0 && stateIndex < enemyBehaviourStates.Length)
-            currentBehaviourState = enemyBehaviourStates[stateIndex];
     }
 
     public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false)
@@ -226,59 +209,6 @@ public class EnemyAI : NetworkBehaviour
         if (cannotBeInShip && playerScript.isInHangarShipRoom) return false;
         if (!overrideInsideFactoryCheck && playerScript.isInsideFactory == isOutside) return false;
         return true;
-    }
-
-    public PlayerControllerB GetClosestPlayer(bool requireLineOfSight = false, bool cannotBeInShip = false, bool cannotBeNearShip = false)
-    {
-        var round = StartOfRound.Instance;
-        if (round == null) return null;
-        return round.allPlayerScripts.Where(p => PlayerIsTargetable(p, cannotBeInShip))
-            .OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
-    }
-
-    public bool TargetClosestPlayer(float bufferDistance = 1.5f, bool requireLineOfSight = false, float viewWidth = 70f)
-    {
-        var p = GetClosestPlayer(requireLineOfSight);
-        if (p == null) return false;
-        targetPlayer = p;
-        return true;
-    }
-
-    public PlayerControllerB CheckLineOfSightForPlayer(float width = 45f, int range = 60, int proximityAwareness = -1)
-    {
-        var round = StartOfRound.Instance;
-        if (round == null) return null;
-        var from = eye != null ? eye : transform;
-        foreach (var p in round.allPlayerScripts)
-        {
-            if (!PlayerIsTargetable(p)) continue;
-            var to = p.transform.position - from.position;
-            if (to.magnitude > range) continue;
-            if ((proximityAwareness > 0 && to.magnitude < proximityAwareness) || Vector3.Angle(from.forward, to) <= width) return p;
-        }
-        return null;
-    }
-
-    public bool CheckLineOfSightForPosition(Vector3 objectPosition, float width = 45f, int range = 60, float proximityAwareness = -1f,
-        Transform overrideEye = null)
-    {
-        var from = overrideEye != null ? overrideEye : eye != null ? eye : transform;
-        var to = objectPosition - from.position;
-        if (to.magnitude > range) return false;
-        return (proximityAwareness > 0 && to.magnitude < proximityAwareness) || Vector3.Angle(from.forward, to) <= width;
-    }
-
-    public Transform ChooseFarthestNodeFromPosition(Vector3 pos, bool avoidLineOfSight = false, int offset = 0, bool doAsync = false,
-        int maxAsyncIterations = 50, bool capDistance = false)
-    {
-        var nodes = allAINodes.Where(n => n != null).OrderByDescending(n => Vector3.Distance(n.transform.position, pos)).ToList();
-        return nodes.Count == 0 ? null : nodes[Mathf.Clamp(offset, 0, nodes.Count - 1)].transform;
-    }
-
-    public Transform ChooseClosestNodeToPosition(Vector3 pos, bool avoidLineOfSight = false, int offset = 0)
-    {
-        var nodes = allAINodes.Where(n => n != null).OrderBy(n => Vector3.Distance(n.transform.position, pos)).ToList();
-        return nodes.Count == 0 ? null : nodes[Mathf.Clamp(offset, 0, nodes.Count - 1)].transform;
     }
 
     public void StartSearch(Vector3 startOfSearch, AISearchRoutine newSearch = null)
@@ -325,17 +255,12 @@ public class EnemyAI : NetworkBehaviour
     {
         foreach (var r in GetComponentsInChildren<Renderer>(true)) r.enabled = enable;
     }
-
-    public void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
-        => stunNormalizedTimer = setToStunned ? setToStunTime : 0f;
 }
 
 /// A threat an enemy has seen.
 public class Threat
 {
     public IVisibleThreat threatScript;
-    public Vector3 lastSeenPosition;
-    public int threatLevel;
 }
 
 /// The game's baboon hawk (an outside enemy); plain.

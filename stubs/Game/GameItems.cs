@@ -6,10 +6,7 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-public class ItemGroup : ScriptableObject
-{
-    public int itemSpawnTypeID;
-}
+public class ItemGroup : ScriptableObject { }
 
 public class Item : ScriptableObject
 {
@@ -56,7 +53,6 @@ public class SpawnableItemWithRarity
 {
     public Item spawnableItem;
     public int rarity;
-    public SpawnableItemWithRarity() { }
     public SpawnableItemWithRarity(Item spawnableItem, int rarity) { this.spawnableItem = spawnableItem; this.rarity = rarity; }
 }
 
@@ -84,7 +80,6 @@ public class GrabbableObject : NetworkBehaviour
     public bool isInElevator;
     public bool isInFactory = true;
     public bool scrapPersistedThroughRounds;
-    public bool hasBeenHeld;
     public int scrapValue;
     public Battery insertedBattery;
     public float fallTime = 1f;
@@ -95,7 +90,6 @@ public class GrabbableObject : NetworkBehaviour
     public int floorYRot = -1;
     public Transform parentObject;
     public Renderer mainObjectRenderer;
-    public bool wasOwnerLastFrame;
 
     public virtual void Start()
     {
@@ -136,8 +130,6 @@ public class GrabbableObject : NetworkBehaviour
 
     public virtual void GrabItem() { }
 
-    public virtual void SetControlTipsForItem() { }
-
     public void UseItemOnClient(bool buttonDown = true)
     {
         isBeingUsed = buttonDown;
@@ -165,7 +157,7 @@ public class GrabbableObject : NetworkBehaviour
     {
         scrapValue = setValueTo;
         var node = GetComponentInChildren<ScanNodeProperties>();
-        if (node != null) { node.scrapValue = setValueTo; node.subText = "Value: $" + setValueTo; }
+        if (node != null) { node.subText = "Value: $" + setValueTo; }
     }
 }
 
@@ -257,5 +249,4 @@ public class RandomScrapSpawn : MonoBehaviour
 {
     public ItemGroup spawnableItems;
     public float itemSpawnRange;
-    public bool spawnUsed;
 }

@@ -3,39 +3,21 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+public enum LevelWeatherType { None = -1, Eclipsed = 5 }
 
-public class RandomWeatherWithVariables
-{
-    public LevelWeatherType weatherType;
-    public int weatherVariable;
-    public int weatherVariable2;
-}
+public class RandomWeatherWithVariables { }
 
 public class SpawnableMapObject
 {
     public GameObject prefabToSpawn;
-    public AnimationCurve numberToSpawn;
-    public bool spawnFacingAwayFromWall;
 }
 
-public class SpawnableOutsideObject : ScriptableObject
-{
-    public GameObject prefabToSpawn;
-    public int objectWidth;
-}
-
-public class SpawnableOutsideObjectWithRarity
-{
-    public SpawnableOutsideObject spawnableObject;
-    public AnimationCurve randomAmount;
-}
+public class SpawnableOutsideObjectWithRarity { }
 
 public class IntWithRarity
 {
     public int id;
     public int rarity;
-    public IntWithRarity() { }
     public IntWithRarity(int id, int rarity) { this.id = id; this.rarity = rarity; }
 }
 

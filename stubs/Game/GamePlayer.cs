@@ -7,8 +7,8 @@ using UnityEngine;
 
 public enum CauseOfDeath
 {
-    Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing,
-    Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipped
+    Unknown, Gravity, Blast, Suffocation, Mauling,
+    Drowning, Abandoned, Electrocution, Burning, Snipped
 }
 
 namespace GameNetcodeStuff
@@ -137,7 +137,6 @@ namespace GameNetcodeStuff
             if (g == null || !g.grabbable || g.isHeld || slot < 0) return;
             g.playerHeldBy = this;
             g.isHeld = true;
-            g.hasBeenHeld = true;
             g.parentObject = transform.Find("HolderServer");
             g.GrabItem();
             SwitchToItemSlot(slot, g);
@@ -176,11 +175,5 @@ namespace GameNetcodeStuff
             g.isHeld = false;
             Object.Destroy(g.gameObject);
         }
-    }
-
-    /// A region that carries players (a moving floor); plain.
-    public class PlayerPhysicsRegion : MonoBehaviour
-    {
-        public Transform physicsTransform;
     }
 }

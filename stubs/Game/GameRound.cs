@@ -44,7 +44,6 @@ public class StartOfRound : NetworkBehaviour
     public Transform propsContainer;
     public int collidersAndRoomMaskAndDefault = 0x2B01;
     public int collidersRoomDefaultAndFoliage = 0x2B01 | (1 << 10);
-    public int collidersAndRoomMask = 0x2B00;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -264,7 +263,6 @@ public class RoundManager : NetworkBehaviour
     public float currentEnemyPower;
     public float scrapValueMultiplier = 0.4f;
     public UnityEngine.Events.UnityEvent<bool> onPowerSwitch = new();
-    public bool powerOffPermanently;
     private string loadedScene;
 
     public void Awake()
@@ -430,7 +428,6 @@ public class GameNetworkManager : MonoBehaviour
     public PlayerControllerB localPlayerController;
     public string currentSaveFileName = "LCSaveFile1";
     public bool isHostingGame;
-    public int gameVersionNum = 72;
 
     public void Awake() => Instance = this;
 

@@ -18,26 +18,14 @@ public class TerminalNode : ScriptableObject
     public string displayText = "";
     public bool clearPreviousText;
     public int maxCharactersToType = 25;
-    public int buyItemIndex = -1;
-    public int itemCost;
-    public int shipUnlockableID = -1;
-    public bool buyUnlockable;
-    public string creatureName;
-    public int creatureFileID = -1;
 }
 
-public class TerminalKeyword : ScriptableObject
-{
-    public string word;
-    public bool isVerb;
-    public TerminalNode specialKeywordResult;
-}
+public class TerminalKeyword : ScriptableObject { }
 
 public class Terminal : NetworkBehaviour
 {
     public Item[] buyableItemsList = new Item[0];
     public int groupCredits = 60;
-    public List<TerminalNode> enemyFiles = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { }
@@ -55,11 +43,8 @@ public class UnlockableItem
     public int maxNumber = 1;
     public bool hasBeenUnlockedByPlayer;
     public bool alreadyUnlocked;
-    public bool inStorage;
     public bool hasBeenMoved;
     public Vector3 placedPosition;
-    public Vector3 placedRotation;
-    public TerminalNode shopSelectionNode;
 }
 
 public class UnlockablesList : ScriptableObject
@@ -86,7 +71,6 @@ public class AutoParentToShip : MonoBehaviour
     public Vector3 positionOffset;
     public Vector3 rotationOffset;
     public int unlockableID;
-    public bool disableObject;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -124,7 +108,6 @@ public class ShipBuildModeManager : NetworkBehaviour
     public MeshFilter ghostObjectMesh;
     public MeshRenderer ghostObjectRenderer;
     public Material ghostObjectGreen;
-    public Material ghostObjectRed;
 
     public void Awake()
     {
@@ -134,7 +117,6 @@ public class ShipBuildModeManager : NetworkBehaviour
         ghostObjectMesh = ghost.AddComponent<MeshFilter>();
         ghostObjectRenderer = ghost.AddComponent<MeshRenderer>();
         ghostObjectGreen = new Material(Shader.Find("HDRP/Unlit")) { name = "GhostGreen" };
-        ghostObjectRed = new Material(Shader.Find("HDRP/Unlit")) { name = "GhostRed" };
     }
 
     public bool PlayerMeetsConditionsToBuild(bool log = true)
@@ -198,7 +180,6 @@ public class ShipBuildModeManager : NetworkBehaviour
             var u = round.unlockablesList.unlockables[id];
             u.hasBeenMoved = true;
             u.placedPosition = root.position;
-            u.placedRotation = placementRotation;
         }
     }
 
@@ -214,8 +195,6 @@ public class HUDManager : NetworkBehaviour
 {
     public static HUDManager Instance;
     public Image itemOnlySlotIcon;
-    public string lastTipHeader;
-    public string lastTipBody;
 
     public void Awake()
     {
@@ -223,11 +202,7 @@ public class HUDManager : NetworkBehaviour
         itemOnlySlotIcon = new GameObject("ItemOnlySlotIcon").AddComponent<Image>();
     }
 
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
-    {
-        lastTipHeader = headerText;
-        lastTipBody = bodyText;
-    }
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") { }
 
     public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
 
@@ -239,11 +214,7 @@ public class QuickMenuManager : MonoBehaviour
     public bool isMenuOpen;
 }
 
-public class SoundManager : NetworkBehaviour
-{
-    public static SoundManager Instance;
-    public void Awake() => Instance = this;
-}
+public class SoundManager : NetworkBehaviour { }
 
 public class IngamePlayerSettings : MonoBehaviour
 {
@@ -255,17 +226,10 @@ public class IngamePlayerSettings : MonoBehaviour
 /// The first scene: chooses online or LAN.
 public class PreInitSceneScript : MonoBehaviour
 {
-    public bool chosenLaunchOption;
-    public bool launchedInLanMode;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
 
-    public void ChooseLaunchOption(bool online)
-    {
-        chosenLaunchOption = true;
-        launchedInLanMode = !online;
-    }
+    public void ChooseLaunchOption(bool online) { }
 }
 
 /// The main menu.
@@ -275,8 +239,6 @@ public class MenuManager : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
-
-    public void StartHosting() => GameNetworkManager.Instance.StartHost();
 
     public void StartAClient()
     {
@@ -311,13 +273,6 @@ public class InteractTrigger : NetworkBehaviour
     public InteractEvent onInteractEarly = new();
     public InteractEvent onStopInteract = new();
     public InteractEvent onCancelAnimation = new();
-
-    /// Interacting: raises onInteract for the player.
-    public void Interact(Transform playerTransform)
-    {
-        if (!interactable) return;
-        onInteract?.Invoke(playerTransform != null ? playerTransform.GetComponent<PlayerControllerB>() : null);
-    }
 }
 
 /// A door between the moon and the interior; TeleportPlayer moves the local player to the paired door.
@@ -352,20 +307,7 @@ public class EntranceTeleport : NetworkBehaviour
     }
 }
 
-public class HangarShipDoor : NetworkBehaviour
-{
-    public bool buttonsEnabled = true;
-    public bool overheated;
-}
-
-public class switchToAudio
-{
-    public AudioSource audio;
-    public AudioClip changeToClip;
-    public bool enableOnEnter;
-    public bool stopOnExit;
-    public bool fadeIn;
-}
+public class switchToAudio { }
 
 public class AudioReverbTrigger : MonoBehaviour
 {
@@ -373,8 +315,6 @@ public class AudioReverbTrigger : MonoBehaviour
     public bool enableCurrentLevelWeather;
     public bool insideLighting;
     public bool setInsideAtmosphere;
-    public bool usePreset;
-    public int reverbPreset = -1;
     public switchToAudio[] audioChanges = new switchToAudio[0];
 }
 

@@ -213,7 +213,7 @@ public static class GameStock
             level.planetPrefab = Prefab(Moons[i].scene + "Planet");
             Child(level.planetPrefab, "Globe", Vector3.zero).AddComponent<MeshFilter>();
             level.spawnableScrap.Add(new SpawnableItemWithRarity(cubeItem, 40));
-            level.spawnableMapObjects = new[] { new SpawnableMapObject { prefabToSpawn = landminePrefab, numberToSpawn = AnimationCurve.Constant(0f, 1f, 2f) } };
+            level.spawnableMapObjects = new[] { new SpawnableMapObject { prefabToSpawn = landminePrefab } };
             level.dungeonFlowTypes = new[] { new IntWithRarity(0, 300) };
             moonList.Add(level);
         }

@@ -19,7 +19,6 @@ namespace LethalLevelLoader
         public static IEnumerable<ExtendedDungeonFlow> CustomExtendedDungeonFlows => ExtendedMods.SelectMany(m => m.ExtendedDungeonFlows);
 
         public static List<ExtendedLevel> ExtendedLevels => VanillaExtendedLevels.Concat(CustomExtendedLevels).ToList();
-        public static List<ExtendedDungeonFlow> ExtendedDungeonFlows => VanillaExtendedDungeonFlows.Concat(CustomExtendedDungeonFlows).ToList();
 
         public static void RegisterExtendedMod(ExtendedMod extendedMod)
         {
@@ -42,8 +41,6 @@ namespace LethalLevelLoader
         {
             if (listener != null) listeners.Add(listener);
         }
-
-        public void RemoveListener(Action listener) => listeners.Remove(listener);
 
         /// <summary>Calls every listener; one that throws is logged and the rest still run.</summary>
         public void Invoke()

@@ -8,7 +8,6 @@ namespace LethalLib.Modules
     {
         None,
         ShipUpgrade,
-        Decor,
     }
 
     public static class Unlockables

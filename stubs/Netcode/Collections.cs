@@ -5,9 +5,5 @@ namespace Unity.Collections;
 /// <summary>Which native allocator a buffer would use; only a label here.</summary>
 public enum Allocator
 {
-    Invalid = 0,
-    None = 1,
     Temp = 2,
-    TempJob = 3,
-    Persistent = 4,
 }

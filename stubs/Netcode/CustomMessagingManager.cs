@@ -22,9 +22,6 @@ namespace Unity.Netcode;
 /// <summary>How a message would travel; only a label here, every message arrives at once.</summary>
 public enum NetworkDelivery
 {
-    Unreliable,
-    UnreliableSequenced,
-    Reliable,
     ReliableSequenced,
     ReliableFragmentedSequenced,
 }

@@ -25,10 +25,7 @@ public abstract class NetworkBehaviour : MonoBehaviour
     public NetworkManager NetworkManager => NetworkManager.Singleton;
 
     public bool IsServer => NetworkManager is { } m && m.IsServer;
-    public bool IsHost => NetworkManager is { } m && m.IsHost;
-    public bool IsClient => NetworkManager is { } m && m.IsClient;
     public bool IsOwner => NetworkObject is { } o && o.IsOwner;
-    public bool IsSpawned => NetworkObject is { } o && o.IsSpawned;
     public ulong NetworkObjectId => NetworkObject is { } o ? o.NetworkObjectId : 0;
     public ulong OwnerClientId => NetworkObject is { } o ? o.OwnerClientId : 0;
 

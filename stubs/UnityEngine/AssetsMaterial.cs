@@ -3,15 +3,12 @@
 // knows the usual HDRP Lit/Unlit property names so HasProperty answers as the real shader would. Nothing is drawn.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
     public sealed class Shader : Object
     {
         static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        static readonly List<string> idNames = new List<string>();
 
         static readonly string[] litProps =
         {
@@ -46,12 +43,10 @@ namespace UnityEngine
         internal bool IsUnlit => name.IndexOf("Unlit", StringComparison.OrdinalIgnoreCase) >= 0;
         internal bool Declares(string property) => properties.Contains(property);
 
-        // The property holding the main colour and the main texture.
-        internal string MainColor => IsUnlit && IsHdrp ? "_UnlitColor" : IsHdrp ? "_BaseColor" : "_Color";
+        // The property holding the main texture.
         internal string MainTexture => IsUnlit && IsHdrp ? "_UnlitColorMap" : IsHdrp ? "_BaseColorMap" : "_MainTex";
 
         public int renderQueue => 2000;
-        public bool isSupported => true;
 
         public static Shader Find(string name)
         {
@@ -62,43 +57,15 @@ namespace UnityEngine
                 return s;
             }
         }
-
-        public static int PropertyToID(string name)
-        {
-            lock (ids)
-            {
-                if (!ids.TryGetValue(name, out int id))
-                {
-                    id = idNames.Count + 1;
-                    ids[name] = id;
-                    idNames.Add(name);
-                }
-                return id;
-            }
-        }
-
-        internal static string NameOf(int id)
-        {
-            lock (ids) return id >= 1 && id <= idNames.Count ? idNames[id - 1] : "#" + id;
-        }
-
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
-        public static void SetGlobalFloat(string name, float value) { }
-        public static void SetGlobalColor(string name, Color value) { }
-        public static void SetGlobalTexture(string name, Texture value) { }
-        public static void SetGlobalVector(string name, Vector4 value) { }
     }
 
     public class Material : Object
     {
         readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
         readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
         readonly Dictionary<string, Vector2> scales = new Dictionary<string, Vector2>();
         readonly Dictionary<string, Vector2> offsets = new Dictionary<string, Vector2>();
-        readonly Dictionary<string, string> tags = new Dictionary<string, string>();
         readonly HashSet<string> keywords = new HashSet<string>();
         Shader m_Shader;
         int m_RenderQueue = -1;
@@ -112,54 +79,30 @@ namespace UnityEngine
             name = source.name;
             CopyPropertiesFromMaterial(source);
             foreach (var k in source.keywords) keywords.Add(k);
-            foreach (var kv in source.tags) tags[kv.Key] = kv.Value;
             m_RenderQueue = source.m_RenderQueue;
         }
 
         public Shader shader { get => m_Shader; set => m_Shader = value ?? Shader.Find("Hidden/InternalErrorShader"); }
 
-        public Color color { get => GetColor(m_Shader.MainColor); set => SetColor(m_Shader.MainColor, value); }
         public Texture mainTexture { get => GetTexture(m_Shader.MainTexture); set => SetTexture(m_Shader.MainTexture, value); }
-        public Vector2 mainTextureScale { get => GetTextureScale(m_Shader.MainTexture); set => SetTextureScale(m_Shader.MainTexture, value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset(m_Shader.MainTexture); set => SetTextureOffset(m_Shader.MainTexture, value); }
 
         public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : m_Shader.renderQueue; set => m_RenderQueue = value; }
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-
-        public string[] shaderKeywords
-        {
-            get => keywords.ToArray();
-            set { keywords.Clear(); if (value != null) foreach (var k in value) keywords.Add(k); }
-        }
 
         public bool HasProperty(string name) =>
             name != null && (m_Shader.Declares(name) || colors.ContainsKey(name) || floats.ContainsKey(name) ||
-                             vectors.ContainsKey(name) || textures.ContainsKey(name));
-        public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
+                             textures.ContainsKey(name));
 
         public void SetColor(string name, Color value) { colors[name] = value; }
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
 
         public Color GetColor(string name)
         {
             if (colors.TryGetValue(name, out var c)) return c;
-            if (vectors.TryGetValue(name, out var v)) return v;
             // the shader's defaults: main colours white, the rest black
             return name == "_BaseColor" || name == "_UnlitColor" || name == "_Color" ? Color.white
                 : m_Shader.Declares(name) ? Color.black : new Color(0f, 0f, 0f, 0f);
         }
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
-
-        public void SetVector(string name, Vector4 value) { vectors[name] = value; }
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
-        public Vector4 GetVector(string name) =>
-            vectors.TryGetValue(name, out var v) ? v : colors.TryGetValue(name, out var c) ? (Vector4)c : Vector4.zero;
-        public Vector4 GetVector(int nameID) => GetVector(Shader.NameOf(nameID));
 
         public void SetFloat(string name, float value) { floats[name] = value; }
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
 
         public float GetFloat(string name)
         {
@@ -175,52 +118,27 @@ namespace UnityEngine
                 _ => 0f,
             };
         }
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
-
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public int GetInteger(string name) => (int)GetFloat(name);
 
         public void SetTexture(string name, Texture value) { textures[name] = value; }
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
 
         public void SetTextureScale(string name, Vector2 value) { scales[name] = value; }
-        public void SetTextureScale(int nameID, Vector2 value) => SetTextureScale(Shader.NameOf(nameID), value);
         public Vector2 GetTextureScale(string name) => scales.TryGetValue(name, out var v) ? v : Vector2.one;
-        public Vector2 GetTextureScale(int nameID) => GetTextureScale(Shader.NameOf(nameID));
 
         public void SetTextureOffset(string name, Vector2 value) { offsets[name] = value; }
-        public void SetTextureOffset(int nameID, Vector2 value) => SetTextureOffset(Shader.NameOf(nameID), value);
         public Vector2 GetTextureOffset(string name) => offsets.TryGetValue(name, out var v) ? v : Vector2.zero;
-        public Vector2 GetTextureOffset(int nameID) => GetTextureOffset(Shader.NameOf(nameID));
 
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
-        public void SetOverrideTag(string tag, string val) { tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
-
         public void CopyPropertiesFromMaterial(Material mat)
         {
             foreach (var kv in mat.colors) colors[kv.Key] = kv.Value;
             foreach (var kv in mat.floats) floats[kv.Key] = kv.Value;
-            foreach (var kv in mat.vectors) vectors[kv.Key] = kv.Value;
             foreach (var kv in mat.textures) textures[kv.Key] = kv.Value;
             foreach (var kv in mat.scales) scales[kv.Key] = kv.Value;
             foreach (var kv in mat.offsets) offsets[kv.Key] = kv.Value;
         }
-
-        public string[] GetTexturePropertyNames() => textures.Keys.ToArray();
     }
-
-    [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
 }

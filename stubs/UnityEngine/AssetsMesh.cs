@@ -12,7 +12,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public sealed class Mesh : Object
     {
@@ -20,8 +20,6 @@ namespace UnityEngine
         Vector3[] m_Normals = new Vector3[0];
         Vector4[] m_Tangents = new Vector4[0];
         Vector2[] m_Uv = new Vector2[0];
-        Vector2[] m_Uv2 = new Vector2[0];
-        Color[] m_Colors = new Color[0];
         readonly List<int[]> subMeshes = new List<int[]> { new int[0] };
         readonly List<MeshTopology> topologies = new List<MeshTopology> { MeshTopology.Triangles };
 
@@ -35,8 +33,6 @@ namespace UnityEngine
             m_Normals = Copy(source.m_Normals);
             m_Tangents = Copy(source.m_Tangents);
             m_Uv = Copy(source.m_Uv);
-            m_Uv2 = Copy(source.m_Uv2);
-            m_Colors = Copy(source.m_Colors);
             subMeshes.Clear();
             foreach (var s in source.subMeshes) subMeshes.Add(Copy(s));
             topologies.Clear();
@@ -65,26 +61,7 @@ namespace UnityEngine
             set { m_Vertices = Copy((IList<Vector3>)value); RecalculateBounds(); }
         }
 
-        public Vector3[] normals { get => Copy(m_Normals); set => m_Normals = Copy((IList<Vector3>)value); }
         public Vector4[] tangents { get => Copy(m_Tangents); set => m_Tangents = Copy((IList<Vector4>)value); }
-        public Vector2[] uv { get => Copy(m_Uv); set => m_Uv = Copy((IList<Vector2>)value); }
-        public Vector2[] uv2 { get => Copy(m_Uv2); set => m_Uv2 = Copy((IList<Vector2>)value); }
-        public Color[] colors { get => Copy(m_Colors); set => m_Colors = Copy((IList<Color>)value); }
-
-        public Color32[] colors32
-        {
-            get
-            {
-                var r = new Color32[m_Colors.Length];
-                for (int i = 0; i < r.Length; i++) r[i] = m_Colors[i];
-                return r;
-            }
-            set
-            {
-                m_Colors = new Color[value?.Length ?? 0];
-                for (int i = 0; i < m_Colors.Length; i++) m_Colors[i] = value[i];
-            }
-        }
 
         // All sub-meshes' indices, one after the other; setting it makes one sub-mesh.
         public int[] triangles
@@ -118,37 +95,15 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) { vertices = Copy((IList<Vector3>)inVertices); }
-        public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(m_Vertices); }
 
         public void SetNormals(List<Vector3> inNormals) { m_Normals = Copy((IList<Vector3>)inNormals); }
-        public void SetNormals(Vector3[] inNormals) { m_Normals = Copy((IList<Vector3>)inNormals); }
-        public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(m_Normals); }
 
-        public void SetTangents(List<Vector4> inTangents) { m_Tangents = Copy((IList<Vector4>)inTangents); }
-        public void SetTangents(Vector4[] inTangents) { m_Tangents = Copy((IList<Vector4>)inTangents); }
-
-        public void SetColors(List<Color> inColors) { m_Colors = Copy((IList<Color>)inColors); }
-        public void SetColors(Color[] inColors) { m_Colors = Copy((IList<Color>)inColors); }
-        public void SetColors(List<Color32> inColors) { colors32 = Copy((IList<Color32>)inColors); }
-        public void SetColors(Color32[] inColors) { colors32 = inColors; }
-
-        // Only channels 0 and 1 are kept; wider UVs keep their x and y.
+        // Only channel 0 is kept.
         public void SetUVs(int channel, List<Vector2> uvs) => SetUv(channel, Copy((IList<Vector2>)uvs));
-        public void SetUVs(int channel, Vector2[] uvs) => SetUv(channel, Copy((IList<Vector2>)uvs));
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUv(channel, uvs.ConvertAll(v => (Vector2)v).ToArray());
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUv(channel, uvs.ConvertAll(v => (Vector2)v).ToArray());
 
         void SetUv(int channel, Vector2[] uvs)
         {
             if (channel == 0) m_Uv = uvs;
-            else if (channel == 1) m_Uv2 = uvs;
-        }
-
-        public void GetUVs(int channel, List<Vector2> into)
-        {
-            into.Clear();
-            into.AddRange(channel == 0 ? m_Uv : channel == 1 ? m_Uv2 : new Vector2[0]);
         }
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
@@ -156,9 +111,6 @@ namespace UnityEngine
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
             SetIndices(Copy((IList<int>)triangles), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
-            SetIndices(Copy((IList<int>)indices), topology, submesh, calculateBounds, baseVertex);
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
@@ -185,7 +137,6 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => GetIndices(submesh);
-        public void GetTriangles(List<int> into, int submesh) { into.Clear(); into.AddRange(GetIndices(submesh)); }
 
         public int[] GetIndices(int submesh)
         {
@@ -197,16 +148,12 @@ namespace UnityEngine
             return Copy(subMeshes[submesh]);
         }
 
-        public MeshTopology GetTopology(int submesh) => topologies[submesh];
-
         public void Clear(bool keepVertexLayout = true)
         {
             m_Vertices = new Vector3[0];
             m_Normals = new Vector3[0];
             m_Tangents = new Vector4[0];
             m_Uv = new Vector2[0];
-            m_Uv2 = new Vector2[0];
-            m_Colors = new Color[0];
             for (int i = 0; i < subMeshes.Count; i++) subMeshes[i] = new int[0];
             bounds = new Bounds();
         }
@@ -285,11 +232,5 @@ namespace UnityEngine
             }
             m_Tangents = result;
         }
-
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
-        public void OptimizeIndexBuffers() { }
-        public void OptimizeReorderVertexBuffer() { }
     }
 }

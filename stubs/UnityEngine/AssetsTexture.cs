@@ -10,16 +10,14 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12,
-        RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20,
-        BC7 = 25, R8 = 63, RG16 = 62
+        RGB24 = 3, RGBA32 = 4, RGB565 = 7
     }
 
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
 
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, RFloat = 14, R8 = 16, DefaultHDR = 9 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
     {
@@ -28,21 +26,14 @@ namespace UnityEngine
         public virtual int width { get => m_Width; set => m_Width = value; }
         public virtual int height { get => m_Height; set => m_Height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = value; wrapModeV = value; wrapModeW = value; } }
+        public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = value; wrapModeV = value; } }
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
-        public TextureWrapMode wrapModeW { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public virtual int mipmapCount => 1;
-        public virtual bool isReadable => false;
     }
 
     public sealed class Texture2D : Texture
     {
         Color32[] pixels;
-        bool mipChain;
-        bool readable = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -50,7 +41,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             format = textureFormat;
-            this.mipChain = mipChain;
             Allocate(width, height);
         }
 
@@ -59,15 +49,11 @@ namespace UnityEngine
         {
             name = source.name;
             format = source.format;
-            mipChain = source.mipChain;
-            readable = source.readable;
             m_Width = source.m_Width;
             m_Height = source.m_Height;
             pixels = (Color32[])source.pixels.Clone();
             filterMode = source.filterMode;
-            wrapModeU = source.wrapModeU; wrapModeV = source.wrapModeV; wrapModeW = source.wrapModeW;
-            anisoLevel = source.anisoLevel;
-            mipMapBias = source.mipMapBias;
+            wrapModeU = source.wrapModeU; wrapModeV = source.wrapModeV;
         }
 
         void Allocate(int w, int h)
@@ -78,23 +64,10 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public override bool isReadable => readable;
 
-        public override int mipmapCount
-        {
-            get
-            {
-                if (!mipChain) return 1;
-                int n = 1, size = Math.Max(m_Width, m_Height);
-                while (size > 1) { size >>= 1; n++; }
-                return n;
-            }
-        }
-
-        static Texture2D white, black;
+        static Texture2D white;
 
         public static Texture2D whiteTexture => white ??= Filled("UnityWhite", new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => black ??= Filled("UnityBlack", new Color32(0, 0, 0, 255));
 
         static Texture2D Filled(string name, Color32 c)
         {
@@ -102,19 +75,6 @@ namespace UnityEngine
             for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = c;
             return t;
         }
-
-        public bool Reinitialize(int width, int height) { Allocate(width, height); return true; }
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            this.format = format;
-            mipChain = hasMipMap;
-            Allocate(width, height);
-            return true;
-        }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         // Texel lookup following the wrap mode, as GetPixel does for coordinates outside the texture.
         int Wrap(int i, int size, TextureWrapMode mode)
@@ -142,31 +102,12 @@ namespace UnityEngine
         Color32 Texel(int x, int y) => pixels[Wrap(y, m_Height, wrapModeV) * m_Width + Wrap(x, m_Width, wrapModeU)];
 
         public Color GetPixel(int x, int y) => Texel(x, y);
-        public Color GetPixel(int x, int y, int mipLevel) => Texel(x, y);
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * m_Width - 0.5f, fy = v * m_Height - 0.5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.LerpUnclamped(Texel(x0, y0), Texel(x0 + 1, y0), tx);
-            Color b = Color.LerpUnclamped(Texel(x0, y0 + 1), Texel(x0 + 1, y0 + 1), tx);
-            return Color.LerpUnclamped(a, b, ty);
-        }
-
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
 
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
             pixels[y * m_Width + x] = color;
         }
-
-        public void SetPixel(int x, int y, Color color, int mipLevel) { if (mipLevel == 0) SetPixel(x, y, color); }
-
-        public Color[] GetPixels() => GetPixels(0, 0, m_Width, m_Height);
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel) => GetPixels(x, y, blockWidth, blockHeight);
 
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -179,11 +120,8 @@ namespace UnityEngine
         }
 
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
 
         public void SetPixels(Color[] colors) => SetPixels(0, 0, m_Width, m_Height, colors);
-        public void SetPixels(Color[] colors, int miplevel) { if (miplevel == 0) SetPixels(colors); }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) { if (miplevel == 0) SetPixels(x, y, blockWidth, blockHeight, colors); }
 
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
@@ -196,7 +134,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => SetPixels32(0, 0, m_Width, m_Height, colors);
-        public void SetPixels32(Color32[] colors, int miplevel) { if (miplevel == 0) SetPixels32(colors); }
 
         public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
         {
@@ -215,9 +152,7 @@ namespace UnityEngine
 
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) readable = false; }
-
-        public void Compress(bool highQuality) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         // Nothing is ever rendered here, so the screen or render target reads as opaque black.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -228,18 +163,8 @@ namespace UnityEngine
                     SetPixel(destX + i, destY + j, Color.black);
         }
 
-        public byte[] GetRawTextureData()
-        {
-            var r = new byte[pixels.Length * 4];
-            for (int i = 0; i < pixels.Length; i++)
-            {
-                r[i * 4] = pixels[i].r; r[i * 4 + 1] = pixels[i].g; r[i * 4 + 2] = pixels[i].b; r[i * 4 + 3] = pixels[i].a;
-            }
-            return r;
-        }
-
         // Used by ImageConversion.
-        internal bool Decode(byte[] data, bool markNonReadable)
+        internal bool Decode(byte[] data)
         {
             if (data == null || data.Length == 0) return false;
             StbImageSharp.ImageResult img;
@@ -262,7 +187,6 @@ namespace UnityEngine
                 for (int x = 0; x < w; x++, src += 4)
                     pixels[y * w + x] = new Color32(img.Data[src], img.Data[src + 1], img.Data[src + 2], img.Data[src + 3]);
             }
-            if (markNonReadable) readable = false;
             return true;
         }
 
@@ -349,48 +273,26 @@ namespace UnityEngine
     public static class ImageConversion
     {
         // Decodes PNG (or JPG) bytes into the texture, resizing it; false (texture untouched) on bad data.
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.Decode(data, markNonReadable);
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Decode(data, false);
+        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Decode(data);
         public static byte[] EncodeToPNG(this Texture2D tex) => tex.Png();
     }
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             m_Width = width;
             m_Height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
         public static RenderTexture active { get; set; }
-
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-        bool created;
-
-        public bool Create() { created = true; return true; }
-        public bool IsCreated() => created;
-        public void Release() { created = false; }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-
-        // pivot is given in the rectangle's 0..1 space; the Sprite keeps it in pixels, as Unity's does.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             new Sprite
             {
-                texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit,
                 name = texture != null ? texture.name : "",
             };
     }

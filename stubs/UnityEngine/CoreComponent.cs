@@ -42,11 +42,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type) => m_gameObject.GetComponentInParent(type);
         public T[] GetComponentsInParent<T>() => m_gameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => m_gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_gameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => m_gameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-            => m_gameObject.BroadcastMessage(methodName, parameter, options);
 
         internal void DestroyComponent()
         {
@@ -87,8 +82,6 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool m_awoken, m_enabledState, m_started, m_startQueued;
         [NonSerialized] internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-
-        public bool useGUILayout { get; set; } = true;
 
         internal void DoAwake()
         {
@@ -133,21 +126,6 @@ namespace UnityEngine
             co.Step();
             return co;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var r = value == null ? Messages.Call(this, methodName) : Messages.CallWithArg(this, methodName, value);
-            return r is IEnumerator e ? StartCoroutine(e) : null;
-        }
-        public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in m_coroutines.ToArray()) if (c.m_root == routine) c.Stop();
-        }
-        public void StopCoroutine(string methodName)
-        {
-            foreach (var c in m_coroutines.ToArray()) if (c.m_root != null && c.m_root.GetType().Name.Contains("<" + methodName + ">")) c.Stop();
-        }
         public void StopAllCoroutines()
         {
             foreach (var c in m_coroutines.ToArray()) c.Stop();
@@ -156,13 +134,7 @@ namespace UnityEngine
 
         // ---- Invoke ----
         public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => EngineLoop.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => EngineLoop.CancelInvoke(this, methodName);
-        public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -176,24 +148,12 @@ namespace UnityEngine
             return so;
         }
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type t = null;
-                try { foreach (var x in asm.GetTypes()) if (x.Name == className && typeof(ScriptableObject).IsAssignableFrom(x)) { t = x; break; } }
-                catch (ReflectionTypeLoadException) { }
-                if (t != null) return CreateInstance(t);
-            }
-            return null;
-        }
     }
 
     // Finding and calling the engine's messages by name on the runtime type and its base types.
     internal static class Messages
     {
         static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
-        static readonly Dictionary<(Type, string), MethodInfo> s_cacheArg = new Dictionary<(Type, string), MethodInfo>();
         const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
         internal static MethodInfo Find(Type type, string name)
@@ -214,21 +174,6 @@ namespace UnityEngine
             var m = Find(target.GetType(), name);
             if (m == null) return null;
             return Invoke(m, target, null);
-        }
-
-        internal static object CallWithArg(Object target, string name, object arg)
-        {
-            if (arg == null) return Call(target, name);
-            var key = (target.GetType(), name);
-            if (!s_cacheArg.TryGetValue(key, out var m))
-            {
-                for (var t = target.GetType(); t != null && t != typeof(MonoBehaviour) && m == null; t = t.BaseType)
-                    foreach (var x in t.GetMethods(Flags))
-                        if (x.Name == name && x.GetParameters().Length == 1) { m = x; break; }
-                s_cacheArg[key] = m;
-            }
-            if (m == null) return Call(target, name);
-            return Invoke(m, target, new[] { arg });
         }
 
         internal static object Invoke(MethodInfo m, object target, object[] args)

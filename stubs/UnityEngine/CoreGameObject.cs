@@ -6,8 +6,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+    public enum PrimitiveType { Sphere, Capsule, Cube, Plane, Quad }
 
     public sealed class GameObject : Object
     {
@@ -60,7 +59,6 @@ namespace UnityEngine
         // Active as the component queries see it: a prefab asset counts as active (it only runs nothing).
         internal bool ActiveInTree => activeInHierarchy || (IsAsset && ActiveSelfChain());
         bool ActiveSelfChain() { for (var t = m_transform; t != null; t = t.m_parent) if (!t.m_gameObject.m_activeSelf) return false; return true; }
-        public bool isStatic { get; set; }
         public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
         public int layer { get => m_layer; set => m_layer = value; }
         public bool CompareTag(string tag) => m_tag == tag;
@@ -275,18 +273,6 @@ namespace UnityEngine
             return l.ToArray();
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            foreach (var c in m_components.ToArray())
-                if (c is MonoBehaviour mb && !mb.m_destroyed) Messages.CallWithArg(mb, methodName, value);
-        }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var mb in GetComponentsInChildren<MonoBehaviour>()) Messages.CallWithArg(mb, methodName, parameter);
-        }
-
         // ---- finding GameObjects ----
         public static GameObject Find(string name)
         {
@@ -309,7 +295,6 @@ namespace UnityEngine
                 if (g.name == name && g.activeInHierarchy) return g;
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag)
         {
             foreach (var g in LiveGameObjects())

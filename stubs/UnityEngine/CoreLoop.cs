@@ -122,11 +122,6 @@ namespace UnityEngine
             foreach (var e in s_invokes) if (e.target == mb && (method == null || e.method == method)) e.cancelled = true;
             s_invokes.RemoveAll(e => e.cancelled);
         }
-        internal static bool IsInvoking(MonoBehaviour mb, string method)
-        {
-            foreach (var e in s_invokes) if (!e.cancelled && ReferenceEquals(e.target, mb) && (method == null || e.method == method)) return true;
-            return false;
-        }
         static void RunInvokes()
         {
             foreach (var e in s_invokes.ToArray())
@@ -175,18 +170,12 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedTime { get; internal set; }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
         public static bool inFixedTimeStep { get; internal set; }
-        public static float timeSinceLevelLoad => time - s_levelLoadTime;
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double timeAsDouble => time;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
         static float s_levelLoadTime;
 
         internal static void Advance(float dt)
@@ -211,23 +200,6 @@ namespace UnityEngine
         public static bool quitRequested { get; private set; }
         public static int exitCode { get; private set; }
 
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => true;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static string version => "1.0";
-        public static string unityVersion => "2022.3.9f1";
-        public static string productName => "Lethal Company";
-        public static string companyName => "Zeekerss";
-        public static string identifier => "com.Zeekerss.LethalCompany";
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static string dataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "Lethal Company_Data");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "LethalCompanyStandIn");
-        public static string temporaryCachePath => System.IO.Path.GetTempPath();
-
         public static event Action quitting;
         public static event LogCallback logMessageReceived;
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -240,14 +212,12 @@ namespace UnityEngine
             Application.exitCode = exitCode;
             quitting?.Invoke();
         }
-        public static void OpenURL(string url) { }
 
         internal static void RaiseLog(string message, LogType type) => logMessageReceived?.Invoke(message, "", type);
         internal static void ResetState() { quitRequested = false; exitCode = 0; }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -261,22 +231,7 @@ namespace UnityEngine
             Application.RaiseLog(s, type);
         }
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
-        public static bool isDebugBuild => false;
     }
 }

@@ -7,21 +7,16 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError }
 
         public string url { get; set; }
-        public string method { get; set; } = "GET";
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public long responseCode { get; private set; }
         public DownloadHandler downloadHandler { get; set; }
-        public int timeout { get; set; }
 
-        public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerBuffer() };
 
         internal static string LocalPath(string url)
         {
@@ -47,30 +42,21 @@ namespace UnityEngine.Networking
             isDone = true;
             return new UnityWebRequestAsyncOperation { webRequest = this };
         }
-        public void Abort() { }
         public void Dispose() { }
-        public void SetRequestHeader(string name, string value) { }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation { public UnityWebRequest webRequest { get; internal set; } }
 
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         public byte[] data { get; protected set; }
-        public string text => data != null ? System.Text.Encoding.UTF8.GetString(data) : null;
-        public bool isDone => data != null;
         internal virtual void Receive(byte[] bytes, string path) { data = bytes; }
-        public void Dispose() { }
     }
-    public class DownloadHandlerBuffer : DownloadHandler { }
 
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         AudioClip m_clip;
         public DownloadHandlerAudioClip(string url, AudioType audioType) { }
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
-        public AudioClip audioClip => m_clip;
         internal override void Receive(byte[] bytes, string path)
         {
             base.Receive(bytes, path);
@@ -83,10 +69,5 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
             => new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerAudioClip(uri, audioType) };
-    }
-
-    public static class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri) => UnityWebRequest.Get(uri);
     }
 }

@@ -8,12 +8,8 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        None = 0, DontSave = 52, HideAndDontSave = 61
     }
-
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
 
     public partial class Object
     {
@@ -83,7 +79,6 @@ namespace UnityEngine
         internal virtual string GetNameInternal() => m_name;
         internal virtual void SetNameInternal(string value) => m_name = value ?? "";
 
-        public int GetInstanceID() => m_id;
         public override int GetHashCode() => m_id;
         public override bool Equals(object other) => other is Object o ? this == o : (other == null && m_destroyed);
         public override string ToString() => m_destroyed ? "null" : $"{name} ({GetType().FullName})";
@@ -166,28 +161,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => Cast<T>(FindAll(typeof(T), false, false));
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Cast<T>(FindAll(typeof(T), includeInactive, false));
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => FindAll(type, includeInactive, false).ToArray();
         public static T FindObjectOfType<T>() where T : Object { var l = FindAll(typeof(T), false, true); return l.Count > 0 ? (T)l[0] : null; }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { var l = FindAll(typeof(T), includeInactive, true); return l.Count > 0 ? (T)l[0] : null; }
-        public static Object FindObjectOfType(Type type) { var l = FindAll(type, false, true); return l.Count > 0 ? l[0] : null; }
-        public static Object FindObjectOfType(Type type, bool includeInactive) { var l = FindAll(type, includeInactive, true); return l.Count > 0 ? l[0] : null; }
-
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
-            => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsOfType(type);
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode)
-            => FindObjectsOfType(type, inactive == FindObjectsInactive.Include);
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
-
-        // Every live object of the type, hidden and inactive ones included (used by Resources.FindObjectsOfTypeAll).
-        internal static List<Object> FindEvery(Type type)
-        {
-            return Live(type);
-        }
     }
 }

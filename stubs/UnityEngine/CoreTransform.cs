@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public enum Space { World, Self }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [NonSerialized] internal Transform m_parent;
         [NonSerialized] internal readonly List<Transform> m_children = new List<Transform>();
@@ -51,19 +51,7 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
-        public Matrix4x4 localToWorldMatrix
-        {
-            get
-            {
-                var m = Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale);
-                return m_parent == null ? m : m_parent.localToWorldMatrix * m;
-            }
-        }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
 
         // ---- points and directions ----
         public Vector3 TransformPoint(Vector3 p)
@@ -72,23 +60,13 @@ namespace UnityEngine
                 p = t.m_localRotation * Vector3.Scale(t.m_localScale, p) + t.m_localPosition;
             return p;
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (m_parent != null) p = m_parent.InverseTransformPoint(p);
             return Vector3.Scale(Inv(m_localScale), Quaternion.Inverse(m_localRotation) * (p - m_localPosition));
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-        public Vector3 TransformVector(Vector3 v)
-        {
-            for (var t = this; t != null; t = t.m_parent)
-                v = t.m_localRotation * Vector3.Scale(t.m_localScale, v);
-            return v;
-        }
         public Vector3 InverseTransformVector(Vector3 v)
         {
             if (m_parent != null) v = m_parent.InverseTransformVector(v);
@@ -97,14 +75,6 @@ namespace UnityEngine
         static Vector3 Inv(Vector3 s) => new Vector3(s.x == 0f ? 0f : 1f / s.x, s.y == 0f ? 0f : 1f / s.y, s.z == 0f ? 0f : 1f / s.z);
 
         // ---- movement ----
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo)
-            => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-        public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Translate(Vector3 translation, Transform relativeTo)
-            => position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
             var q = Quaternion.Euler(eulers);
@@ -112,50 +82,16 @@ namespace UnityEngine
             else rotation = q * rotation;
         }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
-        public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            if (relativeTo == Space.Self) localRotation = m_localRotation * q;
-            else rotation = q * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) { if (target != null) LookAt(target.position, Vector3.up); }
-        public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
 
         // ---- hierarchy ----
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
         public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public bool IsChildOf(Transform parent)
         {
             for (var t = this; t != null; t = t.m_parent) if (t == parent) return true;
             return false;
         }
-        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null) return;
-            var l = m_parent.m_children;
-            l.Remove(this);
-            l.Insert(Math.Max(0, Math.Min(index, l.Count)), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -196,9 +132,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
-
-        public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
     }
 
     public sealed class RectTransform : Transform

@@ -3,11 +3,11 @@
 // (buttons are never clicked); Screen is 1920x1080; UI components keep what is set on them.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum CursorLockMode { None, Locked, Confined }
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
+    public enum CursorLockMode { None, Locked }
+    public enum EventType { Repaint }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public static class Screen
     {
@@ -92,7 +92,6 @@ namespace UnityEngine.UI
 {
     public abstract class Graphic : MonoBehaviour
     {
-        public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         // UI objects carry a RectTransform: the GameObject's Transform is swapped for one on first use.
         public RectTransform rectTransform => gameObject.EnsureRectTransform();
@@ -107,7 +106,6 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public Sprite sprite { get; set; }
     }
 }
 
@@ -117,8 +115,6 @@ namespace TMPro
     {
         string m_text = "";
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public float fontSize { get; set; } = 36f;
-        public void SetText(string sourceText) => text = sourceText;
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's Random (UnityEngine). A seeded xorshift128 generator: the same seed gives the same
-// sequence. Unseeded it starts from a fixed seed, so runs repeat.
+// Stand-in for the Unity engine's Random (UnityEngine). An xorshift128 generator that starts from a fixed seed,
+// so runs repeat.
 using System;
 
 namespace UnityEngine
@@ -21,14 +21,6 @@ namespace UnityEngine
             s.s2 = s.s1 * 1812433253u + 1u;
             s.s3 = s.s2 * 1812433253u + 1u;
             return s;
-        }
-
-        public static void InitState(int seed) { st = Seeded(seed); }
-
-        public static State state
-        {
-            get => st;
-            set => st = value;
         }
 
         static uint Next()
@@ -94,32 +86,5 @@ namespace UnityEngine
         }
 
         // Uniformly distributed rotation.
-        public static Quaternion rotation
-        {
-            get
-            {
-                float u1 = value, u2 = value * 2f * Mathf.PI, u3 = value * 2f * Mathf.PI;
-                float a = (float)Math.Sqrt(1f - u1), b = (float)Math.Sqrt(u1);
-                return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
-            }
-        }
-
-        public static Quaternion rotationUniform => rotation;
-
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax) =>
-            ColorHSV(hueMin, hueMax, saturationMin, saturationMax, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) =>
-            ColorHSV(hueMin, hueMax, saturationMin, saturationMax, valueMin, valueMax, 1f, 1f);
-
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax,
-            float alphaMin, float alphaMax)
-        {
-            Color c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value),
-                Mathf.Lerp(valueMin, valueMax, value));
-            c.a = Mathf.Lerp(alphaMin, alphaMax, value);
-            return c;
-        }
     }
 }

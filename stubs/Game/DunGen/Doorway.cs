@@ -1,5 +1,5 @@
 // Stand-in for DunGen's Doorway component, DoorwaySocket and DoorwayConnection (DunGen). Plain data; the generator fills
-// in the tile, the connection and the door instance.
+// in the tile and the door instance.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -20,9 +20,7 @@ namespace DunGen
         // Set by the generator on placed tiles.
         public Tile tile;
         public Tile Tile { get => tile != null ? tile : GetComponentInParent<Tile>(); set => tile = value; }
-        public Doorway ConnectedDoorway;
         public GameObject UsedDoorPrefabInstance;
-        public GameObject UsedBlockerInstance;
     }
 
     public class DoorwaySocket : ScriptableObject

@@ -8,7 +8,6 @@ namespace DunGen
     {
         public List<Tile> AllTiles = new List<Tile>();
         public List<Tile> MainPathTiles = new List<Tile>();
-        public List<Tile> BranchPathTiles = new List<Tile>();
         public List<DoorwayConnection> Connections = new List<DoorwayConnection>();
         // Connector (door) instances the generator placed.
         public List<GameObject> Doors = new List<GameObject>();

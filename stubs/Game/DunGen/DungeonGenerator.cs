@@ -2,8 +2,8 @@
 // the flow (start node, tiles from the lines' archetypes with the required injected tile sets in their depth range,
 // goal node), each prefab first through `new TileProxy(prefab)` (a Harmony target) and then Object.Instantiate'd one
 // after another along +x under Root by its bounds, joins neighbouring tiles' doorways (connector prefabs placed),
-// blocks the unused ones (blocker prefabs placed), trims global prop groups to the flow's counts, and reports
-// Complete. No rotation, branches, overlap tests or doorway alignment.
+// blocks the unused ones (blocker prefabs placed) and trims global prop groups to the flow's counts. No rotation,
+// branches, overlap tests or doorway alignment.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,32 +12,14 @@ using UnityEngine;
 
 namespace DunGen
 {
-    public enum GenerationStatus
-    {
-        NotStarted,
-        PreProcessing,
-        MainPath,
-        Branching,
-        PostProcessing,
-        TileInjection,
-        Pruning,
-        InstantiatingTiles,
-        Complete,
-        Failed,
-    }
-
-    public delegate void GenerationStatusDelegate(DungeonGenerator generator, GenerationStatus status);
-
     public enum TriggerPlacementMode
     {
-        None,
         ThreeDimensional,
-        TwoDimensional,
     }
 
     public enum AxisDirection
     {
-        PosX, NegX, PosY, NegY, PosZ, NegZ,
+        PosY,
     }
 
     [Serializable]
@@ -61,16 +43,7 @@ namespace DunGen
         public GameObject Root;
         public DungeonFlow DungeonFlow;
 
-        public GenerationStatus Status { get; private set; }
         public Dungeon CurrentDungeon { get; private set; }
-        public int ChosenSeed { get; private set; }
-        public event GenerationStatusDelegate OnGenerationStatusChanged;
-
-        private void ChangeStatus(GenerationStatus status)
-        {
-            Status = status;
-            OnGenerationStatusChanged?.Invoke(this, status);
-        }
 
         // Removes the last dungeon, if any.
         public void Clear()
@@ -81,28 +54,22 @@ namespace DunGen
 
         public bool Generate()
         {
-            ChangeStatus(GenerationStatus.PreProcessing);
             if (DungeonFlow == null)
             {
                 Debug.LogError("DunGen: no dungeon flow to generate");
-                ChangeStatus(GenerationStatus.Failed);
                 return false;
             }
             Clear();
             if (ShouldRandomizeSeed) Seed = new System.Random().Next();
-            ChosenSeed = Seed;
             var random = new System.Random(Seed);
 
-            ChangeStatus(GenerationStatus.MainPath);
             List<GameObject> path = PlanMainPath(random);
             if (path.Count == 0)
             {
                 Debug.LogError($"DunGen: flow {DungeonFlow.name} has no tiles");
-                ChangeStatus(GenerationStatus.Failed);
                 return false;
             }
 
-            ChangeStatus(GenerationStatus.InstantiatingTiles);
             var root = new GameObject("Dungeon");
             if (Root != null) root.transform.SetParent(Root.transform, false);
             Dungeon dungeon = root.AddComponent<Dungeon>();
@@ -112,12 +79,10 @@ namespace DunGen
                 // The generator's look at the prefab (Harmony-patched by the plug-in).
                 new TileProxy(prefab, null);
                 Tile tile = Place(prefab, root.transform, ref cursor);
-                tile.Dungeon = dungeon;
                 dungeon.AllTiles.Add(tile);
                 dungeon.MainPathTiles.Add(tile);
             }
 
-            ChangeStatus(GenerationStatus.PostProcessing);
             // Each tile's doorway nearest the next tile joins that tile's doorway nearest back.
             for (int i = 1; i < dungeon.MainPathTiles.Count; i++)
             {
@@ -130,12 +95,11 @@ namespace DunGen
                 foreach (Doorway d in tile.UnusedDoorways)
                 {
                     GameObject blocker = Pick(d.BlockerPrefabWeights, random);
-                    if (blocker != null) d.UsedBlockerInstance = Spawn(blocker, d.transform);
+                    if (blocker != null) Spawn(blocker, d.transform);
                 }
             TrimGlobalProps(dungeon, random);
 
             CurrentDungeon = dungeon;
-            ChangeStatus(GenerationStatus.Complete);
             return true;
         }
 
@@ -224,9 +188,7 @@ namespace DunGen
             foreach (Doorway d in go.GetComponentsInChildren<Doorway>(true))
             {
                 d.Tile = tile;
-                d.ConnectedDoorway = null;
                 d.UsedDoorPrefabInstance = null;
-                d.UsedBlockerInstance = null;
                 tile.UnusedDoorways.Add(d);
             }
             return tile;
@@ -249,8 +211,6 @@ namespace DunGen
 
         private static void Connect(Dungeon dungeon, Doorway a, Doorway b, System.Random random)
         {
-            a.ConnectedDoorway = b;
-            b.ConnectedDoorway = a;
             foreach (Doorway d in new[] { a, b })
             {
                 d.Tile.UnusedDoorways.Remove(d);

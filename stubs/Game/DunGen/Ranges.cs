@@ -9,7 +9,6 @@ namespace DunGen
         public int Min;
         public int Max;
 
-        public IntRange() { }
         public IntRange(int min, int max) { Min = min; Max = max; }
 
         // Inclusive of both ends.
@@ -24,7 +23,6 @@ namespace DunGen
         public float Min;
         public float Max;
 
-        public FloatRange() { }
         public FloatRange(float min, float max) { Min = min; Max = max; }
 
         public override string ToString() => $"{Min} - {Max}";

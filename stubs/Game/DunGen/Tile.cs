@@ -27,7 +27,6 @@ namespace DunGen
         // Filled by the generator on a placed tile.
         public List<Doorway> UsedDoorways = new List<Doorway>();
         public List<Doorway> UnusedDoorways = new List<Doorway>();
-        public Dungeon Dungeon;
 
         // Local bounds the generator measured from the renderers when there is no override.
         public Bounds? MeasuredLocalBounds;

@@ -9,7 +9,6 @@ namespace DunGen
 {
     public class TileProxy
     {
-        public GameObject Prefab;
         public Tile PrefabTile;
         // Private in the game (src reads it through reflection); public here.
         public List<DoorwayProxy> doorways = new List<DoorwayProxy>();
@@ -22,7 +21,6 @@ namespace DunGen
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TileProxy(GameObject prefab, Func<Doorway, int, bool> allowedDoorwayPredicate = null)
         {
-            Prefab = prefab;
             PrefabTile = prefab != null ? prefab.GetComponent<Tile>() : null;
             if (PrefabTile == null) return;
             for (int i = 0; i < PrefabTile.AllDoorways.Count; i++)
@@ -40,17 +38,8 @@ namespace DunGen
 
     public class DoorwayProxy
     {
-        public TileProxy TileProxy { get; }
-        public int Index { get; }
-        public Doorway DoorwayComponent { get; }
-        public Vector3 LocalPosition { get; }
-        public Quaternion LocalRotation { get; }
         public bool IsDisabled { get; internal set; }
 
-        public DoorwayProxy(TileProxy tileProxy, int index, Doorway doorwayComponent, Vector3 localPosition, Quaternion localRotation)
-        {
-            TileProxy = tileProxy; Index = index; DoorwayComponent = doorwayComponent;
-            LocalPosition = localPosition; LocalRotation = localRotation;
-        }
+        public DoorwayProxy(TileProxy tileProxy, int index, Doorway doorwayComponent, Vector3 localPosition, Quaternion localRotation) { }
     }
 }

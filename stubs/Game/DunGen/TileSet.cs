@@ -27,7 +27,6 @@ namespace DunGen
     {
         public TileSet TileSet;
         public FloatRange NormalizedPathDepth = new FloatRange(0f, 1f);
-        public FloatRange NormalizedBranchDepth = new FloatRange(0f, 1f);
         public bool CanAppearOnMainPath = true;
         public bool CanAppearOnBranchPath;
         public bool IsRequired;
@@ -36,7 +35,6 @@ namespace DunGen
     public enum BranchMode
     {
         Local,
-        Global,
     }
 
     public class KeyManager : ScriptableObject
@@ -45,9 +43,5 @@ namespace DunGen
     }
 
     [Serializable]
-    public class Key
-    {
-        public string Name;
-        public int ID;
-    }
+    public class Key { }
 }

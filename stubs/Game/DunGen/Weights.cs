@@ -12,7 +12,6 @@ namespace DunGen
         public GameObject GameObject;
         public float Weight = 1f;
 
-        public GameObjectWeight() { }
         public GameObjectWeight(GameObject gameObject, float weight = 1f) { GameObject = gameObject; Weight = weight; }
     }
 
@@ -24,7 +23,6 @@ namespace DunGen
         public float MainPathWeight = 1f;
         public float BranchPathWeight = 1f;
 
-        public GameObjectChance() { }
         public GameObjectChance(GameObject value, float mainPathWeight = 1f, float branchPathWeight = 1f)
         {
             Value = value; MainPathWeight = mainPathWeight; BranchPathWeight = branchPathWeight;

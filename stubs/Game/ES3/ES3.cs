@@ -29,9 +29,6 @@ public static class ES3
         return (T)Parse(Decode(entry.value), typeof(T));
     }
 
-    public static T Load<T>(string key, string filePath, T defaultValue)
-        => Read(filePath).TryGetValue(key, out var entry) ? (T)Parse(Decode(entry.value), typeof(T)) : defaultValue;
-
     public static bool KeyExists(string key, string filePath) => Read(filePath).ContainsKey(key);
 
     public static void DeleteKey(string key, string filePath)

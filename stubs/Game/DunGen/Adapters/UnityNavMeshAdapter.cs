@@ -9,17 +9,12 @@ namespace DunGen.Adapters
     {
         public enum RuntimeNavMeshBakeMode
         {
-            PreBakedOnly,
             AddIfNoSurfaceExists,
-            AlwaysRebake,
             FullDungeonBake,
         }
 
         [Serializable]
-        public class NavMeshAgentLinkInfo
-        {
-            public int AgentTypeID;
-        }
+        public class NavMeshAgentLinkInfo { }
 
         public RuntimeNavMeshBakeMode BakeMode = RuntimeNavMeshBakeMode.AddIfNoSurfaceExists;
         public LayerMask LayerMask;

@@ -15,7 +15,6 @@ namespace DunGen.Graph
             public int ID;
             public IntRange Count;
 
-            public GlobalPropSettings() { Count = new IntRange(0, 1); }
             public GlobalPropSettings(int id, IntRange count) { ID = id; Count = count; }
         }
 
@@ -51,31 +50,28 @@ namespace DunGen.Graph
 
     public enum NodeType
     {
-        Normal,
-        Start,
-        Goal,
+        Start = 1,
+        Goal = 2,
     }
 
     [Serializable]
     public class GraphNode
     {
-        public DungeonFlow Graph;
         public string Label;
         public NodeType NodeType;
         public float Position;
         public List<TileSet> TileSets = new List<TileSet>();
 
-        public GraphNode(DungeonFlow graph) { Graph = graph; }
+        public GraphNode(DungeonFlow graph) { }
     }
 
     [Serializable]
     public class GraphLine
     {
-        public DungeonFlow Graph;
         public float Position;
         public float Length;
         public List<DungeonArchetype> DungeonArchetypes = new List<DungeonArchetype>();
 
-        public GraphLine(DungeonFlow graph) { Graph = graph; }
+        public GraphLine(DungeonFlow graph) { }
     }
 }
