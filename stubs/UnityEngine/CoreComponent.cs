@@ -50,7 +50,6 @@ namespace UnityEngine
             {
                 mb.DoDisable();
                 mb.StopAllCoroutines();
-                mb.CancelInvoke();
                 if (mb.m_awoken) Messages.Call(mb, "OnDestroy");
             }
             m_gameObject?.m_components.Remove(this);
@@ -131,10 +130,6 @@ namespace UnityEngine
             foreach (var c in m_coroutines.ToArray()) c.Stop();
             m_coroutines.Clear();
         }
-
-        // ---- Invoke ----
-        public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
-        public void CancelInvoke() => EngineLoop.CancelInvoke(this, null);
     }
 
     public class ScriptableObject : Object

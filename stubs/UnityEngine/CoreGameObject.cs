@@ -340,7 +340,6 @@ namespace UnityEngine
                 {
                     mb.DoDisable();
                     mb.StopAllCoroutines();
-                    mb.CancelInvoke();
                     if (mb.m_awoken) Messages.Call(mb, "OnDestroy");
                 }
             foreach (var child in m_transform.m_children.ToArray())

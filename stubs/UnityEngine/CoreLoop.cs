@@ -1,6 +1,6 @@
 // The stand-in's own frame loop: not Unity API; the host (example/ and tests) calls it.
 // EngineLoop.Frame(dt) plays one engine frame: Time advances, pending Start calls run, then FixedUpdate,
-// Update, Invoke timers, coroutines, LateUpdate, end-of-frame coroutines, due Destroy calls, and the
+// Update, coroutines, LateUpdate, end-of-frame coroutines, due Destroy calls, and the
 // per-frame input flags are reset. EngineLoop.Reset() destroys every live object and starts a clean world.
 using System;
 using System.Collections.Generic;
@@ -14,9 +14,6 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> s_starts = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float at)> s_destroys = new List<(Object, float)>();
-
-        sealed class InvokeEntry { public MonoBehaviour target; public string method; public float at; public float repeat; public bool cancelled; }
-        static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
 
         /// <summary>True while Frame runs.</summary>
         public static bool InFrame { get; private set; }
@@ -48,7 +45,6 @@ namespace UnityEngine
                 if (Time.fixedTime + Time.fixedDeltaTime <= Time.time) Time.fixedTime = Time.time;
 
                 RunMessage("Update");
-                RunInvokes();
                 RunCoroutines(false);
                 RunMessage("LateUpdate");
                 RunCoroutines(true);
@@ -114,28 +110,6 @@ namespace UnityEngine
             }
         }
 
-        // ---- Invoke ----
-        internal static void AddInvoke(MonoBehaviour mb, string method, float time, float repeat)
-            => s_invokes.Add(new InvokeEntry { target = mb, method = method, at = Time.time + time, repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour mb, string method)
-        {
-            foreach (var e in s_invokes) if (e.target == mb && (method == null || e.method == method)) e.cancelled = true;
-            s_invokes.RemoveAll(e => e.cancelled);
-        }
-        static void RunInvokes()
-        {
-            foreach (var e in s_invokes.ToArray())
-            {
-                if (e.cancelled) continue;
-                if (e.target.m_destroyed) { e.cancelled = true; continue; }
-                if (Time.time < e.at) continue;
-                if (!e.target.isActiveAndEnabled && e.repeat < 0f) { e.cancelled = true; continue; }
-                if (e.repeat > 0f) e.at += e.repeat; else e.cancelled = true;
-                Messages.Call(e.target, e.method);
-            }
-            s_invokes.RemoveAll(e => e.cancelled);
-        }
-
         /// <summary>Makes a blank prefab asset: a GameObject in no scene that is never active in the
         /// hierarchy (so components added to it get no Awake and Find does not see it) while its
         /// activeSelf stays true, so that Instantiate makes active copies, as with the engine's prefabs.</summary>
@@ -154,7 +128,7 @@ namespace UnityEngine
             foreach (var o in Object.Live(typeof(Object)))
                 if (!o.m_destroyed) Object.DestroyNow(o);
             Object.ClearRegistry();
-            s_behaviours.Clear(); s_starts.Clear(); s_coroutines.Clear(); s_destroys.Clear(); s_invokes.Clear();
+            s_behaviours.Clear(); s_starts.Clear(); s_coroutines.Clear(); s_destroys.Clear();
             SceneManagement.SceneManager.ResetScenes();
             Time.ResetTime();
             InputSystem.InputState.ResetAll();

@@ -23,9 +23,7 @@ namespace UnityEngine.Events
         public int GetPersistentEventCount() => 0;
         public Object GetPersistentTarget(int index) => null;
         public string GetPersistentMethodName(int index) => "";
-        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
     }
-    public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
 
     [Serializable]
     public class UnityEvent : UnityEventBase
@@ -61,7 +59,6 @@ namespace UnityEngine.Events
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
 
     // A scene's state (the Scene struct is a handle to it).
     internal sealed class SceneData
@@ -81,11 +78,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_data?.handle ?? 0;
         public string name { get => m_data?.name; set { if (m_data != null) m_data.name = value ?? ""; } }
         public string path => m_data?.path ?? "";
-        public bool isLoaded => m_data != null && m_data.loaded;
         public int buildIndex => m_data?.buildIndex ?? -1;
-        public bool isDirty => false;
-        public bool IsValid() => m_data != null;
-        public int rootCount => GetRootGameObjects().Length;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -109,16 +102,6 @@ namespace UnityEngine.SceneManagement
         public override string ToString() => name ?? "";
     }
 
-    public struct CreateSceneParameters { public LocalPhysicsMode localPhysicsMode; }
-    public enum LocalPhysicsMode { None, Physics2D, Physics3D }
-
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LocalPhysicsMode localPhysicsMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
-    }
-
     public class SceneManager
     {
         static int s_nextHandle;
@@ -130,8 +113,6 @@ namespace UnityEngine.SceneManagement
         static SceneManager() => ResetScenes();
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         /// <summary>The stand-in's own hook (not Unity API): raised while a scene being loaded is still
         /// empty, before sceneLoaded; root GameObjects created during it belong to the new scene. The game
@@ -156,36 +137,10 @@ namespace UnityEngine.SceneManagement
             return d;
         }
 
-        public static int sceneCount => s_scenes.Count;
-        public static int loadedSceneCount => s_scenes.FindAll(s => s.loaded).Count;
-        public static int sceneCountInBuildSettings => s_scenes.Count;
-        public static Scene GetActiveScene() => new Scene(s_active);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (scene.Data == null || !scene.Data.loaded || !s_scenes.Contains(scene.Data)) return false;
-            var old = s_active;
-            s_active = scene.Data;
-            if (old != s_active) activeSceneChanged?.Invoke(new Scene(old), scene);
-            return true;
-        }
-        public static Scene GetSceneAt(int index) => new Scene(s_scenes[index]);
         public static Scene GetSceneByName(string name)
         {
             foreach (var s in s_scenes) if (s.name == name || s.path == name) return new Scene(s);
             return default;
-        }
-        public static Scene GetSceneByPath(string scenePath) => GetSceneByName(scenePath);
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (var s in s_scenes) if (s.buildIndex == buildIndex) return new Scene(s);
-            return default;
-        }
-        public static Scene CreateScene(string sceneName) => CreateScene(sceneName, default);
-        public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
-        {
-            var d = NewScene(sceneName, -1);
-            d.loaded = true;
-            return new Scene(d);
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
@@ -196,17 +151,9 @@ namespace UnityEngine.SceneManagement
         }
 
         // ---- loading ----
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, mode);
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) => Load(sceneName, parameters.loadSceneMode);
-        public static void LoadScene(int sceneBuildIndex) => Load("Scene" + sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Load("Scene" + sceneBuildIndex, mode);
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { Load(sceneName, mode); return new AsyncOperation(); }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) { Load(sceneName, parameters.loadSceneMode); return new AsyncOperation(); }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) { Load("Scene" + sceneBuildIndex, mode); return new AsyncOperation(); }
 
-        static Scene Load(string name, LoadSceneMode mode)
+        static void Load(string name, LoadSceneMode mode)
         {
             if (mode == LoadSceneMode.Single)
                 foreach (var s in s_scenes.ToArray()) Unload(s, false);
@@ -220,7 +167,6 @@ namespace UnityEngine.SceneManagement
             d.loaded = true;
             if (mode == LoadSceneMode.Single) Time.LevelLoaded();
             Internal_SceneLoaded(ref scene, mode);
-            return scene;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -231,17 +177,12 @@ namespace UnityEngine.SceneManagement
 
         // ---- unloading ----
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             if (scene.Data == null || !s_scenes.Contains(scene.Data)) return null;
             Unload(scene.Data);
             return new AsyncOperation();
         }
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) => UnloadSceneAsync(scene);
-        public static AsyncOperation UnloadSceneAsync(string sceneName, UnloadSceneOptions options) => UnloadSceneAsync(sceneName);
-        public static bool UnloadScene(string sceneName) => UnloadSceneAsync(sceneName) != null;
-        public static bool UnloadScene(Scene scene) => UnloadSceneAsync(scene) != null;
 
         static void Unload(SceneData d, bool fallback = true)
         {
@@ -249,7 +190,6 @@ namespace UnityEngine.SceneManagement
             d.loaded = false;
             s_scenes.Remove(d);
             if (s_active == d) s_active = s_scenes.Count > 0 ? s_scenes[s_scenes.Count - 1] : null;
-            sceneUnloaded?.Invoke(new Scene(d));
             if (s_active == null && fallback)
             {
                 // The engine always keeps one scene; an empty one stands in until the next load.
