@@ -1,5 +1,6 @@
 // Stand-in for the game's player controller (GameNetcodeStuff.PlayerControllerB) and its helpers.
-// Plain: fields the plug-in reads, DamagePlayer lowers health, KillPlayer kills, BeginGrabObject takes the prop in view; Harmony targets are NoInlining.
+// Plain: fields the plug-in reads; Update walks, falls and uses the held item (see there), DamagePlayer lowers health,
+// KillPlayer kills, BeginGrabObject takes the prop in view; Harmony targets are NoInlining.
 using System.Runtime.CompilerServices;
 using TMPro;
 using Unity.Netcode;
@@ -51,8 +52,30 @@ namespace GameNetcodeStuff
         public EnemyAI inAnimationWithEnemy;
         public PlayerControllerB spectatedPlayerScript;
 
+        /// The game's frame for the player: the ship flags follow the ship's bounds; the player it controls uses
+        /// the held item on the ActivateItem action (press, then release) and walks by moveInputVector, falling
+        /// under gravity, through its controller.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Update() { }
+        public void Update()
+        {
+            var round = StartOfRound.Instance;
+            if (round != null)
+            {
+                isInHangarShipRoom = round.shipInnerRoomBounds.bounds.Contains(transform.position);
+                isInElevator = round.shipBounds.bounds.Contains(transform.position);
+            }
+            if (!IsOwner || !isPlayerControlled || isPlayerDead) return;
+            var use = IngamePlayerSettings.Instance?.playerInput?.actions?.FindAction("ActivateItem");
+            if (currentlyHeldObjectServer != null && use != null)
+            {
+                if (use.WasPressedThisFrame()) currentlyHeldObjectServer.UseItemOnClient(true);
+                else if (use.WasReleasedThisFrame()) currentlyHeldObjectServer.UseItemOnClient(false);
+            }
+            if (thisController == null || inSpecialInteractAnimation || isClimbingLadder) return;
+            fallValue = thisController.isGrounded ? -1f : Mathf.Max(fallValue - 9.81f * Time.deltaTime, -50f);
+            var walk = disableMoveInput ? Vector3.zero : (transform.right * moveInputVector.x + transform.forward * moveInputVector.y) * movementSpeed;
+            thisController.Move((walk + Vector3.up * fallValue) * Time.deltaTime);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LateUpdate() { }
@@ -99,6 +122,7 @@ namespace GameNetcodeStuff
             bool enableController = true)
         {
             transform.position = pos;
+            ResetFallGravity();
             if (withRotation) transform.rotation = Quaternion.Euler(0f, rot, 0f);
         }
 

@@ -56,6 +56,7 @@ public class StartOfRound : NetworkBehaviour
         GameStock.Ensure<Terminal>("Terminal");
         GameStock.Ensure<ShipBuildModeManager>("ShipBuildModeManager");
         GameStock.Ensure<SoundManager>("SoundManager");
+        GameStock.Ensure<IngamePlayerSettings>("IngamePlayerSettings");
         if (GetComponent<NetworkObject>() == null) gameObject.AddComponent<NetworkObject>();
 
         // The ship: elevator, bounds and nodes.
@@ -70,8 +71,14 @@ public class StartOfRound : NetworkBehaviour
         var roomBox = room.AddComponent<BoxCollider>();
         roomBox.isTrigger = true;
         roomBox.size = new Vector3(12f, 5f, 6f);
-        roomBox.center = new Vector3(0f, 2.5f, 0f);
+        roomBox.center = new Vector3(0f, 2.4f, 0f);
         shipInnerRoomBounds = roomBox;
+        // The floor the crew stands on, its top at the ship's origin.
+        var floor = new GameObject("ShipFloor") { layer = 8 };
+        floor.transform.SetParent(ship.transform, false);
+        var floorBox = floor.AddComponent<BoxCollider>();
+        floorBox.size = new Vector3(18f, 0.5f, 8f);
+        floorBox.center = new Vector3(0f, -0.25f, 0f);
         shipDoorNode = Node(ship.transform, "ShipDoorNode", new Vector3(-7f, 0f, 0f));
         middleOfShipNode = Node(ship.transform, "MiddleOfShipNode", new Vector3(0f, 0.3f, 0f));
         outsideShipSpawnPosition = Node(ship.transform, "OutsideShipSpawn", new Vector3(-10f, 0f, 0f));
@@ -80,10 +87,13 @@ public class StartOfRound : NetworkBehaviour
         activeCamera = new GameObject("SpectateCamera").AddComponent<Camera>();
 
         // One local player.
-        var body = new GameObject("Player");
+        var body = new GameObject("Player") { layer = 3 };
         body.transform.position = playerSpawnPositions[0].position;
         body.AddComponent<NetworkObject>();
         var cc = body.AddComponent<CharacterController>();
+        cc.radius = 0.4f;
+        cc.height = 2.4f;
+        cc.center = new Vector3(0f, 1.2f, 0f);
         var p = body.AddComponent<PlayerControllerB>();
         p.thisController = cc;
         p.playerEye = Node(body.transform, "PlayerEye", new Vector3(0f, 2.2f, 0f));
@@ -95,8 +105,8 @@ public class StartOfRound : NetworkBehaviour
         hand.transform.localPosition = new Vector3(0.3f, 1.3f, 0.4f);
         p.quickMenuManager = GameStock.Ensure<QuickMenuManager>("QuickMenu");
         p.cursorTip = new GameObject("CursorTip").AddComponent<TMPro.TextMeshProUGUI>();
-        p.isInHangarShipRoom = true;
-        p.isInElevator = true;
+        p.helmetLight = Node(p.playerEye, "HelmetLight", Vector3.zero).gameObject.AddComponent<Light>();
+        p.helmetLight.enabled = false;
         p.isInsideFactory = false;
         allPlayerScripts = new[] { p };
         localPlayerController = p;

@@ -220,7 +220,13 @@ public class IngamePlayerSettings : MonoBehaviour
 {
     public static IngamePlayerSettings Instance;
     public PlayerInput playerInput;
-    public void Awake() => Instance = this;
+    // The game's bindings that the stand-in plays: ActivateItem is the left mouse button.
+    public void Awake()
+    {
+        Instance = this;
+        playerInput = gameObject.AddComponent<PlayerInput>();
+        playerInput.actions.Bind("ActivateItem", () => Mouse.current.leftButton);
+    }
 }
 
 /// The first scene: chooses online or LAN.

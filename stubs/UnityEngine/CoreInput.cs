@@ -1,7 +1,8 @@
 // Stand-in for Unity's Input System package (UnityEngine.InputSystem, UnityEngine.InputSystem.Controls).
 // Keyboard.current and Mouse.current always exist. The host presses keys and buttons through the
 // stand-in's own ButtonControl.Press()/Release() (and Vector2Control.Set); wasPressedThisFrame
-// holds during the next EngineLoop.Frame and is reset at its end.
+// holds during the next EngineLoop.Frame and is reset at its end. Queued state events are applied
+// when the next frame starts.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -22,6 +23,13 @@ namespace UnityEngine.InputSystem
     internal static class InputState
     {
         internal static readonly List<ButtonControl> s_touched = new List<ButtonControl>();
+        internal static readonly List<Action> s_queued = new List<Action>();
+        internal static void BeginFrame()
+        {
+            var batch = s_queued.ToArray();
+            s_queued.Clear();
+            foreach (var e in batch) e();
+        }
         internal static void EndFrame()
         {
             foreach (var b in s_touched) { b.m_pressedThisFrame = false; b.m_releasedThisFrame = false; }
@@ -34,6 +42,7 @@ namespace UnityEngine.InputSystem
             Keyboard.current = new Keyboard();
             Mouse.current = new Mouse();
             s_touched.Clear();
+            s_queued.Clear();
         }
     }
 
@@ -79,14 +88,17 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem
 {
-    // Input actions: an action is pressed and released like a button (by the host, through the
-    // stand-in's own Press()/Release()).
+    // Input actions: an action is pressed and released like a button, its own or the control it is
+    // bound to (the stand-in's own InputActionAsset.Bind).
     public class InputAction
     {
         readonly ButtonControl m_button = new ButtonControl();
+        internal Func<ButtonControl> m_bound;
         public InputAction(string name = null) { this.name = name ?? ""; m_button.name = this.name; }
         public string name { get; }
-        public bool WasPressedThisFrame() => m_button.wasPressedThisFrame;
+        ButtonControl Control => m_bound?.Invoke() ?? m_button;
+        public bool WasPressedThisFrame() => Control.wasPressedThisFrame;
+        internal bool WasReleasedThisFrame() => Control.m_releasedThisFrame;
     }
 
     public class InputActionAsset : ScriptableObject
@@ -100,6 +112,7 @@ namespace UnityEngine.InputSystem
             if (!m_actions.TryGetValue(key, out var a)) m_actions[key] = a = new InputAction(key);
             return a;
         }
+        internal void Bind(string action, Func<ButtonControl> control) => FindAction(action).m_bound = control;
     }
 
     public class PlayerInput : MonoBehaviour
@@ -111,12 +124,13 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem
 {
-    // The Input System's entry: state events are applied at once (the stand-in has no event queue).
+    // The Input System's entry: state events are applied when the next frame starts, so that its
+    // Updates see them.
     public static class InputSystem
     {
         public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1) where TState : struct
         {
-            if (device is Mouse m && state is LowLevel.MouseState ms)
+            if (device is Mouse m && state is LowLevel.MouseState ms) InputState.s_queued.Add(() =>
             {
                 Apply(m.leftButton, (ms.buttons & 1) != 0);
                 Apply(m.rightButton, (ms.buttons & 2) != 0);
@@ -124,7 +138,7 @@ namespace UnityEngine.InputSystem
                 m.position.Set(ms.position);
                 m.delta.Set(ms.delta);
                 m.scroll.Set(ms.scroll);
-            }
+            });
         }
         static void Apply(ButtonControl b, bool down) { if (down) b.Press(); else b.Release(); }
     }

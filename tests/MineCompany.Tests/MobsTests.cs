@@ -19,10 +19,20 @@ public class MobsTests : IDisposable
     readonly PlayerControllerB p;
     readonly HashSet<EnemyAI> before;
     readonly int mark;
+    static GameObject floor;
 
     public MobsTests()
     {
         p = s.localPlayerController;
+        // A floor at the spot (the facility's tiles lie elsewhere), for the player to stand on.
+        if (floor == null)
+        {
+            floor = new GameObject("TestFloor") { layer = 8 };
+            floor.transform.position = Inside;
+            var box = floor.AddComponent<BoxCollider>();
+            box.center = Vector3.down * 0.5f;
+            box.size = new Vector3(120f, 1f, 120f);
+        }
         before = RoundManager.Instance.SpawnedEnemies.ToHashSet();
         mark = Host.Log.ToString().Length;
     }

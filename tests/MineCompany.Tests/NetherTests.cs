@@ -34,6 +34,7 @@ public class NetherTests
         var (was, health) = (p.transform.position, p.health);
         try
         {
+            p.thisController.enabled = false;   // held at each height
             p.transform.position = new Vector3(at.x, NetherWorld.LavaY + .3f, at.z);
             EngineLoop.Run(.3f, .05f);
             Assert.Equal(health, p.health);
@@ -41,7 +42,7 @@ public class NetherTests
             EngineLoop.Frame(.05f);
             Assert.Equal(health - Plugin.LavaDamage, p.health);
         }
-        finally { p.transform.position = was; p.health = health; }
+        finally { p.transform.position = was; p.health = health; p.thisController.enabled = true; }
     }
 
     [Fact] // job 21: the fortress is the Nether's interior; every template tile opens its doorways on its own faces,

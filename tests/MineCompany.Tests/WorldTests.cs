@@ -128,11 +128,12 @@ public class WorldTests
         }
     }
 
-    [Fact] // job 8: SwitchBlock selects the next stocked block, PlaceBlock puts it against the face looked at
+    [Fact] // job 8: SwitchBlock selects the next stocked block, PlaceBlock puts it against the face looked at, not where the player stands
     public void KeysSwitchAndPlaceFromTheStock()
     {
         Host.Boot();
         var g = Wall(990008, 2f, (Vector3Int.zero, Block.Stone));
+        BlockGroup near = null;
         var stock = new Dictionary<Block, int>(Mining.Stock);
         var selected = Mining.Selected;
         try
@@ -147,9 +148,17 @@ public class WorldTests
             EngineLoop.Frame();
             Assert.Equal(Block.Planks, g.Get(new Vector3Int(0, 0, -1)));
             Assert.Equal(0, Mining.Count(Block.Planks));
+            // Not into the cell where the player stands.
+            near = Wall(990018, 1f, (Vector3Int.zero, Block.Stone));
+            Mining.AddStock(Block.Planks, 1);
+            Keyboard.current[Plugin.PlaceKey].Tap();
+            EngineLoop.Frame();
+            Assert.Equal(Block.Air, near.Get(new Vector3Int(0, 0, -1)));
+            Assert.Equal(1, Mining.Count(Block.Planks));
         }
         finally
         {
+            if (near != null) Object.Destroy(near.gameObject);
             Object.Destroy(g.gameObject);
             Mining.Stock.Clear();
             foreach (var kv in stock) Mining.Stock[kv.Key] = kv.Value;
@@ -157,13 +166,13 @@ public class WorldTests
         }
     }
 
-    [Fact] // job 9: walking into a block raises the step offset; a step up lets the camera trail and ease back
+    [Fact] // job 9: walking into a block raises the step offset and climbs it; the camera trails and eases back
     public void SteppingUpOntoBlocks()
     {
         var p = Host.Boot().localPlayerController;
         var t = p.transform;
-        var cc = p.thisController;
         var cam = p.gameplayCamera.transform;
+        EngineLoop.Run(0.2f, 1f / 60f);
         Vector3 home = t.position, camHome = cam.localPosition;
         var g = BlockGroup.Create(990009, BlockGroup.Kind.Free, null, t.position + t.forward * 0.7f - t.right * (S / 2), t.rotation, Vector3.one * S, false);
         g.Set(Vector3Int.zero, Block.Dirt);
@@ -171,12 +180,12 @@ public class WorldTests
         try
         {
             p.moveInputVector = new Vector2(0f, 1f);
-            cc.isGrounded = true;
-            EngineLoop.Frame();
-            Assert.Equal(S * 1.05f, cc.stepOffset, 3);
-            t.position += Vector3.up * S * 0.8f;
-            EngineLoop.Frame();
+            float raised = 0f;
+            for (int i = 0; i < 60 && t.position.y < home.y + S * 0.9f; i++) { EngineLoop.Frame(); raised = Mathf.Max(raised, p.thisController.stepOffset); }
+            Assert.Equal(S * 1.05f, raised, 3);
+            Assert.True(t.position.y > home.y + S * 0.9f, $"feet at {t.position}");
             Assert.True(cam.localPosition.y < camHome.y - 0.5f, $"camera at {cam.localPosition}");
+            p.moveInputVector = Vector2.zero;
             EngineLoop.Run(0.5f, 1f / 60f);
             Assert.Equal(camHome, cam.localPosition);
         }
@@ -184,8 +193,7 @@ public class WorldTests
         {
             Object.Destroy(g.gameObject);
             p.moveInputVector = Vector2.zero;
-            cc.isGrounded = false;
-            t.position = home;
+            p.TeleportPlayer(home);
             EngineLoop.Frame();
         }
     }
