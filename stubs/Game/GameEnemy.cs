@@ -1,5 +1,6 @@
 // Stand-in for the game's enemy classes (EnemyAI, EnemyType, EnemyAICollisionDetect, threats and hits).
-// Plain: the fields and methods the plug-in's mobs use, with simple bodies (position maths; navmesh and physics answer no-hit).
+// Plain: the fields and methods the plug-in's mobs use, with simple bodies; their agents walk on the engine stand-in's
+// navigation (destinations and checked paths are sampled onto its ground).
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
@@ -188,8 +189,15 @@ public class EnemyAI : NetworkBehaviour
         currentBehaviourStateIndex = stateIndex;
     }
 
+    /// With checkForPath, only a point near the navmesh that a complete path reaches is taken.
     public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false)
     {
+        if (checkForPath)
+        {
+            var path = new NavMeshPath();
+            position = RoundManager.Instance.GetNavMeshPosition(position, default, 1.75f);
+            if (!RoundManager.Instance.GotNavMeshPositionResult || !agent.CalculatePath(position, path) || path.status != NavMeshPathStatus.PathComplete) return false;
+        }
         movingTowardsTargetPlayer = false;
         moveTowardsDestination = true;
         destination = position;

@@ -1,6 +1,7 @@
 // Stand-in for the game's round flow: StartOfRound (ship and lobby), RoundManager (level generation),
 // TimeOfDay and GameNetworkManager. Plain: Awake/Start set Instance and the lists, the landing loads the
-// level's scene through SceneManager, generates the interior (DunGen stand-in) and calls FinishGeneratingLevel.
+// level's scene through SceneManager, generates the interior (DunGen stand-in) and calls FinishGeneratingLevel;
+// RoundManager's navmesh helpers sample the engine stand-in's navigation ground.
 // Methods that the plug-in's Harmony patches target are marked NoInlining.
 using System.Collections.Generic;
 using System.Linq;
@@ -367,19 +368,16 @@ public class RoundManager : NetworkBehaviour
         return no;
     }
 
-    /// No navmesh in the stand-in: a position is its own nearest navmesh point.
+    /// The nearest navmesh point within sampleRadius (GotNavMeshPositionResult true), else the position itself (false).
     public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default, float sampleRadius = 5f, int areaMask = -1)
     {
-        GotNavMeshPositionResult = true;
-        return pos;
+        GotNavMeshPositionResult = NavMesh.SamplePosition(pos, out navMeshHit, sampleRadius, areaMask);
+        return GotNavMeshPositionResult ? navMeshHit.position : pos;
     }
 
-    public Vector3 GetRandomNavMeshPositionInRadiusSpherical(Vector3 pos, float radius = 10f, NavMeshHit navHit = default)
-    {
-        var off = Random.insideUnitSphere * radius;
-        off.y = 0f;
-        return pos + off;
-    }
+    /// The navmesh point nearest a random point in the sphere of the radius, else the position itself.
+    public Vector3 GetRandomNavMeshPositionInRadiusSpherical(Vector3 pos, float radius = 10f, NavMeshHit navHit = default) =>
+        NavMesh.SamplePosition(pos + Random.insideUnitSphere * radius, out navHit, radius, NavMesh.AllAreas) ? navHit.position : pos;
 
     public static Vector3 FindMainEntrancePosition(bool getTeleportPosition = false, bool getOutsideEntrance = false)
     {

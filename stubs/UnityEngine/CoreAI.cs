@@ -1,11 +1,15 @@
 // Stand-in for the Unity engine's navigation (UnityEngine.AI) and the AI Navigation package
-// (Unity.AI.Navigation). No navmesh: queries answer "no hit", agents do not walk (Warp moves them).
+// (Unity.AI.Navigation). Nothing is baked: the navmesh is the ground, the top of a solid collider on the Default,
+// Room, Colliders, MiscLevelGeometry or Terrain layer found by a downward ray. A path is the straight line between
+// its two ends on the ground, complete when nothing blocks it at knee height, else partial up to the block. Each
+// frame after Update, every enabled agent walks toward its path's end at its speed over the ground (up steps to knee
+// height, drops of up to 2 m) and stops within stoppingDistance or where the ground ends.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete, PathInvalid }
+    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
     public enum ObstacleAvoidanceType { LowQualityObstacleAvoidance, HighQualityObstacleAvoidance }
     public enum NavMeshObstacleShape { Box }
     public enum NavMeshCollectGeometry { RenderMeshes, PhysicsColliders }
@@ -32,13 +36,52 @@ namespace UnityEngine.AI
     public static class NavMesh
     {
         public const int AllAreas = -1;
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) { hit = default; return false; }
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path) { path?.ClearCorners(); return false; }
+        // Walkable layers (not players, enemies, props or triggers), the knee height (the highest step) and how
+        // far above a point the ground is looked for.
+        internal const int Ground = 1 | 1 << 8 | 1 << 11 | 1 << 24 | 1 << 25;
+        internal const float Knee = 0.7f, Lift = 2f;
+
+        internal static bool Down(Vector3 from, float length, out RaycastHit hit) =>
+            Physics.Raycast(from, Vector3.down, out hit, length, Ground, QueryTriggerInteraction.Ignore);
+
+        // The ground under the point, else under rings of eight points at half and all of maxDistance around it:
+        // the nearest hit of the first ring that has one within maxDistance.
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = default;
+            float best = float.MaxValue, lift = Mathf.Min(maxDistance, Lift);
+            for (int k = 0; k <= 2 && best > maxDistance; k++)
+                for (int i = 0; i < (k == 0 ? 1 : 8); i++)
+                {
+                    var at = sourcePosition + Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward * (maxDistance * k / 2f);
+                    if (!Down(at + Vector3.up * lift, lift + maxDistance, out var g)) continue;
+                    float d = Vector3.Distance(g.point, sourcePosition);
+                    if (d <= maxDistance && d < best) { best = d; hit = new NavMeshHit { position = g.point }; }
+                }
+            return best <= maxDistance;
+        }
+
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            path.ClearCorners();
+            if (!SamplePosition(sourcePosition, out var a, Lift, areaMask) || !SamplePosition(targetPosition, out var b, Lift, areaMask)) return false;
+            Vector3 from = a.position, to = b.position, knee = Vector3.up * Knee;
+            float length = Vector3.Distance(from, to);
+            bool blocked = Physics.Raycast(from + knee, to - from, out var block, length, Ground, QueryTriggerInteraction.Ignore);
+            path.corners = new[] { from, blocked ? Vector3.Lerp(from, to, Mathf.Max(0f, block.distance - 0.5f) / length) : to };
+            path.status = blocked ? NavMeshPathStatus.PathPartial : NavMeshPathStatus.PathComplete;
+            return true;
+        }
         public static NavMeshTriangulation CalculateTriangulation() => new NavMeshTriangulation { vertices = new Vector3[0], indices = new int[0], areas = new int[0] };
     }
 
     public sealed class NavMeshAgent : Behaviour
     {
+        // Every agent made (stepped by EngineLoop each frame; destroyed ones are dropped).
+        static readonly List<NavMeshAgent> s_all = new List<NavMeshAgent>();
+        public NavMeshAgent() => s_all.Add(this);
+        Vector3[] m_corners;
+
         public float speed { get; set; } = 3.5f;
         public float angularSpeed { get; set; } = 120f;
         public float acceleration { get; set; } = 8f;
@@ -49,15 +92,53 @@ namespace UnityEngine.AI
         public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
-        public Vector3 velocity { get; set; }
-        public Vector3 destination { get; set; }
-        public bool isOnNavMesh => false;
-        public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathInvalid;
+        public Vector3 velocity { get; private set; }
+        public bool isOnNavMesh => isActiveAndEnabled && NavMesh.Down(transform.position + Vector3.up * NavMesh.Knee, 2f * NavMesh.Knee, out _);
+        public NavMeshPathStatus pathStatus { get; private set; } = NavMeshPathStatus.PathInvalid;
 
-        public bool SetDestination(Vector3 target) { destination = target; return true; }
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; destination = newPosition; return true; }
-        public void ResetPath() { destination = transform.position; }
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) { path?.ClearCorners(); return false; }
+        public bool SetDestination(Vector3 target)
+        {
+            var path = new NavMeshPath();
+            if (!CalculatePath(target, path)) return false;
+            m_corners = path.corners;
+            pathStatus = path.status;
+            return true;
+        }
+        // Onto the ground near the point (the transform moves too); the path is dropped.
+        public bool Warp(Vector3 newPosition)
+        {
+            if (!NavMesh.SamplePosition(newPosition, out var hit, NavMesh.Lift, NavMesh.AllAreas)) return false;
+            transform.position = hit.position;
+            ResetPath();
+            return true;
+        }
+        public void ResetPath() { m_corners = null; velocity = Vector3.zero; }
+        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.CalculatePath(transform.position, targetPosition, NavMesh.AllAreas, path);
+
+        // The stand-in's own frame step (EngineLoop calls it after Update).
+        internal static void StepAll()
+        {
+            s_all.RemoveAll(a => a.m_destroyed);
+            foreach (var a in s_all.ToArray())
+                if (a.isActiveAndEnabled) a.Step(Time.deltaTime);
+        }
+
+        // One step toward the path's end over the ground found by one downward ray; it stops at the end or the ground's.
+        void Step(float dt)
+        {
+            velocity = Vector3.zero;
+            if (m_corners == null || isStopped || dt <= 0f) return;
+            Vector3 pos = transform.position, to = m_corners[m_corners.Length - 1] - pos;
+            to.y = 0f;
+            float move = Mathf.Min(speed * dt, to.magnitude - stoppingDistance);
+            if (move <= 1e-4f) return;
+            var next = pos + to.normalized * move;
+            if (!NavMesh.Down(next + Vector3.up * NavMesh.Knee, NavMesh.Knee + NavMesh.Lift, out var ground)) { m_corners = null; pathStatus = NavMeshPathStatus.PathPartial; return; }
+            next.y = ground.point.y;
+            velocity = (next - pos) / dt;
+            if (updateRotation) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(to), angularSpeed * dt);
+            if (updatePosition) transform.position = next;
+        }
     }
 
     public sealed class NavMeshObstacle : Behaviour

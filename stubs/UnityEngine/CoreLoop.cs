@@ -46,6 +46,7 @@ namespace UnityEngine
 
                 RunMessage("Update");
                 RunCoroutines(false);
+                AI.NavMeshAgent.StepAll(); // agents walk after Update, as the engine's do
                 RunMessage("LateUpdate");
                 RunCoroutines(true);
                 RunDestroys(false);
