@@ -68,7 +68,10 @@ namespace UnityEngine.AI
             Vector3 from = a.position, to = b.position, knee = Vector3.up * Knee;
             float length = Vector3.Distance(from, to);
             bool blocked = Physics.Raycast(from + knee, to - from, out var block, length, Ground, QueryTriggerInteraction.Ignore);
-            path.corners = new[] { from, blocked ? Vector3.Lerp(from, to, Mathf.Max(0f, block.distance - 0.5f) / length) : to };
+            // A partial path ends on the ground half a metre short of the block.
+            if (blocked) to = Vector3.Lerp(from, to, Mathf.Max(0f, block.distance - 0.5f) / length);
+            if (blocked && SamplePosition(to, out b, Lift, areaMask)) to = b.position;
+            path.corners = new[] { from, to };
             path.status = blocked ? NavMeshPathStatus.PathPartial : NavMeshPathStatus.PathComplete;
             return true;
         }
