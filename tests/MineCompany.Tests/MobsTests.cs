@@ -146,8 +146,9 @@ public class MobsTests : IDisposable
     public void HerobrineStareLocksTheView()
     {
         var h = Spawn<HerobrineAI>(HerobrineAI.Type, Inside);
-        Step(0.1f);
-        PutInside(Inside + Vector3.forward * 6f, h.eye.position);
+        PutInside(Inside + Vector3.forward * 6f, Inside);
+        Step(0.1f);   // he places himself at a node the player can walk to
+        PutInside(h.transform.position + Vector3.forward * 6f, h.eye.position);
         Step(HerobrineAI.StareTime + 0.3f);
         Assert.True(HerobrineScreen.Locked);
         Assert.Equal(HerobrineAI.Locking, h.currentBehaviourStateIndex);
