@@ -69,8 +69,11 @@ namespace UnityEngine.AI
             float length = Vector3.Distance(from, to);
             bool blocked = Physics.Raycast(from + knee, to - from, out var block, length, Ground, QueryTriggerInteraction.Ignore);
             // A partial path ends on the ground half a metre short of the block.
-            if (blocked) to = Vector3.Lerp(from, to, Mathf.Max(0f, block.distance - 0.5f) / length);
-            if (blocked && SamplePosition(to, out b, Lift, areaMask)) to = b.position;
+            if (blocked)
+            {
+                to = Vector3.Lerp(from, to, Mathf.Max(0f, block.distance - 0.5f) / length);
+                if (SamplePosition(to, out b, Lift, areaMask)) to = b.position;
+            }
             path.corners = new[] { from, to };
             path.status = blocked ? NavMeshPathStatus.PathPartial : NavMeshPathStatus.PathComplete;
             return true;
@@ -126,7 +129,7 @@ namespace UnityEngine.AI
                 if (a.isActiveAndEnabled) a.Step(Time.deltaTime);
         }
 
-        // One step toward the path's end over the ground found by one downward ray; it stops at the end or the ground's.
+        // One step toward the path's end, onto the ground found by one downward ray; none there ends the path.
         void Step(float dt)
         {
             velocity = Vector3.zero;
