@@ -74,6 +74,12 @@ public class EnemyAICollisionDetect : MonoBehaviour, IHittable
 {
     public EnemyAI mainScript;
 
+    /// The engine's trigger message: a player's body in the box collides with the enemy.
+    private void OnTriggerStay(Collider other)
+    {
+        if (mainScript != null && other.GetComponent<PlayerControllerB>() != null) mainScript.OnCollideWithPlayer(other);
+    }
+
     public bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
         if (mainScript == null) return false;

@@ -211,7 +211,7 @@ public class Landmine : NetworkBehaviour
             foreach (var p in round.allPlayerScripts)
             {
                 if (p == null || p.isPlayerDead) continue;
-                float d = Vector3.Distance(p.transform.position + Vector3.up, explosionPosition);
+                float d = Vector3.Distance(p.transform.position, explosionPosition);
                 if (d < killRange) p.KillPlayer((p.transform.position - explosionPosition).normalized * 40f, true, CauseOfDeath.Blast);
                 else if (d < damageRange) p.DamagePlayer(nonLethalDamage, true, true, CauseOfDeath.Blast);
             }

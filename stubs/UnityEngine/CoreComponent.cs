@@ -151,16 +151,16 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
         const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        internal static MethodInfo Find(Type type, string name)
+        internal static MethodInfo Find(Type type, string name, int args = 0)
         {
-            if (s_cache.TryGetValue((type, name), out var m)) return m;
+            if (s_cache.TryGetValue((type, name + args), out var m)) return m;
             for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType)
             {
                 foreach (var x in t.GetMethods(Flags))
-                    if (x.Name == name && x.GetParameters().Length == 0 && !x.IsGenericMethodDefinition) { m = x; break; }
+                    if (x.Name == name && x.GetParameters().Length == args && !x.IsGenericMethodDefinition) { m = x; break; }
                 if (m != null) break;
             }
-            s_cache[(type, name)] = m;
+            s_cache[(type, name + args)] = m;
             return m;
         }
 

@@ -1,5 +1,5 @@
 // The stand-in's own frame loop: not Unity API; the host (example/ and tests) calls it.
-// EngineLoop.Frame(dt) plays one engine frame: Time advances, queued input is applied, pending Start calls run, then FixedUpdate,
+// EngineLoop.Frame(dt) plays one engine frame: Time advances, queued input is applied, pending Start calls run, then FixedUpdate (and trigger messages),
 // Update, coroutines, LateUpdate, end-of-frame coroutines, due Destroy calls, and the
 // per-frame input flags are reset. EngineLoop.Reset() destroys every live object and starts a clean world.
 using System;
@@ -41,6 +41,7 @@ namespace UnityEngine
                     Time.fixedTime += Time.fixedDeltaTime;
                     Time.inFixedTimeStep = true;
                     RunMessage("FixedUpdate");
+                    Physics.Triggers();
                     Time.inFixedTimeStep = false;
                 }
                 if (Time.fixedTime + Time.fixedDeltaTime <= Time.time) Time.fixedTime = Time.time;

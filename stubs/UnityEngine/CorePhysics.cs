@@ -5,7 +5,8 @@
 // radius added to boxes and capsules and taken off the distance to meshes. Linecast is a ray over the
 // segment. OverlapSphere, CheckBox and CheckCapsule test the world bounds of colliders, and the triangles
 // of mesh colliders and whether the shape starts within the solid they close. Every query honours the layer mask and the trigger rule; a ray that starts inside a
-// collider does not hit it. CharacterController.Move collides (see there); terrains are never hit.
+// collider does not hit it. CharacterController.Move collides (see there); terrains are never hit. Triggers
+// get OnTriggerStay for character controllers in them.
 using System;
 using System.Collections.Generic;
 
@@ -115,6 +116,19 @@ namespace UnityEngine
             Live(layerMask, queryTriggerInteraction).FindAll(c => c.Overlaps(position, position, radius)).ToArray();
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Live(layermask, queryTriggerInteraction).Exists(c => c.Overlaps(center, halfExtents, orientation.x == 0f && orientation.y == 0f && orientation.z == 0f && orientation.w == 0f ? Quaternion.identity : orientation));
+        // The trigger message, played for character controllers only: each fixed step, OnTriggerStay(controller)
+        // goes to the behaviours of every trigger whose bounds meet a controller's.
+        internal static void Triggers()
+        {
+            var bodies = Live(AllLayers, QueryTriggerInteraction.Ignore).FindAll(c => c is CharacterController);
+            if (bodies.Count == 0) return;
+            foreach (var t in Live(AllLayers, QueryTriggerInteraction.Collide))
+                if (t.isTrigger)
+                    foreach (var b in bodies)
+                        if (t.bounds.Intersects(b.bounds))
+                            foreach (var mb in t.GetComponents<MonoBehaviour>())
+                                if (!mb.m_destroyed && Messages.Find(mb.GetType(), "OnTriggerStay", 1) is { } m) Messages.Invoke(m, mb, new object[] { b });
+        }
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Live(layerMask, queryTriggerInteraction).Exists(c => c.Overlaps(start, end, radius));
     }

@@ -80,16 +80,22 @@ public class MobsTests : IDisposable
         Assert.True(c == null);   // despawned after the blast
     }
 
-    [Fact] // silverfish: the second bite infects (and the fish burrows in); back at the ship the carrier hatches two
+    void Until(Func<bool> done, float seconds)
+    {
+        for (float t = 0f; t < seconds && !done(); t += 1f / 30) Step(1f / 30);
+        Assert.True(done());
+    }
+
+    [Fact] // silverfish: it runs up and bites; the second bite infects (and the fish burrows in); back at the ship the carrier hatches two
     public void SilverfishTwoBitesInfectAndHatchAtShip()
     {
         var fish = Spawn<SilverfishAI>(SilverfishAI.Type, Inside);
-        PutInside(Inside + Vector3.forward, Inside);
-        fish.OnCollideWithPlayer(p.thisController);
-        Step(1.6f);
+        Step(0.1f);
+        foreach (var f in Object.FindObjectsOfType<SilverfishAI>()) if (f != fish) Object.Destroy(f.gameObject);   // it alone, not its group
+        PutInside(Inside + Vector3.forward * 3f, Inside);
+        Until(() => p.health < 100, 3f);
         Assert.False(Infection.IsInfected(p));
-        fish.OnCollideWithPlayer(p.thisController);
-        Assert.True(Infection.IsInfected(p));
+        Until(() => Infection.IsInfected(p), 3f);
         Assert.Equal(100 - 2 * Plugin.SilverfishDamage, p.health);
         Step(0.1f);
         Assert.True(fish == null);
