@@ -1,7 +1,7 @@
 // The stand-in's own frame loop: not Unity API; the host (example/ and tests) calls it.
-// EngineLoop.Frame(dt) plays one engine frame: Time advances, queued input is applied, pending Start calls run, then FixedUpdate (and trigger messages),
-// Update, coroutines, LateUpdate, end-of-frame coroutines, due Destroy calls, and the
-// per-frame input flags are reset. EngineLoop.Reset() destroys every live object and starts a clean world.
+// EngineLoop.Frame(dt) plays one engine frame: Time advances, queued input is applied, pending Start calls
+// run, then FixedUpdate (and trigger messages), Update, coroutines, agents' steps, LateUpdate, end-of-frame
+// coroutines, due Destroy calls, and the per-frame input flags are reset. EngineLoop.Reset() destroys every live object and starts a clean world.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

@@ -4,11 +4,13 @@
 // colliders (front faces of their triangles); a sweep is a ray along the sphere's centre, the sphere's
 // radius added to boxes and capsules and taken off the distance to meshes. Linecast is a ray over the
 // segment. OverlapSphere, CheckBox and CheckCapsule test the world bounds of colliders, and the triangles
-// of mesh colliders and whether the shape starts within the solid they close. Every query honours the layer mask and the trigger rule; a ray that starts inside a
-// collider does not hit it. CharacterController.Move collides (see there); terrains are never hit. Triggers
-// get OnTriggerStay for character controllers in them.
+// of mesh colliders and whether the shape starts within the solid they close. Every query honours the
+// layer mask and the trigger rule; a ray that starts inside a collider does not hit it.
+// CharacterController.Move collides (see there); terrains are never hit. Triggers get OnTriggerStay for
+// character controllers in them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -120,9 +122,10 @@ namespace UnityEngine
         // goes to the behaviours of every trigger whose bounds meet a controller's.
         internal static void Triggers()
         {
-            var bodies = Live(AllLayers, QueryTriggerInteraction.Ignore).FindAll(c => c is CharacterController);
+            var live = Live(AllLayers, QueryTriggerInteraction.Collide);
+            var bodies = live.FindAll(c => c is CharacterController && !c.isTrigger);
             if (bodies.Count == 0) return;
-            foreach (var t in Live(AllLayers, QueryTriggerInteraction.Collide))
+            foreach (var t in live)
                 if (t.isTrigger)
                     foreach (var b in bodies)
                         if (t.bounds.Intersects(b.bounds))
@@ -153,10 +156,16 @@ namespace UnityEngine
         internal virtual bool Overlaps(Vector3 a, Vector3 b, float r)
         {
             var box = bounds;
-            int n = r > 0f ? Mathf.CeilToInt((b - a).magnitude / (r * 0.5f)) : 1;
-            for (int i = 0; i <= n; i++)
-                if (box.SqrDistance(Vector3.Lerp(a, b, n == 0 ? 0f : (float)i / n)) <= r * r) return true;
+            foreach (var c in Along(a, b, r))
+                if (box.SqrDistance(c) <= r * r) return true;
             return false;
+        }
+
+        // The centres of the spheres a capsule a-b of radius r is tested as, half a radius apart.
+        internal static IEnumerable<Vector3> Along(Vector3 a, Vector3 b, float r)
+        {
+            int n = r > 0f ? Mathf.CeilToInt((b - a).magnitude / (r * 0.5f)) : 1;
+            for (int i = 0; i <= n; i++) yield return Vector3.Lerp(a, b, n == 0 ? 0f : (float)i / n);
         }
 
         // Overlap with a world oriented box, by its world bounds against this collider's.
@@ -428,13 +437,8 @@ namespace UnityEngine
 
         internal override bool Overlaps(Vector3 a, Vector3 b, float r)
         {
-            int n = r > 0f ? Mathf.CeilToInt((b - a).magnitude / (r * 0.5f)) : 1;
-            return Triangles(CapsuleBounds(a, b, r), (p, q, s) =>
-            {
-                for (int i = 0; i <= n; i++)
-                    if (SphereTri(Vector3.Lerp(a, b, n == 0 ? 0f : (float)i / n), r, p, q, s)) return true;
-                return false;
-            }) || (bounds.Contains(a) && Inside(a));
+            return Triangles(CapsuleBounds(a, b, r), (p, q, s) => Along(a, b, r).Any(c => SphereTri(c, r, p, q, s)))
+                || (bounds.Contains(a) && Inside(a));
         }
 
         internal override bool Overlaps(Vector3 center, Vector3 half, Quaternion rot)
