@@ -129,8 +129,8 @@ public class WitherAI : EnemyAI
         var mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
         foreach (var p in StartOfRound.Instance.allPlayerScripts)
         {
-            // isInsideFactory != isOutside keeps only players on his side of the entrance.
-            if (!p.isPlayerControlled || p.isPlayerDead || p.isInsideFactory != isOutside) continue;
+            // isInsideFactory == isOutside is a player on the other side of the entrance.
+            if (!p.isPlayerControlled || p.isPlayerDead || p.isInsideFactory == isOutside) continue;
             var at = p.transform.position + Vector3.up;
             if (Vector3.Distance(at, eye.position) < Range && !Physics.Linecast(eye.position, p.gameplayCamera.transform.position, mask, QueryTriggerInteraction.Ignore))
                 yield return (p.transform, at);

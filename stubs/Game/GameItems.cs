@@ -201,7 +201,7 @@ public class Landmine : NetworkBehaviour
 {
     public AudioClip mineDetonate;
 
-    /// An explosion: players in range take damage (killed inside killRange), enemies in range are hit.
+    /// An explosion: players in range take damage (killed inside killRange), enemies whose hit box is in range are hit.
     public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1f,
         float damageRange = 1f, int nonLethalDamage = 50, float physicsForce = 0f, GameObject overridePrefab = null,
         bool goThroughCar = false)
@@ -215,11 +215,13 @@ public class Landmine : NetworkBehaviour
                 if (d < killRange) p.KillPlayer((p.transform.position - explosionPosition).normalized * 40f, true, CauseOfDeath.Blast);
                 else if (d < damageRange) p.DamagePlayer(nonLethalDamage, true, true, CauseOfDeath.Blast);
             }
-        var rm = RoundManager.Instance;
-        if (rm != null)
-            foreach (var e in rm.SpawnedEnemies.ToArray())
-                if (e != null && !e.isEnemyDead && Vector3.Distance(e.transform.position, explosionPosition) < damageRange)
-                    e.HitEnemyOnLocalClient(6, e.transform.position - explosionPosition);
+        // Enemies are found by their enabled hit boxes in range, each hit once.
+        var hit = new HashSet<EnemyAI>();
+        foreach (var c in Physics.OverlapSphere(explosionPosition, damageRange, Physics.AllLayers, QueryTriggerInteraction.Collide))
+        {
+            var e = c.GetComponent<EnemyAICollisionDetect>()?.mainScript;
+            if (e != null && !e.isEnemyDead && hit.Add(e)) e.HitEnemyOnLocalClient(6, e.transform.position - explosionPosition);
+        }
     }
 }
 

@@ -65,21 +65,23 @@ public class StartOfRound : NetworkBehaviour
         elevatorTransform = ship.transform;
         var shipBox = ship.AddComponent<BoxCollider>();
         shipBox.isTrigger = true;
-        shipBox.size = new Vector3(18f, 8f, 8f);
+        // The room reaches from the spawn at the origin back to the furniture at z -3.75 and the build spots at -6.2.
+        shipBox.size = new Vector3(18f, 8f, 12f);
+        shipBox.center = new Vector3(0f, 0f, -3f);
         shipBounds = shipBox;
         var room = new GameObject("ShipInnerRoomBounds");
         room.transform.SetParent(ship.transform, false);
         var roomBox = room.AddComponent<BoxCollider>();
         roomBox.isTrigger = true;
-        roomBox.size = new Vector3(12f, 5f, 6f);
-        roomBox.center = new Vector3(0f, 2.4f, 0f);
+        roomBox.size = new Vector3(12f, 5f, 10f);
+        roomBox.center = new Vector3(0f, 2.4f, -3f);
         shipInnerRoomBounds = roomBox;
         // The floor the crew stands on, its top at the ship's origin.
         var floor = new GameObject("ShipFloor") { layer = 8 };
         floor.transform.SetParent(ship.transform, false);
         var floorBox = floor.AddComponent<BoxCollider>();
-        floorBox.size = new Vector3(18f, 0.5f, 8f);
-        floorBox.center = new Vector3(0f, -0.25f, 0f);
+        floorBox.size = new Vector3(18f, 0.5f, 12f);
+        floorBox.center = new Vector3(0f, -0.25f, -3f);
         shipDoorNode = Node(ship.transform, "ShipDoorNode", new Vector3(-7f, 0f, 0f));
         middleOfShipNode = Node(ship.transform, "MiddleOfShipNode", new Vector3(0f, 0.3f, 0f));
         outsideShipSpawnPosition = Node(ship.transform, "OutsideShipSpawn", new Vector3(-10f, 0f, 0f));

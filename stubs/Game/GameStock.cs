@@ -1,9 +1,10 @@
 // The game stand-in's own stock content (not a game class): the least of the game's data that the plug-in reads,
-// as blank placeholders — the items "Shovel" and "Toy cube", the vanilla moons (Experimentation's scene is
+// as blank placeholders — the grabbable items "Shovel" and "Toy cube", the vanilla moons (Experimentation's scene is
 // "Level1Experimentation"), the Facility flow "Level1Flow" with the pieces its tiles spawn (SteelDoorMapModel,
-// EntranceTeleportA/B, LungApparatus, BreakerBox, VentEntrance, map hazards, scrap groups; each tile with a floor
-// and the wall and floor materials the Nether re-skins), and the moon dressing (flat terrain, outside AI nodes and
-// the two outside doors) that a vanilla moon scene holds.
+// EntranceTeleportA/B, LungApparatus, BreakerBox, VentEntrance, map hazards, scrap groups; each tile with a floor,
+// walls on its two sides with no doorway and the wall and floor materials the Nether re-skins; a blocked doorway
+// walled across), and the moon dressing (flat terrain, outside AI nodes and the two outside doors) that a vanilla
+// moon scene holds.
 using System.Collections.Generic;
 using System.Linq;
 using DunGen;
@@ -63,6 +64,24 @@ public static class GameStock
         return go;
     }
 
+    /// A prop the player can grab, as the game's items are: layer 6 ("Props"), the "PhysicsProp" tag and a collider.
+    private static GameObject Grabbable(GameObject go)
+    {
+        go.layer = 6;
+        go.tag = "PhysicsProp";
+        go.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+        return go;
+    }
+
+    /// A solid box on the Room layer (8).
+    private static void Solid(GameObject parent, string name, Vector3 center, Vector3 size)
+    {
+        var box = Child(parent, name, Vector3.zero).AddComponent<BoxCollider>();
+        box.gameObject.layer = 8;
+        box.center = center;
+        box.size = size;
+    }
+
     private static GameObject Child(GameObject parent, string name, Vector3 at)
     {
         var go = new GameObject(name);
@@ -79,7 +98,7 @@ public static class GameStock
         var facility = new[] { new Material(lit) { name = "BrickWall" }, new Material(lit) { name = "TileFloor" } };
 
         // Items.
-        var shovelPrefab = Prefab("Shovel", true);
+        var shovelPrefab = Grabbable(Prefab("Shovel", true));
         var shovel = shovelPrefab.AddComponent<Shovel>();
         Child(shovelPrefab, "Model", Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial = lit;
         shovelPrefab.AddComponent<AudioSource>();
@@ -99,7 +118,7 @@ public static class GameStock
         shovelItem.spawnPrefab = shovelPrefab;
         shovel.itemProperties = shovelItem;
 
-        var cubePrefab = Prefab("ToyCube", true);
+        var cubePrefab = Grabbable(Prefab("ToyCube", true));
         var cube = cubePrefab.AddComponent<PhysicsProp>();
         Child(cubePrefab, "Model", Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial = lit;
         var cubeItem = ScriptableObject.CreateInstance<Item>();
@@ -141,7 +160,8 @@ public static class GameStock
         vent.AddComponent<EnemyVent>();
 
         // The Facility flow.
-        var blocker = Prefab("WallBlocker");
+        var blocker = Prefab("WallBlocker");  // a wall across the doorway's side of the tile
+        Solid(blocker, "Wall", new Vector3(0f, 3f, 0f), new Vector3(16f, 6f, 0.2f));
         var connector = Prefab("DoorConnector");
         Child(connector, "DoorSpawn", Vector3.zero).AddComponent<SpawnSyncedObject>().spawnPrefab = doorPrefab;
         var frame = Prefab("DoorFrame");  // a doorway with no door
@@ -160,12 +180,10 @@ public static class GameStock
                 d.BlockerPrefabWeights.Add(new GameObjectWeight(blocker, 1f));
                 tile.AllDoorways.Add(d);
             }
-            // The room's floor (layer 8, "Room"), its top at the tile's floor.
-            var floor = Child(t, "Floor", Vector3.zero);
-            floor.layer = 8;
-            var floorBox = floor.AddComponent<BoxCollider>();
-            floorBox.center = new Vector3(0f, -0.1f, 0f);
-            floorBox.size = new Vector3(16f, 0.2f, 16f);
+            // The room's floor, its top at the tile's floor, and its walls along the two sides with no doorway.
+            Solid(t, "Floor", new Vector3(0f, -0.1f, 0f), new Vector3(16f, 0.2f, 16f));
+            Solid(t, "WallSouth", new Vector3(0f, 3f, -8f), new Vector3(16f, 6f, 0.2f));
+            Solid(t, "WallNorth", new Vector3(0f, 3f, 8f), new Vector3(16f, 6f, 0.2f));
             // The Facility's wall and floor surfaces, by their material names (the Nether re-skins them).
             Child(t, "Walls", Vector3.zero).AddComponent<MeshRenderer>().sharedMaterials = facility;
             Child(t, "AINode", new Vector3(0f, 0f, 4f)).tag = "AINode";

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's navigation (UnityEngine.AI) and the AI Navigation package
 // (Unity.AI.Navigation). Nothing is baked: the navmesh is the ground, the top of a solid collider on the Default,
-// Room, Colliders, MiscLevelGeometry or Terrain layer found by a downward ray. A path is the straight line between
-// its two ends on the ground, complete when nothing blocks it at knee height, else partial up to the block. Each
+// Room, Colliders, MiscLevelGeometry or Terrain layer found by downward rays (under a point, else the nearest above
+// it). A path is the straight line between its two ends on the ground, complete when nothing blocks it at knee height, else partial up to the block. Each
 // frame after Update, every enabled agent walks toward its path's end at its speed over the ground (up steps to knee
 // height, drops of up to 2 m) and stops within stoppingDistance or where the ground ends.
 using System;
@@ -44,19 +44,31 @@ namespace UnityEngine.AI
         internal static bool Down(Vector3 from, float length, out RaycastHit hit) =>
             Physics.Raycast(from, Vector3.down, out hit, length, Ground, QueryTriggerInteraction.Ignore);
 
-        // The ground under the point, else under rings of eight points at half and all of maxDistance around it:
-        // the nearest hit of the first ring that has one within maxDistance.
+        // The ground on the vertical through the point: the first below Lift above it, else the lowest of the ground
+        // up to maxDistance above it (the sweep's hits come nearest first).
+        static bool Vertical(Vector3 at, float maxDistance, out Vector3 ground)
+        {
+            float lift = Mathf.Min(maxDistance, Lift);
+            ground = at;
+            if (Down(at + Vector3.up * lift, lift + maxDistance, out var g)) { ground = g.point; return true; }
+            var above = Physics.RaycastAll(at + Vector3.up * maxDistance, Vector3.down, maxDistance, Ground, QueryTriggerInteraction.Ignore);
+            if (above.Length > 0) ground = above[above.Length - 1].point;
+            return above.Length > 0;
+        }
+
+        // The ground on the vertical through the point, else through rings of eight points at half and all of
+        // maxDistance around it: the nearest of the first ring that has one within maxDistance.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default;
-            float best = float.MaxValue, lift = Mathf.Min(maxDistance, Lift);
+            float best = float.MaxValue;
             for (int k = 0; k <= 2 && best > maxDistance; k++)
                 for (int i = 0; i < (k == 0 ? 1 : 8); i++)
                 {
                     var at = sourcePosition + Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward * (maxDistance * k / 2f);
-                    if (!Down(at + Vector3.up * lift, lift + maxDistance, out var g)) continue;
-                    float d = Vector3.Distance(g.point, sourcePosition);
-                    if (d <= maxDistance && d < best) { best = d; hit = new NavMeshHit { position = g.point }; }
+                    if (!Vertical(at, maxDistance, out var g)) continue;
+                    float d = Vector3.Distance(g, sourcePosition);
+                    if (d <= maxDistance && d < best) { best = d; hit = new NavMeshHit { position = g }; }
                 }
             return best <= maxDistance;
         }

@@ -152,6 +152,30 @@ public class NetherTests
         }
     }
 
+    [Fact] // job 23: the fighting Wither takes a player on its side of the entrance as its target, not one inside
+    public void WitherTargetsAPlayerOnItsSideOnly()
+    {
+        Host.Land("Nether");
+        var p = Me;
+        int health = p.health;
+        var w = Spawn<WitherAI>(WitherAI.Type, p.transform.position + new Vector3(0f, 2f, 40f));
+        try
+        {
+            w.SwitchToBehaviourState(WitherAI.Fight);
+            EngineLoop.Run(0.3f, .05f);
+            Assert.Same(p, w.targetPlayer);
+            p.isInsideFactory = true;
+            EngineLoop.Run(0.3f, .05f);
+            Assert.Null(w.targetPlayer);
+        }
+        finally
+        {
+            p.isInsideFactory = false; p.health = health;
+            foreach (var b in Object.FindObjectsOfType<Fireball>()) Object.Destroy(b.gameObject);
+            Object.Destroy(w.gameObject); EngineLoop.Frame();
+        }
+    }
+
     [Fact] // job 23: three skulls in a row over a T of soul sand summon the Wither and clear the T; without the trunk, nothing
     public void SkullsOnASoulSandTSummonTheWither()
     {
