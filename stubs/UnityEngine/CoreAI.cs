@@ -1,9 +1,10 @@
 // Stand-in for the Unity engine's navigation (UnityEngine.AI) and the AI Navigation package
 // (Unity.AI.Navigation). Nothing is baked: the navmesh is the ground, the top of a solid collider on the Default,
 // Room, Colliders, MiscLevelGeometry or Terrain layer found by downward rays (under a point, else the nearest above
-// it). A path is the straight line between its two ends on the ground, complete when nothing blocks it at knee height, else partial up to the block. Each
-// frame after Update, every enabled agent walks toward its path's end at its speed over the ground (up steps to knee
-// height, drops of up to 2 m) and stops within stoppingDistance or where the ground ends.
+// it). A path is the straight line between its two ends on the ground, complete when nothing blocks it at knee
+// height, else partial up to the block. Each frame after Update, every enabled agent walks toward its path's end at
+// its speed over the ground (up steps to knee height, drops of up to 2 m) and stops within stoppingDistance or where
+// the ground ends.
 using System;
 using System.Collections.Generic;
 
@@ -45,7 +46,7 @@ namespace UnityEngine.AI
             Physics.Raycast(from, Vector3.down, out hit, length, Ground, QueryTriggerInteraction.Ignore);
 
         // The ground on the vertical through the point: the first below Lift above it, else the lowest of the ground
-        // up to maxDistance above it (the sweep's hits come nearest first).
+        // up to maxDistance above it (the ray's hits come nearest first).
         static bool Vertical(Vector3 at, float maxDistance, out Vector3 ground)
         {
             float lift = Mathf.Min(maxDistance, Lift);
