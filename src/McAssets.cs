@@ -189,6 +189,7 @@ namespace MineCompany
             // the top square, the first frame.
             cropped.SetPixels(t.GetPixels(0, t.height - t.width, t.width, t.width));
             cropped.Apply();
+            UnityEngine.Object.Destroy(t);
             t = cropped;
         }
 

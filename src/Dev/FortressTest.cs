@@ -133,7 +133,7 @@ internal static class FortressTest
             dir.y = 0;
             // When the stand point sits within 1 m of the centre horizontally, the direction is
             // too short to aim with, so the view runs along the tile's longer axis.
-            if (dir.sqrMagnitude < 1) dir = b.size.x > b.size.z ? tile.transform.right : tile.transform.forward;
+            if (dir.sqrMagnitude < 1) dir = b.size.x > b.size.z ? Vector3.right : Vector3.forward;
             p.TeleportPlayer(stand - Vector3.up * 1.7f, true, Quaternion.LookRotation(dir).eulerAngles.y);
             // Zeroing the camera's local rotation levels the view, so the teleport's yaw alone
             // decides where it faces.

@@ -164,7 +164,7 @@ internal static class InsideTest
         yield return new WaitForSeconds(0.3f);
         // The second 180-degree turn faces the torches again after stepping 1.5 units away from
         // them.
-        p.TeleportPlayer(p.transform.position - p.transform.forward * 1.5f, true, p.transform.eulerAngles.y + 180);
+        p.TeleportPlayer(p.transform.position + p.transform.forward * 1.5f, true, p.transform.eulerAngles.y + 180);
         yield return new WaitForSeconds(0.3f);
         p.cameraUp = 20;
         cam.localEulerAngles = new Vector3(20, 0, 0);

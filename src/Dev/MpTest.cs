@@ -313,81 +313,84 @@ namespace MineCompany.Dev
                 // Nether block ends KeepAlive.
                 keepAlive = true;
                 me.StartCoroutine(ScaryTest.KeepAlive(me, () => keepAlive));
-                Object.FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.isEntranceToBuilding && e.entranceId == 0)?.TeleportPlayer();
-                // The host's Enderman: this screen aims at its head.
-                EndermanAI eye = null;
-                waited = 0f;
-                // Polls until any Enderman exists, for up to 30 s.
-                while (eye == null && waited < 30f) { waited += 0.25f; eye = Object.FindObjectOfType<EndermanAI>(); yield return new WaitForSeconds(0.25f); }
-                yield return new WaitForSeconds(1f);
-                // Aiming stops once the Enderman leaves state 0, or after 6 s of frame time.
-                // waited then holds the staring time that is logged.
-                for (waited = 0f; eye != null && eye.currentBehaviourStateIndex == 0 && waited < 6f; waited += Time.deltaTime)
+                try
                 {
-                    HerobrineScreen.Aim(me, eye.Head.position + Vector3.up * 0.25f, 1f);
-                    yield return null;
+                    Object.FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.isEntranceToBuilding && e.entranceId == 0)?.TeleportPlayer();
+                    // The host's Enderman: this screen aims at its head.
+                    EndermanAI eye = null;
+                    waited = 0f;
+                    // Polls until any Enderman exists, for up to 30 s.
+                    while (eye == null && waited < 30f) { waited += 0.25f; eye = Object.FindObjectOfType<EndermanAI>(); yield return new WaitForSeconds(0.25f); }
+                    yield return new WaitForSeconds(1f);
+                    // Aiming stops once the Enderman leaves state 0, or after 6 s of frame time.
+                    // waited then holds the staring time that is logged.
+                    for (waited = 0f; eye != null && eye.currentBehaviourStateIndex == 0 && waited < 6f; waited += Time.deltaTime)
+                    {
+                        HerobrineScreen.Aim(me, eye.Head.position + Vector3.up * 0.25f, 1f);
+                        yield return null;
+                    }
+                    yield return new WaitForSeconds(1.5f);
+                    Plugin.Log.LogInfo($"[mp] client: stared {waited:F2}s; enderman state {eye?.currentBehaviourStateIndex} here");
+                    // The host's gold ingot, picked up for the Piglin.
+                    GrabbableObject gold = null;
+                    waited = 0f;
+                    while (gold == null && waited < 15f)
+                    {
+                        waited += 0.25f;
+                        // Only loose gold within 4 m of this player counts, so an ingot anywhere else
+                        // is ignored.
+                        gold = Object.FindObjectsOfType<GrabbableObject>().FirstOrDefault(g => !g.isHeld && Content.Of(g.itemProperties)?.Id == "gold_ingot"
+                            && Vector3.Distance(g.transform.position, me.transform.position) < 4f);
+                        yield return new WaitForSeconds(0.25f);
+                    }
+                    if (gold != null) yield return ItemTest.Grab(me, gold);
+                    Plugin.Log.LogInfo($"[mp] client holds gold {gold != null && gold.isHeld}");
+                    yield return new WaitForSeconds(6f);
+                    Plugin.Log.LogInfo($"[mp] client: hit {ScaryTest.Hits} times so far");
+                    // Drops whatever is held so the Enderman has a free item to take and hands are
+                    // empty for later steps.
+                    if (me.currentlyHeldObjectServer != null) me.DiscardHeldObject();
+                    // The item the host's second Enderman steals, and where it ends up.
+                    EndermanAI that = null; GrabbableObject stolen = null;
+                    // Keeps the first living Enderman found and remembers the last item it held. The
+                    // loop ends once an item was seen and the Enderman no longer holds it or has gone.
+                    for (waited = 0f; waited < 45f; waited += 0.25f)
+                    {
+                        if (that is null) that = Object.FindObjectsOfType<EndermanAI>().FirstOrDefault(e => !e.isEnemyDead);
+                        if (that != null && that.Held != null) stolen = that.Held;
+                        if (stolen != null && (that == null || that.Held == null)) break;
+                        yield return new WaitForSeconds(0.25f);
+                    }
+                    yield return new WaitForSeconds(2f);
+                    Plugin.Log.LogInfo($"[mp] client: stolen item {stolen?.NetworkObjectId} dropped at {(stolen != null ? stolen.transform.position.ToString("F2") : "-")}");
+                    // The host's slime catches this machine's own player and lets go after a while.
+                    float caught = -1f, held = 0f; Vector3 at = me.transform.position;
+                    for (waited = 0f; waited < 60f; waited += Time.deltaTime)
+                    {
+                        BigSlimeAI holder = BigSlimeAI.Holding(me);
+                        // caught holds the frame-time second of the first swallow; -1 means not yet
+                        // caught. The let-go time logged later is waited - caught.
+                        if (caught < 0f && holder != null) { caught = waited; at = me.transform.position; Plugin.Log.LogInfo($"[mp] client swallowed: in an animation {me.inSpecialInteractAnimation}, green view {SlimeView.On}"); }
+                        // held records the largest distance from the slime's model while carried.
+                        if (holder != null) held = Mathf.Max(held, Vector3.Distance(me.transform.position, holder.Model.position));
+                        if (caught >= 0f && holder == null) break;
+                        yield return null;
+                    }
+                    yield return new WaitForSeconds(1f);
+                    Plugin.Log.LogInfo($"[mp] client let go after {waited - caught:F1}s, {Vector3.Distance(at, me.transform.position):F0} m off, at {me.transform.position:F1}; kept within {held:F1} m of the slime; free {!me.inSpecialInteractAnimation}, green view {SlimeView.On}");
+                    // The Wither, on the bar: the host owns the fight, and the boss bar follows
+                    // the body's health on this screen too.
+                    WitherAI wither = null;
+                    waited = 0f;
+                    while (wither == null && waited < 20f) { wither = Object.FindObjectOfType<WitherAI>(); yield return new WaitForSeconds(0.25f); waited += 0.25f; }
+                    yield return new WaitForSeconds(14.5f);
+                    // The check is whether the bar shows this Wither and whether its fill matches
+                    // Health01 on this side.
+                    if (wither != null) Plugin.Log.LogInfo($"[mp] client: Wither {wither.NetworkObjectId} state {wither.currentBehaviourStateIndex}, HP {wither.enemyHP}, bar {(WitherBar.Shown() == wither ? "shown" : "not shown")} at {wither.Health01:F2}");
+                    yield return new WaitForSeconds(8f);
+                    Plugin.Log.LogInfo($"[mp] client: Nether stars {Object.FindObjectsOfType<GrabbableObject>().Count(g => Content.Of(g.itemProperties)?.Id == "nether_star")}, Wither dead {wither == null || wither.isEnemyDead}");
                 }
-                yield return new WaitForSeconds(1.5f);
-                Plugin.Log.LogInfo($"[mp] client: stared {waited:F2}s; enderman state {eye?.currentBehaviourStateIndex} here");
-                // The host's gold ingot, picked up for the Piglin.
-                GrabbableObject gold = null;
-                waited = 0f;
-                while (gold == null && waited < 15f)
-                {
-                    waited += 0.25f;
-                    // Only loose gold within 4 m of this player counts, so an ingot anywhere else
-                    // is ignored.
-                    gold = Object.FindObjectsOfType<GrabbableObject>().FirstOrDefault(g => !g.isHeld && Content.Of(g.itemProperties)?.Id == "gold_ingot"
-                        && Vector3.Distance(g.transform.position, me.transform.position) < 4f);
-                    yield return new WaitForSeconds(0.25f);
-                }
-                if (gold != null) yield return ItemTest.Grab(me, gold);
-                Plugin.Log.LogInfo($"[mp] client holds gold {gold != null && gold.isHeld}");
-                yield return new WaitForSeconds(6f);
-                Plugin.Log.LogInfo($"[mp] client: hit {ScaryTest.Hits} times so far");
-                // Drops whatever is held so the Enderman has a free item to take and hands are
-                // empty for later steps.
-                if (me.currentlyHeldObjectServer != null) me.DiscardHeldObject();
-                // The item the host's second Enderman steals, and where it ends up.
-                EndermanAI that = null; GrabbableObject stolen = null;
-                // Keeps the first living Enderman found and remembers the last item it held. The
-                // loop ends once an item was seen and the Enderman no longer holds it or has gone.
-                for (waited = 0f; waited < 45f; waited += 0.25f)
-                {
-                    if (that is null) that = Object.FindObjectsOfType<EndermanAI>().FirstOrDefault(e => !e.isEnemyDead);
-                    if (that != null && that.Held != null) stolen = that.Held;
-                    if (stolen != null && (that == null || that.Held == null)) break;
-                    yield return new WaitForSeconds(0.25f);
-                }
-                yield return new WaitForSeconds(2f);
-                Plugin.Log.LogInfo($"[mp] client: stolen item {stolen?.NetworkObjectId} dropped at {(stolen != null ? stolen.transform.position.ToString("F2") : "-")}");
-                // The host's slime catches this machine's own player and lets go after a while.
-                float caught = -1f, held = 0f; Vector3 at = me.transform.position;
-                for (waited = 0f; waited < 60f; waited += Time.deltaTime)
-                {
-                    BigSlimeAI holder = BigSlimeAI.Holding(me);
-                    // caught holds the frame-time second of the first swallow; -1 means not yet
-                    // caught. The let-go time logged later is waited - caught.
-                    if (caught < 0f && holder != null) { caught = waited; at = me.transform.position; Plugin.Log.LogInfo($"[mp] client swallowed: in an animation {me.inSpecialInteractAnimation}, green view {SlimeView.On}"); }
-                    // held records the largest distance from the slime's model while carried.
-                    if (holder != null) held = Mathf.Max(held, Vector3.Distance(me.transform.position, holder.Model.position));
-                    if (caught >= 0f && holder == null) break;
-                    yield return null;
-                }
-                yield return new WaitForSeconds(1f);
-                Plugin.Log.LogInfo($"[mp] client let go after {waited - caught:F1}s, {Vector3.Distance(at, me.transform.position):F0} m off, at {me.transform.position:F1}; kept within {held:F1} m of the slime; free {!me.inSpecialInteractAnimation}, green view {SlimeView.On}");
-                // The Wither, on the bar: the host owns the fight, and the boss bar follows
-                // the body's health on this screen too.
-                WitherAI wither = null;
-                waited = 0f;
-                while (wither == null && waited < 20f) { wither = Object.FindObjectOfType<WitherAI>(); yield return new WaitForSeconds(0.25f); waited += 0.25f; }
-                yield return new WaitForSeconds(14.5f);
-                // The check is whether the bar shows this Wither and whether its fill matches
-                // Health01 on this side.
-                if (wither != null) Plugin.Log.LogInfo($"[mp] client: Wither {wither.NetworkObjectId} state {wither.currentBehaviourStateIndex}, HP {wither.enemyHP}, bar {(WitherBar.Shown() == wither ? "shown" : "not shown")} at {wither.Health01:F2}");
-                yield return new WaitForSeconds(8f);
-                Plugin.Log.LogInfo($"[mp] client: Nether stars {Object.FindObjectsOfType<GrabbableObject>().Count(g => Content.Of(g.itemProperties)?.Id == "nether_star")}, Wither dead {wither == null || wither.isEnemyDead}");
-                keepAlive = false;
+                finally { keepAlive = false; }
             }
             Plugin.Log.LogInfo("[mp] client done");
             // Quits the client once its part is done; the host keeps running.

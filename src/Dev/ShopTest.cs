@@ -185,118 +185,121 @@ internal static class ShopTest
     var me = p.transform.position;
     var alive = true;
     p.StartCoroutine(KeepAlive(p, () => alive));
-    // Among the 80 nodes nearest the player, take the first that has another node 8-13 m
-    // away on about the same level and in clear sight: the player stands at the one, the
-    // mobs spawn at the other.
-    var nodes = rm.insideAINodes.Select(n => rm.GetNavMeshPosition(n.transform.position)).Distinct().ToList();
-    var pos = me;
-    foreach (var n in nodes.OrderBy(node => Vector3.Distance(node, me)).Take(80))
+    try
     {
-      var c = nodes.FirstOrDefault(m =>
+      // Among the 80 nodes nearest the player, take the first that has another node 8-13 m
+      // away on about the same level and in clear sight: the player stands at the one, the
+      // mobs spawn at the other.
+      var nodes = rm.insideAINodes.Select(n => rm.GetNavMeshPosition(n.transform.position)).Distinct().ToList();
+      var pos = me;
+      foreach (var n in nodes.OrderBy(node => Vector3.Distance(node, me)).Take(80))
       {
-        var d = Vector3.Distance(m, n);
-        // A node is only accepted with a partner 8-13 m away, within 1.5 m in height, and with a
-        // line from the player's eye height at 1.6 m to the mob's chest at 1.2 m unblocked.
-        return d > 8f && d < 13f && Mathf.Abs(m.y - n.y) < 1.5f &&
-          !Physics.Linecast(n + Vector3.up * 1.6f, m + Vector3.up * 1.2f,
-            s.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
-      });
-      // If no pair is found, me stays the entrance position and pos equals it, so the mobs spawn
-      // on the player.
-      if (c != default) { me = n; pos = c; break; }
-    }
-    p.TeleportPlayer(me, false);
-    yield return new WaitForSeconds(0.5f);
-    Log($"spots: player {me}, mobs {pos} ({Vector3.Distance(me, pos):F1} m)");
-    var bow = Object.FindObjectsOfType<BowItem>().First();
-    bow.transform.position = me + Vector3.up;
-    yield return ItemTest.Grab(p, bow);
-    rm.SpawnEnemyGameObject(pos, 0, -1, ZombieAI.Type).TryGet(out NetworkObject zombie);
-    var z = zombie.GetComponent<ZombieAI>();
-    yield return new WaitForSeconds(0.5f);
-    var before = z.enemyHP;
+        var c = nodes.FirstOrDefault(m =>
+        {
+          var d = Vector3.Distance(m, n);
+          // A node is only accepted with a partner 8-13 m away, within 1.5 m in height, and with a
+          // line from the player's eye height at 1.6 m to the mob's chest at 1.2 m unblocked.
+          return d > 8f && d < 13f && Mathf.Abs(m.y - n.y) < 1.5f &&
+            !Physics.Linecast(n + Vector3.up * 1.6f, m + Vector3.up * 1.2f,
+              s.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+        });
+        // If no pair is found, me stays the entrance position and pos equals it, so the mobs spawn
+        // on the player.
+        if (c != default) { me = n; pos = c; break; }
+      }
+      p.TeleportPlayer(me, false);
+      yield return new WaitForSeconds(0.5f);
+      Log($"spots: player {me}, mobs {pos} ({Vector3.Distance(me, pos):F1} m)");
+      var bow = Object.FindObjectsOfType<BowItem>().First();
+      bow.transform.position = me + Vector3.up;
+      yield return ItemTest.Grab(p, bow);
+      rm.SpawnEnemyGameObject(pos, 0, -1, ZombieAI.Type).TryGet(out NetworkObject zombie);
+      var z = zombie.GetComponent<ZombieAI>();
+      yield return new WaitForSeconds(0.5f);
+      var before = z.enemyHP;
 
-    // Aim at the zombie's chest where it stands.
-    void Aim() => HerobrineScreen.Aim(p, z.transform.position + Vector3.up * 1.1f, 1f);
-    bool shotTaken = false;
-    float drawt = 0;
-    bool cansee() => !Physics.Linecast(p.gameplayCamera.transform.position, z.transform.position + Vector3.up * 1.1f,
-      s.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
-    Aim();
-    yield return null;
-    bow.UseItemOnClient();
-    // Draw for at least 1.1 s, then until the zombie is in view, 6 s at most.
-    while (drawt < 6 && (drawt < 1.1f || !cansee()))
-    {
+      // Aim at the zombie's chest where it stands.
+      void Aim() => HerobrineScreen.Aim(p, z.transform.position + Vector3.up * 1.1f, 1f);
+      bool shotTaken = false;
+      float drawt = 0;
+      bool cansee() => !Physics.Linecast(p.gameplayCamera.transform.position, z.transform.position + Vector3.up * 1.1f,
+        s.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
       Aim();
-      if (!shotTaken && drawt > 0.5f) { shotTaken = true; AutoTest.Shot("s4-bow-drawing"); }
       yield return null;
-      drawt += Time.deltaTime;
-    }
-    Log($"bow: holding {p.currentlyHeldObjectServer?.itemProperties.itemName} before release; zombie {Vector3.Distance(z.transform.position, p.transform.position):F1} m, in view {!Physics.Linecast(p.gameplayCamera.transform.position, z.transform.position + Vector3.up * 1.1f, s.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)}");
-    bow.UseItemOnClient(false);
-    yield return null;
-    Log($"bow: holding {p.currentlyHeldObjectServer?.itemProperties.itemName} after release");
-    yield return new WaitForSeconds(1.5f);
-    // The arrow count reads battery charge times 20, so a full charge of 1 shows 20 arrows.
-    Log($"bow: zombie {Vector3.Distance(pos, me):F1} m, hp {before} -> {z.enemyHP} (dead {z.isEnemyDead}), arrows left {Mathf.RoundToInt(bow.insertedBattery.charge * 20)}");
-    AutoTest.Shot("s5-bow-held");
-    if (!z.isEnemyDead) z.KillEnemyOnOwnerClient(true);
-    bow.insertedBattery = new Battery(false, 1); // full quiver again
-    Log($"bow: restrung to {Mathf.RoundToInt(bow.insertedBattery.charge * 20)}");
+      bow.UseItemOnClient();
+      // Draw for at least 1.1 s, then until the zombie is in view, 6 s at most.
+      while (drawt < 6 && (drawt < 1.1f || !cansee()))
+      {
+        Aim();
+        if (!shotTaken && drawt > 0.5f) { shotTaken = true; AutoTest.Shot("s4-bow-drawing"); }
+        yield return null;
+        drawt += Time.deltaTime;
+      }
+      Log($"bow: holding {p.currentlyHeldObjectServer?.itemProperties.itemName} before release; zombie {Vector3.Distance(z.transform.position, p.transform.position):F1} m, in view {!Physics.Linecast(p.gameplayCamera.transform.position, z.transform.position + Vector3.up * 1.1f, s.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)}");
+      bow.UseItemOnClient(false);
+      yield return null;
+      Log($"bow: holding {p.currentlyHeldObjectServer?.itemProperties.itemName} after release");
+      yield return new WaitForSeconds(1.5f);
+      // The arrow count reads battery charge times 20, so a full charge of 1 shows 20 arrows.
+      Log($"bow: zombie {Vector3.Distance(pos, me):F1} m, hp {before} -> {z.enemyHP} (dead {z.isEnemyDead}), arrows left {Mathf.RoundToInt(bow.insertedBattery.charge * 20)}");
+      AutoTest.Shot("s5-bow-held");
+      if (!z.isEnemyDead) z.KillEnemyOnOwnerClient(true);
+      bow.insertedBattery = new Battery(false, 1); // full quiver again
+      Log($"bow: restrung to {Mathf.RoundToInt(bow.insertedBattery.charge * 20)}");
 
-    // Switch to the shield, raise it facing a skeleton and count the hits.
-    var shield = p.ItemSlots.OfType<ShieldItem>().First();
-    p.SwitchToItemSlot(System.Array.IndexOf(p.ItemSlots, shield), null);
-    yield return new WaitForSeconds(0.6f);
-    p.TeleportPlayer(me, false);
-    yield return new WaitForSeconds(0.5f);
-    rm.SpawnEnemyGameObject(pos, 0, -1, SkeletonAI.Type).TryGet(out NetworkObject skeleton);
-    var sk = skeleton.GetComponent<SkeletonAI>();
-    shield.UseItemOnClient();
-    // Hits is cleared only now, so damage taken during the bow step is not counted for the shield.
-    hits = 0;
-    float st = 0;
-    while (st < 10)
-    {
-      FaceFlat(p, sk.transform.position);
-      // A 0.1 s window catches one frame near 2 s for the screenshot; a slow frame could skip it.
-      if (st > 2 && st < 2.1f) AutoTest.Shot("s6-shield-raised");
-      yield return null;
-      st += Time.deltaTime;
-    }
-    Log($"shield: facing the skeleton 10 s, hit {hits} times (state {sk.currentBehaviourStateIndex}, {Vector3.Distance(sk.transform.position, p.transform.position):F1} m, in view {!Physics.Linecast(p.gameplayCamera.transform.position, sk.transform.position + Vector3.up * 1.4f, s.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)}, holding {p.currentlyHeldObjectServer?.itemProperties.itemName})");
-    // And with the back turned to the skeleton.
-    hits = 0;
-    st = 0;
-    while (st < 10)
-    {
-      var away = p.transform.position;
-      // away * 2 - skeleton is the skeleton's position mirrored through the player, so the player
-      // faces straight away from it.
-      FaceFlat(p, away * 2 - sk.transform.position);
-      yield return null;
-      st += Time.deltaTime;
-    }
-    Log($"shield: back turned 10 s, hit {hits} times");
-    shield.UseItemOnClient(false);
-    sk.KillEnemyOnOwnerClient(true);
+      // Switch to the shield, raise it facing a skeleton and count the hits.
+      var shield = p.ItemSlots.OfType<ShieldItem>().First();
+      p.SwitchToItemSlot(System.Array.IndexOf(p.ItemSlots, shield), null);
+      yield return new WaitForSeconds(0.6f);
+      p.TeleportPlayer(me, false);
+      yield return new WaitForSeconds(0.5f);
+      rm.SpawnEnemyGameObject(pos, 0, -1, SkeletonAI.Type).TryGet(out NetworkObject skeleton);
+      var sk = skeleton.GetComponent<SkeletonAI>();
+      shield.UseItemOnClient();
+      // Hits is cleared only now, so damage taken during the bow step is not counted for the shield.
+      hits = 0;
+      float st = 0;
+      while (st < 10)
+      {
+        FaceFlat(p, sk.transform.position);
+        // A 0.1 s window catches one frame near 2 s for the screenshot; a slow frame could skip it.
+        if (st > 2 && st < 2.1f) AutoTest.Shot("s6-shield-raised");
+        yield return null;
+        st += Time.deltaTime;
+      }
+      Log($"shield: facing the skeleton 10 s, hit {hits} times (state {sk.currentBehaviourStateIndex}, {Vector3.Distance(sk.transform.position, p.transform.position):F1} m, in view {!Physics.Linecast(p.gameplayCamera.transform.position, sk.transform.position + Vector3.up * 1.4f, s.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)}, holding {p.currentlyHeldObjectServer?.itemProperties.itemName})");
+      // And with the back turned to the skeleton.
+      hits = 0;
+      st = 0;
+      while (st < 10)
+      {
+        var away = p.transform.position;
+        // away * 2 - skeleton is the skeleton's position mirrored through the player, so the player
+        // faces straight away from it.
+        FaceFlat(p, away * 2 - sk.transform.position);
+        yield return null;
+        st += Time.deltaTime;
+      }
+      Log($"shield: back turned 10 s, hit {hits} times");
+      shield.UseItemOnClient(false);
+      sk.KillEnemyOnOwnerClient(true);
 
-    // A Piglin: calm at first, then hit to make it chase.
-    var w = rm.GetNavMeshPosition(me + p.transform.forward * 3, default, 2f);
-    rm.SpawnEnemyGameObject(w, 0, -1, PiglinAI.Type).TryGet(out NetworkObject piglin);
-    var pigpos = piglin.GetComponent<PiglinAI>();
-    yield return new WaitForSeconds(2);
-    Vector3 pigMy = ClearView(pigpos.transform, s);
-    yield return NetherTest.CleanShot(pigMy, Quaternion.LookRotation(pigpos.transform.position + Vector3.up * 1.1f - pigMy), "s7-piglin-calm");
-    pigpos.HitEnemyOnLocalClient(0, Vector3.forward, p);
-    yield return new WaitForSeconds(1.5f);
-    pigMy = ClearView(pigpos.transform, s);
-    yield return NetherTest.CleanShot(pigMy, Quaternion.LookRotation(pigpos.transform.position + Vector3.up * 1.1f - pigMy), "s8-piglin-angry");
-    Log($"piglin: state {pigpos.currentBehaviourStateIndex} (chase {1})");
-    pigpos.KillEnemyOnOwnerClient(true);
-    // Ends the KeepAlive loop; health stops being restored from here on.
-    alive = false;
+      // A Piglin: calm at first, then hit to make it chase.
+      var w = rm.GetNavMeshPosition(me + p.transform.forward * 3, default, 2f);
+      rm.SpawnEnemyGameObject(w, 0, -1, PiglinAI.Type).TryGet(out NetworkObject piglin);
+      var pigpos = piglin.GetComponent<PiglinAI>();
+      yield return new WaitForSeconds(2);
+      Vector3 pigMy = ClearView(pigpos.transform, s);
+      yield return NetherTest.CleanShot(pigMy, Quaternion.LookRotation(pigpos.transform.position + Vector3.up * 1.1f - pigMy), "s7-piglin-calm");
+      pigpos.HitEnemyOnLocalClient(0, Vector3.forward, p);
+      yield return new WaitForSeconds(1.5f);
+      pigMy = ClearView(pigpos.transform, s);
+      yield return NetherTest.CleanShot(pigMy, Quaternion.LookRotation(pigpos.transform.position + Vector3.up * 1.1f - pigMy), "s8-piglin-angry");
+      Log($"piglin: state {pigpos.currentBehaviourStateIndex} (chase {1})");
+      pigpos.KillEnemyOnOwnerClient(true);
+    }
+    // Ends the KeepAlive loop, however the run ends; health stops being restored from here on.
+    finally { alive = false; }
     yield return new WaitForSeconds(0.5f);
   }
 }

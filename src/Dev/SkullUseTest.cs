@@ -37,7 +37,7 @@ internal static class SkullUseTest
         // A soul sand heap outside; the feet are put on the floor by a
         // raycast down.
         var heap = WorldGen.SoulSand.FirstOrDefault(g => g != null && !g.Inside);
-        if (heap == null) { Log("no outside soul sand heap"); yield break; }
+        if (heap == null) { Log("no outside soul sand heap"); alive = false; yield break; }
         // The highest soul sand cell of the heap, so the skull is clicked onto its top face.
         Vector3Int top = heap.Cells.Where(kv => kv.Value == Block.SoulSand).Select(kv => kv.Key).OrderByDescending(c => c.y).First();
         // Stands 3.5 m to the side of the heap; a down raycast from 10 m above puts the feet on

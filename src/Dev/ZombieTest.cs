@@ -51,93 +51,96 @@ namespace MineCompany.Dev
             // keep the player alive so the remaining steps can be looked at
             bool alive = true;
             // The coroutine runs on the player and restores health to 100 every frame until the
-            // flag is cleared at the end; a hit that kills outright within a single frame can
+            // flag is cleared as the run ends; a hit that kills outright within a single frame can
             // still get through.
             p.StartCoroutine(KeepAlive(p, () => alive));
-            yield return new WaitForSeconds(1f);
-            Plugin.Log.LogInfo($"[zombietest] idle before the hit: {all.Count(z => z.currentBehaviourStateIndex == 0)} of {all.Count}");
-            // Hitting the zombie nearest the player should switch the group from idle (state 0) to
-            // chasing (state 1).
-            all.OrderBy(z => Vector3.Distance(z.transform.position, me)).First().HitEnemyOnLocalClient(1, Vector3.forward, p);
-            yield return new WaitForSeconds(0.6f);
-            Plugin.Log.LogInfo($"[zombietest] hit one: chasing {all.Count(z => z.currentBehaviourStateIndex == 1)} of {all.Count}");
-            for (float t = 0; t < 8; t += 0.5f)
+            try
             {
-                // Dead zombies are left out; Min throws if none are alive.
-                if (all.Where(z => !z.isEnemyDead).Min(z => Vector3.Distance(z.transform.position, p.transform.position)) < 3)
-                { Plugin.Log.LogInfo($"[zombietest] reached the player in {t:F1} s"); break; }
+                yield return new WaitForSeconds(1f);
+                Plugin.Log.LogInfo($"[zombietest] idle before the hit: {all.Count(z => z.currentBehaviourStateIndex == 0)} of {all.Count}");
+                // Hitting the zombie nearest the player should switch the group from idle (state 0) to
+                // chasing (state 1).
+                all.OrderBy(z => Vector3.Distance(z.transform.position, me)).First().HitEnemyOnLocalClient(1, Vector3.forward, p);
+                yield return new WaitForSeconds(0.6f);
+                Plugin.Log.LogInfo($"[zombietest] hit one: chasing {all.Count(z => z.currentBehaviourStateIndex == 1)} of {all.Count}");
+                for (float t = 0; t < 8; t += 0.5f)
+                {
+                    // Dead zombies are left out; Min throws if none are alive.
+                    if (all.Where(z => !z.isEnemyDead).Min(z => Vector3.Distance(z.transform.position, p.transform.position)) < 3)
+                    { Plugin.Log.LogInfo($"[zombietest] reached the player in {t:F1} s"); break; }
+                    yield return new WaitForSeconds(0.5f);
+                }
+                // The screenshot and speed log use whichever live zombie is closest once the chase
+                // wait ends, which need not be the one that was hit.
+                var chaser = all.Where(z => !z.isEnemyDead).OrderBy(z => Vector3.Distance(z.transform.position, p.transform.position)).First();
+                HerobrineScreen.Aim(p, chaser.eye.position, 1f); yield return null;
+                AutoTest.Shot("18-zombies");
+                Plugin.Log.LogInfo($"[zombietest] chase speed {chaser.agent.speed} m/s, health {p.health}");
+                // kill one follower and see whether the power level goes back with it
+                power = rm.currentEnemyPower;
+                // Kills a free follower, not the chaser, and throws if there is none; power is re-read
+                // first so only this kill shows in the log.
+                all.First(z => z.removedPowerLevel && z != chaser).KillEnemyOnOwnerClient(true);
                 yield return new WaitForSeconds(0.5f);
-            }
-            // The screenshot and speed log use whichever live zombie is closest once the chase
-            // wait ends, which need not be the one that was hit.
-            var chaser = all.Where(z => !z.isEnemyDead).OrderBy(z => Vector3.Distance(z.transform.position, p.transform.position)).First();
-            HerobrineScreen.Aim(p, chaser.eye.position, 1f); yield return null;
-            AutoTest.Shot("18-zombies");
-            Plugin.Log.LogInfo($"[zombietest] chase speed {chaser.agent.speed} m/s, health {p.health}");
-            // kill one follower and see whether the power level goes back with it
-            power = rm.currentEnemyPower;
-            // Kills a free follower, not the chaser, and throws if there is none; power is re-read
-            // first so only this kill shows in the log.
-            all.First(z => z.removedPowerLevel && z != chaser).KillEnemyOnOwnerClient(true);
-            yield return new WaitForSeconds(0.5f);
-            Plugin.Log.LogInfo($"[zombietest] a follower despawned: power {power} -> {rm.currentEnemyPower}");
-            // Dead or destroyed zombies are dropped here, so every count after this covers
-            // survivors only.
-            all = all.Where(z => z != null && !z.isEnemyDead).ToList();
+                Plugin.Log.LogInfo($"[zombietest] a follower despawned: power {power} -> {rm.currentEnemyPower}");
+                // Dead or destroyed zombies are dropped here, so every count after this covers
+                // survivors only.
+                all = all.Where(z => z != null && !z.isEnemyDead).ToList();
 
-            // outside: wait for a zombie to follow, then move the player 25 m along the navmesh towards the ship
-            // and watch what the zombies outside do
-            Object.FindObjectsOfType<EntranceTeleport>().First(e => !e.isEntranceToBuilding && e.entranceId == 0).TeleportPlayer();
-            yield return new WaitForSeconds(0.5f);
-            var outside = p.transform.position;
-            var seenOut = -1f;
-            // seenOut stays -1 if no zombie comes out within 45 s.
-            for (float t = 0; t < 45; t += 0.5f)
-            {
-                if (all.Any(z => z != null && z.isOutside)) { seenOut = t; break; }
+                // outside: wait for a zombie to follow, then move the player 25 m along the navmesh towards the ship
+                // and watch what the zombies outside do
+                Object.FindObjectsOfType<EntranceTeleport>().First(e => !e.isEntranceToBuilding && e.entranceId == 0).TeleportPlayer();
                 yield return new WaitForSeconds(0.5f);
+                var outside = p.transform.position;
+                var seenOut = -1f;
+                // seenOut stays -1 if no zombie comes out within 45 s.
+                for (float t = 0; t < 45; t += 0.5f)
+                {
+                    if (all.Any(z => z != null && z.isOutside)) { seenOut = t; break; }
+                    yield return new WaitForSeconds(0.5f);
+                }
+                Plugin.Log.LogInfo($"[zombietest] first zombie outside after {seenOut:F1} s ({all.Count(z => z != null && z.isOutside)} of {all.Count})");
+                var p2p = new NavMeshPath();
+                NavMesh.CalculatePath(rm.GetNavMeshPosition(outside), rm.GetNavMeshPosition(s.shipDoorNode.position), NavMesh.AllAreas, p2p);
+                var st = outside; float budget = 25;
+                // Walks the path corners until 25 m are used up. Legs of 10, 10 and 10 m stop 5 m
+                // along the third leg; a shorter path ends at its last corner, and with no path the
+                // player stays at the door.
+                for (int c = 1; c < p2p.corners.Length && budget > 0; c++)
+                {
+                    var len = Vector3.Distance(p2p.corners[c - 1], p2p.corners[c]);
+                    st = Vector3.MoveTowards(p2p.corners[c - 1], p2p.corners[c], budget);
+                    budget -= len;
+                }
+                p.TeleportPlayer(st);
+                Plugin.Log.LogInfo($"[zombietest] walked {Vector3.Distance(outside, p.transform.position):F1} m off towards the ship");
+                for (float t = 0; t < 12; t += 2f)
+                {
+                    yield return new WaitForSeconds(2f);
+                    foreach (var z in all.Where(z => z != null && z.isOutside))
+                        Plugin.Log.LogInfo($"[zombietest]   {t + 2f:F0} s: zombie {z.NetworkObjectId} {Vector3.Distance(z.transform.position, p.transform.position):F1} m off, " +
+                            $"speed {z.agent.velocity.magnitude:F1}, on navmesh {z.agent.isOnNavMesh}, path {z.agent.pathStatus}, moving to player {z.movingTowardsTargetPlayer}");
+                }
+                // go is the nearest zombie outside, or null; it is also the one watched for following
+                // the player back in.
+                var go = all.Where(z => z != null && z.isOutside).OrderBy(z => Vector3.Distance(z.transform.position, p.transform.position)).FirstOrDefault();
+                if (go != null) { HerobrineScreen.Aim(p, go.eye.position, 1f); yield return null; AutoTest.Shot("18b-zombie-outside"); }
+                Plugin.Log.LogInfo($"[zombietest] 12 s after walking off: outside {all.Count(z => z != null && z.isOutside)}, " +
+                    $"nearest {(go ? Vector3.Distance(go.transform.position, p.transform.position) : -1):F1} m, chasing {all.Count(z => z != null && z.currentBehaviourStateIndex == 1)}");
+                // back inside through the door, then see whether the nearest zombie outside follows
+                inDoor.TeleportPlayer(); yield return new WaitForSeconds(0.5f);
+                Plugin.Log.LogInfo($"[zombietest] back inside: inside factory {p.isInsideFactory}, at {p.transform.position}, dead {p.isPlayerDead}");
+                for (float t = 0; t < 45; t += 0.5f)
+                {
+                    // With no zombie outside, go is null and this waits the full 45 s.
+                    if (go != null && !go.isOutside) { Plugin.Log.LogInfo($"[zombietest] back inside after the player in {t:F1} s"); break; }
+                    yield return new WaitForSeconds(0.5f);
+                }
+                if (p.isPlayerDead) Plugin.Log.LogInfo($"[zombietest] player died: {p.causeOfDeath}");
+                Plugin.Log.LogInfo($"[zombietest] end: inside {all.Count(z => z != null && !z.isOutside)}, outside {all.Count(z => z != null && z.isOutside)}, player health {p.health}");
             }
-            Plugin.Log.LogInfo($"[zombietest] first zombie outside after {seenOut:F1} s ({all.Count(z => z != null && z.isOutside)} of {all.Count})");
-            var p2p = new NavMeshPath();
-            NavMesh.CalculatePath(rm.GetNavMeshPosition(outside), rm.GetNavMeshPosition(s.shipDoorNode.position), NavMesh.AllAreas, p2p);
-            var st = outside; float budget = 25;
-            // Walks the path corners until 25 m are used up. Legs of 10, 10 and 10 m stop 5 m
-            // along the third leg; a shorter path ends at its last corner, and with no path the
-            // player stays at the door.
-            for (int c = 1; c < p2p.corners.Length && budget > 0; c++)
-            {
-                var len = Vector3.Distance(p2p.corners[c - 1], p2p.corners[c]);
-                st = Vector3.MoveTowards(p2p.corners[c - 1], p2p.corners[c], budget);
-                budget -= len;
-            }
-            p.TeleportPlayer(st);
-            Plugin.Log.LogInfo($"[zombietest] walked {Vector3.Distance(outside, p.transform.position):F1} m off towards the ship");
-            for (float t = 0; t < 12; t += 2f)
-            {
-                yield return new WaitForSeconds(2f);
-                foreach (var z in all.Where(z => z != null && z.isOutside))
-                    Plugin.Log.LogInfo($"[zombietest]   {t + 2f:F0} s: zombie {z.NetworkObjectId} {Vector3.Distance(z.transform.position, p.transform.position):F1} m off, " +
-                        $"speed {z.agent.velocity.magnitude:F1}, on navmesh {z.agent.isOnNavMesh}, path {z.agent.pathStatus}, moving to player {z.movingTowardsTargetPlayer}");
-            }
-            // go is the nearest zombie outside, or null; it is also the one watched for following
-            // the player back in.
-            var go = all.Where(z => z != null && z.isOutside).OrderBy(z => Vector3.Distance(z.transform.position, p.transform.position)).FirstOrDefault();
-            if (go != null) { HerobrineScreen.Aim(p, go.eye.position, 1f); yield return null; AutoTest.Shot("18b-zombie-outside"); }
-            Plugin.Log.LogInfo($"[zombietest] 12 s after walking off: outside {all.Count(z => z != null && z.isOutside)}, " +
-                $"nearest {(go ? Vector3.Distance(go.transform.position, p.transform.position) : -1):F1} m, chasing {all.Count(z => z != null && z.currentBehaviourStateIndex == 1)}");
-            // back inside through the door, then see whether the nearest zombie outside follows
-            inDoor.TeleportPlayer(); yield return new WaitForSeconds(0.5f);
-            Plugin.Log.LogInfo($"[zombietest] back inside: inside factory {p.isInsideFactory}, at {p.transform.position}, dead {p.isPlayerDead}");
-            for (float t = 0; t < 45; t += 0.5f)
-            {
-                // With no zombie outside, go is null and this waits the full 45 s.
-                if (go != null && !go.isOutside) { Plugin.Log.LogInfo($"[zombietest] back inside after the player in {t:F1} s"); break; }
-                yield return new WaitForSeconds(0.5f);
-            }
-            if (p.isPlayerDead) Plugin.Log.LogInfo($"[zombietest] player died: {p.causeOfDeath}");
-            Plugin.Log.LogInfo($"[zombietest] end: inside {all.Count(z => z != null && !z.isOutside)}, outside {all.Count(z => z != null && z.isOutside)}, player health {p.health}");
-            // Clearing the flag ends KeepAlive on its next frame.
-            alive = false;
+            // Clearing the flag ends KeepAlive on its next frame, however the run ends.
+            finally { alive = false; }
         }
         static IEnumerator KeepAlive(PlayerControllerB p, System.Func<bool> on) { while (on()) { p.health = 100; yield return null; } }
     }

@@ -242,7 +242,11 @@ namespace MineCompany.Items
             foreach (var (bt, _) in bits)
             {
                 if (bt != null)
+                {
+                    // Each bit's material is its own copy, so it goes with the bit.
+                    UnityEngine.Object.Destroy(bt.GetComponent<MeshRenderer>().sharedMaterial);
                     UnityEngine.Object.Destroy(bt.gameObject);
+                }
             }
         }
     }

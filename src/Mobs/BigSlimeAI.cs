@@ -45,6 +45,7 @@ public class BigSlimeAI : EnemyAI
     private float nextSquish;
     private float lastSent;
     private float hopStart = -1f;   // the model eases in and out over the whole jump, not a beat at each end
+    private float landed = -1f;     // when the last hop ended, for the squash on landing
 
     private static Material skin;
     private static Material jelly;
@@ -349,6 +350,7 @@ public class BigSlimeAI : EnemyAI
             if (hopStart >= 0f && t - hopStart > hopSeconds)
             {
                 hopStart = -1f;
+                landed = t;
                 // Gaps between hops: 0.05–0.15 s while carrying, 0.35–0.7 s while hunting, 1.2–2.5
                 // s while wandering.
                 nextHop = t + (carrying ? Random.Range(0.05f, 0.15f) : currentBehaviourStateIndex == Hunt ? Random.Range(0.35f, 0.7f) : Random.Range(1.2f, 2.5f));
@@ -363,7 +365,7 @@ public class BigSlimeAI : EnemyAI
             // A synced position more than 0.15 m away means the owner has started a hop, so the
             // local animation begins then.
             if (Vector3.Distance(transform.position, serverPosition) > 0.15f && hopStart < 0f) { hopStart = t; HopSound(); }
-            if (hopStart >= 0f && t - hopStart > hopSeconds) { hopStart = -1f; }
+            if (hopStart >= 0f && t - hopStart > hopSeconds) { hopStart = -1f; landed = t; }
         }
         // One continuous move up and back down for the whole jump: eased in and out so it
         // starts and settles gently. The body stretches up in the middle, like a real bounce.
@@ -376,9 +378,9 @@ public class BigSlimeAI : EnemyAI
             // The jump therefore tops out at 1.2 units, or 0.6 while carrying.
             float lift = 4f * p * (1f - p) * (carrying ? 0.6f : 1.2f);
             // Stretch is 1.22 at mid-jump (p = 0.5). Once landed it squashes to 0.8 and recovers
-            // linearly over 1/6 s. When no hop is running, hopStart is -1, so the elapsed term is
-            // huge, the Max clamps to 0 and the stretch rests at exactly 1.
-            float stretch = p < 1f ? 1f + CarryHop * Mathf.Sin(p * Mathf.PI) : 1f - 0.2f * Mathf.Max(0f, 1f - (t - hopStart - hopSeconds) * 6f);
+            // linearly over 1/6 s from the landing; after that the Max clamps to 0 and the stretch
+            // rests at exactly 1.
+            float stretch = p < 1f ? 1f + CarryHop * Mathf.Sin(p * Mathf.PI) : 1f - 0.2f * Mathf.Max(0f, 1f - (t - landed) * 6f);
             Model.localPosition = Vector3.up * lift;
             // Scaling x and z by 1/sqrt(stretch) keeps the volume constant. At stretch 1.22 the
             // sides shrink to about 0.905, and 0.905² × 1.22 ≈ 1.

@@ -16,6 +16,10 @@ namespace MineCompany.Mobs
                 return;
             if (TargetOf(a) != b)
                 Plugin.Log.LogInfo($"Feud: {a.enemyType.enemyName} {a.NetworkObjectId} <-> {b.enemyType.enemyName} {b.NetworkObjectId}");
+            // An old foe of either side lets go of it, so no feud is left one-sided.
+            foreach (EnemyAI e in new[] { a, b })
+                if (foe.TryGetValue(e, out EnemyAI old) && old != null && foe.TryGetValue(old, out EnemyAI back) && back == e)
+                    foe.Remove(old);
             foe[a] = b;
             foe[b] = a;
         }

@@ -50,6 +50,8 @@ namespace MineCompany.Mobs
                         if (NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(owner, out NetworkObject obj))
                             obj.TryGetComponent(out shooter);
                         Spawn(fid, (Kind)k, shooter, from, v);
+                        if (NetworkManager.Singleton.IsServer)
+                            Send(Spawned, fid, w => { w.WriteValueSafe(ref k); w.WriteValueSafe(ref owner); w.WriteValueSafe(ref from); w.WriteValueSafe(ref v); }, sender);
                     }
                     else
                     {
@@ -89,10 +91,11 @@ namespace MineCompany.Mobs
         }
 
         // The shot is spawned here and sent on under the same id: from the host to every
-        // client, from a client to the host.
+        // client, from a client to the host, which passes it on to the other clients. The id
+        // carries the firing machine's client id in its top byte, so two machines' ids never meet.
         internal static void Fire(EnemyAI s, Kind k, Vector3 from, Vector3 v)
         {
-            int fid = ++nextId;
+            int fid = (int)NetworkManager.Singleton.LocalClientId << 24 | ++nextId;
             Spawn(fid, k, s, from, v);
             Send(Spawned, fid, w =>
             {

@@ -47,6 +47,7 @@ public class GhastAI : EnemyAI
     private Vector3 goal;
     private float nextGoal;
     private float nextShot;
+    private float shotAt = -1f;   // when the last fireball left
     private float nextMoan;
     private float bob;
     private int shownState;
@@ -211,6 +212,7 @@ public class GhastAI : EnemyAI
                 // The cooldown is set even if the target is gone, so a lost target still costs a
                 // full cycle.
                 nextShot = Time.time + ShotEvery + UnityEngine.Random.Range(0f, 2f);
+                shotAt = Time.time;
                 if (targetPlayer != null)
                 {
                     /* A bit in front of the mouth, aimed at the middle of whoever it was watching */
@@ -232,9 +234,8 @@ public class GhastAI : EnemyAI
             }
             shownState = currentBehaviourStateIndex;
         }
-        // On the owner the shooting face shows while charging and for 0.6 seconds after the shot;
-        // nextShot minus ShotEvery is the firing time plus the random extra.
-        bool shows = currentBehaviourStateIndex == Attack && (charging >= 0 || Time.time < nextShot - ShotEvery + 0.6f);
+        // On the owner the shooting face shows while charging and for 0.6 seconds after the shot.
+        bool shows = currentBehaviourStateIndex == Attack && (charging >= 0 || Time.time < shotAt + 0.6f);
         // Other clients don't know the charge timing, so they show the shooting face for the whole
         // Attack state.
         if (!IsOwner) shows = currentBehaviourStateIndex == Attack;

@@ -21,6 +21,7 @@ namespace MineCompany.Mobs
         private static Material skin;
         private static Material magma;
         private float hopStart = -1f;
+        private float landed = -1f;   // when the last hop ended, for the squash on landing
         private int shownState = -1;
         /// <summary>
         /// Indexed by size: each entry is built by Make with that size, and Split spawns from the
@@ -286,6 +287,7 @@ namespace MineCompany.Mobs
                 if (hopStart >= 0 && now - hopStart > HopTime)
                 {
                     hopStart = -1;
+                    landed = now;
                     nextHop = now + (hopping ? Random.Range(0.15f, 0.4f) : currentBehaviourStateIndex == Hunt ? Random.Range(0.4f, 0.9f) : Random.Range(1.2f, 2.5f));
                 }
                 // While hunting, speed is 5 + Size, plus 2 for the quick hoppers; while wandering
@@ -299,7 +301,7 @@ namespace MineCompany.Mobs
                 // Non-owners have no hop timer of their own, so they start a hop when the synced
                 // position moves more than 0.15 from where they stand.
                 if (Vector3.Distance(transform.position, serverPosition) > 0.15f && hopStart < 0) { hopStart = now; HopSound(); }
-                if (hopStart >= 0 && now - hopStart > HopTime) hopStart = -1;
+                if (hopStart >= 0 && now - hopStart > HopTime) { hopStart = -1; landed = now; }
             }
             if (Model != null)
             {
@@ -310,7 +312,7 @@ namespace MineCompany.Mobs
                 float height = 4f * t * (1f - t) * (0.6f + 0.35f * Scale);
                 // Stretches up to 1.25 tall mid-air, then lands at 0.8 and recovers to 1 over
                 // about a sixth of a second.
-                float squash = t < 1f ? 1f + 0.25f * Mathf.Sin(t * Mathf.PI) : 1f - 0.2f * Mathf.Max(0f, 1f - (now - hopStart - HopTime) * 6f);
+                float squash = t < 1f ? 1f + 0.25f * Mathf.Sin(t * Mathf.PI) : 1f - 0.2f * Mathf.Max(0f, 1f - (now - landed) * 6f);
                 Model.localPosition = Vector3.up * height;
                 // Width scales by the inverse square root, so height times width times depth stays
                 // 1 and the volume keeps.
@@ -380,6 +382,8 @@ namespace MineCompany.Mobs
             AudioClip a = McSounds.Get(Size > 0 ? "mob/magmacube/big" + Random.Range(1, 5) : "mob/magmacube/small" + Random.Range(1, 6));
             if (a != null) creatureVoice.PlayOneShot(a);
             EnableEnemyMesh(false, false, false);
+            // A cube killed while disguised would leave its block standing.
+            if (disguise != null) disguise.SetActive(false);
         }
         internal static void Init()
         {

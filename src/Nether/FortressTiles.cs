@@ -763,7 +763,7 @@ internal static class FortressTiles
         foreach (int z in new[] { -5, 0, 5 }) Node(t, Voxels.At(0, 0, z));
         Scrap(t, Voxels.At(-3, 0, 0), 2f);
         Scrap(t, Voxels.At(3, 0, 0), 2f);
-        VentAt(t, WallFace(0, 0, -7, Vector3Int.forward), Vector3.forward);
+        VentAt(t, WallFace(3, 0, -7, Vector3Int.forward), Vector3.forward);
 
         v.Build(t);
         return go;

@@ -47,12 +47,15 @@ internal static class McDoor
         // Flips the height axis when the leaf is upside down, so the top half of the door always
         // ends up on top.
         Vector3 normal = axes[h] * Mathf.Sign(Vector3.Dot(t.TransformDirection(axes[h]), Vector3.up));
+        // Depth points the way that keeps width, height and depth a right, up, forward frame, as
+        // in Build; a mirrored frame would wind every quad backwards.
+        Vector3 depth = axes[thin] * Mathf.Sign(Vector3.Dot(Vector3.Cross(axes[wide], normal), axes[thin]));
 
         var go = new GameObject("CrimsonDoor") { layer = leaf.gameObject.layer };
         go.transform.SetParent(t, false);
         // Depth is clamped to at least 0.05 so that a flat leaf still gets a box with visible
         // thickness.
-        Mesh(go, b.center, axes[wide] * b.size[wide], normal * b.size[h], axes[thin] * Mathf.Max(b.size[thin], 0.05f));
+        Mesh(go, b.center, axes[wide] * b.size[wide], normal * b.size[h], depth * Mathf.Max(b.size[thin], 0.05f));
 
         leaf.enabled = false;
         // The generated door is a child of the leaf, so it is skipped here and stays visible.
@@ -95,9 +98,9 @@ internal static class McDoor
             Quad(start + d, -d, h / 2, -nw, tris, 0f, 0.1875f, 0f, 1f);
         }
         // The top cap goes into the top submesh and the bottom cap into the bottom submesh. Both
-        // use only the first 0.1875 of V.
-        Quad(origin + h + d, w, -d, nh, topTris, 0f, 1f, 0f, 0.1875f);
-        Quad(origin, w, d, -nh, bottomTris, 0f, 1f, 0f, 0.1875f);
+        // use only the first 0.1875 of V, and wind outward like the sides.
+        Quad(origin + h, w, d, nh, topTris, 0f, 1f, 0f, 0.1875f);
+        Quad(origin + d, w, -d, -nh, bottomTris, 0f, 1f, 0f, 0.1875f);
 
         var mesh = new Mesh { name = "CrimsonDoor" };
         mesh.SetVertices(v);

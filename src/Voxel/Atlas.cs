@@ -97,6 +97,7 @@ namespace MineCompany.Voxel
                     // keep the chest face upright.
                     px[(15 - y) * Tile + x] = c;
                 }
+            Object.Destroy(full);
             return px;
         }
         static Color32[] Resize(Texture2D t)

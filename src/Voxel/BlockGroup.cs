@@ -387,6 +387,8 @@ namespace MineCompany.Voxel
             mesh.RecalculateTangents();
             mf.sharedMesh = mesh;
             var col = go.GetComponent<MeshCollider>();
+            // A collider mesh of its own from the last rebuild goes before a new one is made.
+            if (col.sharedMesh != null && col.sharedMesh != mesh) Destroy(col.sharedMesh);
             // The collider mesh is cleared first so the physics shape is rebuilt even when the
             // same mesh object is assigned again.
             col.sharedMesh = null;
@@ -451,7 +453,18 @@ namespace MineCompany.Voxel
         /// The entry is removed only if it still points at this object, since Create registers the
         /// new group before the old one is destroyed.
         /// </summary>
-        void OnDestroy() { if (All.TryGetValue(Id, out var g) && g == this) All.Remove(Id); }
+        void OnDestroy()
+        {
+            if (All.TryGetValue(Id, out var g) && g == this) All.Remove(Id);
+            // The chunk meshes were made here, so they go with the group.
+            foreach (var go in chunks.Values)
+                if (go != null)
+                {
+                    var own = go.GetComponent<MeshCollider>().sharedMesh;
+                    if (own != null) Destroy(own);
+                    Destroy(go.GetComponent<MeshFilter>().sharedMesh);
+                }
+        }
 
         /// <summary>
         /// The order here is the order the Corners table and the face texture choice rely on.

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace MineCompany.Voxel
 {
     // A cube of the given size standing on its origin: one quad per face, each textured from
-    // the atlas, with constant tangents.
+    // the atlas, with each face's tangents along its texture.
     public static class BlockModel
     {
         public static Mesh Cube(float size, string top, string bottom, string front, string back, string left, string right)
@@ -13,6 +13,7 @@ namespace MineCompany.Voxel
             var uv = new List<Vector2>();
             var n = new List<Vector3>();
             var t = new List<int>();
+            var tan = new List<Vector4>();
             // Each face centre is offset up by h as well, so the cube spans y from 0 to size and x
             // and z from -h to h.
             float h = size * 0.5f;
@@ -25,7 +26,9 @@ namespace MineCompany.Voxel
                 v.Add(c + u * h + w * h); v.Add(c + u * h - w * h);
                 uv.Add(new(q.x, q.y)); uv.Add(new(q.x, q.w));
                 uv.Add(new(q.z, q.w)); uv.Add(new(q.z, q.y));
-                for (int i = 0; i < 4; i++) n.Add(normal);
+                // The texture's u runs along u and its v along w; the sign makes normal x tangent
+                // point along w.
+                for (int i = 0; i < 4; i++) { n.Add(normal); tan.Add(new Vector4(u.x, u.y, u.z, Vector3.Dot(Vector3.Cross(normal, u), w))); }
                 t.Add(start); t.Add(start + 1); t.Add(start + 2);
                 t.Add(start); t.Add(start + 2); t.Add(start + 3);
             }
@@ -39,11 +42,7 @@ namespace MineCompany.Voxel
             Face(Vector3.down, Vector3.right, Vector3.back, bottom);
             var m = new Mesh { name = "MineCompanyBlock_" + front };
             m.SetVertices(v); m.SetUVs(0, uv); m.SetNormals(n); m.SetTriangles(t, 0);
-            var tan = new Vector4[v.Count];
-            // Every face gets the same tangent, (1,0,0) with sign 1, instead of tangents computed
-            // per face.
-            for (int i = 0; i < tan.Length; i++) tan[i] = new(1f, 0f, 0f, 1f);
-            m.tangents = tan;
+            m.tangents = tan.ToArray();
             m.RecalculateBounds();
             return m;
         }

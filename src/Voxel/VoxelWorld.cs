@@ -44,6 +44,7 @@ namespace MineCompany.Voxel
         private int layer;
         private string surfaceTag;
         private readonly Dictionary<long, GameObject> chunks = new Dictionary<long, GameObject>();
+        private readonly List<Object> copies = new List<Object>();   // trimmed meshes and terrain data made here
         private readonly HashSet<long> dirty = new HashSet<long>();
         // One reusable set of buffers, so rebuilding a chunk does not allocate new ones.
         private readonly List<Vector3> verts = new List<Vector3>();
@@ -366,6 +367,7 @@ namespace MineCompany.Voxel
             var terrain = tc.GetComponent<Terrain>();
             // Works on a copy of the terrain data, so the shared asset is never changed.
             var td = Object.Instantiate(terrain.terrainData);
+            copies.Add(td);
             terrain.terrainData = td;
             tc.terrainData = td;   // the collider keeps pointing at the old data otherwise
 
@@ -408,6 +410,7 @@ namespace MineCompany.Voxel
             // The collider gets an edited copy, so the original mesh asset stays untouched for any
             // other users of it.
             var m = Object.Instantiate(mesh);
+            copies.Add(m);
             m.name = mesh.name + "_trimmed";
             for (int s = 0; s < mesh.subMeshCount; s++)
             {
@@ -751,6 +754,13 @@ namespace MineCompany.Voxel
             mc.sharedMesh = mesh;
         }
 
-        private void OnDestroy() { if (Instance == this) Instance = null; }
+        private void OnDestroy()
+        {
+            if (Instance == this) Instance = null;
+            // The chunk meshes and the copies were made here, so they go with the world.
+            foreach (var go in chunks.Values)
+                if (go != null) Destroy(go.GetComponent<MeshFilter>().sharedMesh);
+            foreach (var c in copies) Destroy(c);
+        }
     }
 }

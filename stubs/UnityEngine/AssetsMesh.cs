@@ -61,7 +61,9 @@ namespace UnityEngine
             set { m_Vertices = Copy((IList<Vector3>)value); RecalculateBounds(); }
         }
 
+        public Vector3[] normals => Copy(m_Normals);
         public Vector4[] tangents { get => Copy(m_Tangents); set => m_Tangents = Copy((IList<Vector4>)value); }
+        public Vector2[] uv => Copy(m_Uv);
 
         // All sub-meshes' indices, one after the other; setting it makes one sub-mesh.
         public int[] triangles

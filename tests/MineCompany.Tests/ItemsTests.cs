@@ -58,6 +58,23 @@ public class ItemsTests
         Assert.Equal((Plugin.TablePosition.x, Plugin.TablePosition.z), (Mathf.Round(local.x * 100) / 100, Mathf.Round(local.z * 100) / 100));
     }
 
+    [Fact] // job 4: the table's block model has each face's tangent along its texture's u and the bitangent along its v,
+           // as a normal map needs
+    public void TableModelTangentsFollowEachFacesTexture()
+    {
+        Host.Boot();
+        var m = Crafting.Table.GetComponentInChildren<MeshFilter>().sharedMesh;
+        var (v, n, uv, t) = (m.vertices, m.normals, m.uv, m.tangents);
+        Assert.Equal(v.Length, t.Length);
+        for (int i = 0; i < v.Length; i += 4)
+        {
+            Vector3 along = new(t[i].x, t[i].y, t[i].z), across = Vector3.Cross(n[i], along) * t[i].w;
+            Assert.Equal(0f, Vector3.Dot(along, n[i]), 3);
+            Assert.True(Vector3.Dot(along, v[i + 3] - v[i]) * (uv[i + 3].x - uv[i].x) > 0, $"face {i / 4}: tangent against u");
+            Assert.True(Vector3.Dot(across, v[i + 1] - v[i]) * (uv[i + 1].y - uv[i].y) > 0, $"face {i / 4}: bitangent against v");
+        }
+    }
+
     [Fact] // job 10 (issue 7): logs become planks, planks sticks, and planks with sticks a wooden pickaxe at the table
     public void LogsCraftIntoAWoodenPickaxe()
     {

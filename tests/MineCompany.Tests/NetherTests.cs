@@ -46,7 +46,8 @@ public class NetherTests
     }
 
     [Fact] // job 21: the fortress is the Nether's interior; every template tile opens its doorways on its own faces,
-           // facing out, with the fortress socket, and DunGen sees one proxy per doorway (the refused ones disabled)
+           // facing out, with the fortress socket, and DunGen sees one proxy per doorway (the refused ones disabled);
+           // no vent hangs in a doorway's passage
     public void FortressTilesOpenDoorwaysOnTheirFaces()
     {
         Host.Land("Nether");
@@ -71,7 +72,42 @@ public class NetherTests
                 var outward = d.transform.localRotation * Vector3.forward;
                 var off = d.transform.localPosition - b.center;
                 Assert.Equal(Vector3.Dot(b.extents, new Vector3(Mathf.Abs(outward.x), Mathf.Abs(outward.y), Mathf.Abs(outward.z))), Vector3.Dot(off, outward), 3);
+                foreach (var vent in tile.GetComponentsInChildren<Transform>(true).Where(x => x.name == "Vent"))
+                {
+                    var rel = tile.transform.InverseTransformPoint(vent.position) - d.transform.localPosition;
+                    var side = Vector3.ProjectOnPlane(rel, outward);
+                    side.y = 0;
+                    Assert.False(Mathf.Abs(Vector3.Dot(rel, outward)) < 2 * NetherWorld.B && side.magnitude < 1.5f * NetherWorld.B, $"{tile.name}: vent in a doorway");
+                }
             }
+        }
+    }
+
+    [Fact] // job 21: a door leaf covered with a crimson door shows every face outward, whichever side of it is thin
+           // and whether it hangs upright or upside down
+    public void CrimsonDoorOverALeafFacesOutward()
+    {
+        Host.Boot();
+        foreach (var (size, turn) in new[] { (new Vector3(1, 2, .1f), 0f), (new Vector3(.1f, 2, 1), 0f), (new Vector3(1, 2, .1f), 180f) })
+        {
+            var leaf = new GameObject("DoorMesh");
+            try
+            {
+                leaf.transform.rotation = Quaternion.Euler(turn, 0, 0);
+                var mesh = new Mesh { vertices = new[] { -size / 2, size / 2 } };
+                mesh.RecalculateBounds();
+                leaf.AddComponent<MeshFilter>().sharedMesh = mesh;
+                Assert.True(McDoor.Over(leaf.AddComponent<MeshRenderer>()));
+                var door = leaf.transform.Find("CrimsonDoor").GetComponent<MeshFilter>().sharedMesh;
+                var v = door.vertices;
+                var tris = door.GetTriangles(0).Concat(door.GetTriangles(1)).ToArray();
+                for (int i = 0; i < tris.Length; i += 3)
+                {
+                    Vector3 a = v[tris[i]], b = v[tris[i + 1]], c = v[tris[i + 2]];
+                    Assert.True(Vector3.Dot(Vector3.Cross(b - a, c - a), (a + b + c) / 3) > 0, $"{size} turned {turn}: a face winds inward");
+                }
+            }
+            finally { Object.Destroy(leaf); }
         }
     }
 
@@ -119,6 +155,40 @@ public class NetherTests
             Assert.True(Vector3.Angle(moved, Me.gameplayCamera.transform.forward) < 1f);
         }
         finally { foreach (var b in Object.FindObjectsOfType<Fireball>()) Object.Destroy(b.gameObject); Object.Destroy(ghast.gameObject); EngineLoop.Frame(); }
+    }
+
+    [Fact] // job 22: a client's shot reaches the host and the other clients, under an id that never meets the host's,
+           // so a knock-back moves the ball that was hit (each machine's counter starts at zero)
+    public void AClientsFireballReachesEveryPeerUnderItsOwnId()
+    {
+        Host.Land("Nether");
+        var nm = Unity.Netcode.NetworkManager.Singleton;
+        var counter = typeof(Fireball).GetField("nextId", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        var ghast = Spawn<GhastAI>(GhastAI.Type, NetherWorld.MainDoor + Vector3.up * 10);
+        try
+        {
+            nm.ConnectClient(1);
+            nm.ConnectClient(2);
+            var from = ghast.transform.position;
+            counter.SetValue(null, 0);
+            Fireball.Fire(ghast, Fireball.Kind.Big, from, Vector3.down * Fireball.BigSpeed);
+            nm.ActAs(1);
+            counter.SetValue(null, 0);
+            Fireball.Fire(ghast, Fireball.Kind.Big, from + Vector3.right * 5, Vector3.down * Fireball.BigSpeed);
+            var balls = Object.FindObjectsOfType<Fireball>();
+            Assert.Equal(6, balls.Length);
+            Assert.True(((IHittable)balls.First(b => b.transform.position.x < from.x + 1)).Hit(1, Vector3.up, Me));
+            Assert.Equal(3, balls.Count(b => Mathf.Abs(b.transform.position.x - from.x - 5) < .01f));
+        }
+        finally
+        {
+            nm.ActAs(0);
+            nm.DisconnectClient(1);
+            nm.DisconnectClient(2);
+            foreach (var b in Object.FindObjectsOfType<Fireball>()) Object.Destroy(b.gameObject);
+            Object.Destroy(ghast.gameObject);
+            EngineLoop.Frame();
+        }
     }
 
     [Fact] // job 22: a wither skeleton's hit withers (damage each second until it wears off); killed, it drops its skull

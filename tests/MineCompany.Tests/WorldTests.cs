@@ -166,6 +166,27 @@ public class WorldTests
         }
     }
 
+    [Fact] // job 8: a chunk with a torch beside solid blocks collides on a mesh of the solid part alone, one at a time:
+           // each rebuild frees the last one
+    public void ATorchChunkKeepsOneColliderMesh()
+    {
+        Host.Boot();
+        var g = Wall(990028, 3f, (Vector3Int.zero, Block.Stone), (Vector3Int.up, Block.Torch));
+        try
+        {
+            EngineLoop.Frame();
+            var col = g.GetComponentInChildren<MeshCollider>();
+            var first = col.sharedMesh;
+            Assert.True(first.vertexCount < col.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            g.Set(Vector3Int.right, Block.Stone);
+            EngineLoop.Frame();
+            EngineLoop.Frame();
+            Assert.NotSame(first, col.sharedMesh);
+            Assert.True(first == null);
+        }
+        finally { Object.Destroy(g.gameObject); }
+    }
+
     [Fact] // job 9: walking into a block raises the step offset and climbs it; the camera trails and eases back
     public void SteppingUpOntoBlocks()
     {
