@@ -173,7 +173,7 @@ public class BlazeAI : EnemyAI
                 // Up to 3 degrees of pitch and 4 degrees of yaw jitter spread the burst, so the
                 // shots don't all land on one point.
                 to = Quaternion.Euler(Random.Range(-3f, 3f), Random.Range(-4f, 4f), 0f) * to;
-                Fireball.Fire(this, Fireball.Kind.Small, from, to.normalized * 16f);
+                Fireball.Fire(this, Fireball.Kind.Small, from, to.normalized * Fireball.SmallSpeed);
             }
         }
         if (IsOwner && targetPlayer != null)

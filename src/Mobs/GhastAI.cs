@@ -218,7 +218,7 @@ public class GhastAI : EnemyAI
                     /* A bit in front of the mouth, aimed at the middle of whoever it was watching */
                     Vector3 from = eye.position + transform.forward * 2.6f;
                     Vector3 at = targetPlayer.transform.position + Vector3.up * 1f;
-                    Fireball.Fire(this, Fireball.Kind.Big, from, (at - from).normalized * 13f);
+                    Fireball.Fire(this, Fireball.Kind.Big, from, (at - from).normalized * Fireball.BigSpeed);
                 }
             }
         }

@@ -234,7 +234,7 @@ public class SkeletonAI : EnemyAI, IVisibleThreat
         // Lead: the target moves half its clamped velocity times flight time t, plus a rise of
         // 0.5*6*t*t against drop. At 12 m, t = 0.5 s, so a 6 m/s runner gets 1.5 m of lead and the
         // aim rises 0.75 m.
-        var lead = aimAt + Vector3.ClampMagnitude(estV, 6f) * t * 0.5f + Vector3.up * (0.5f * 6f * t * t);
+        var lead = aimAt + Vector3.ClampMagnitude(estV, 6f) * t * 0.5f + Vector3.up * (0.5f * Arrow.Gravity * t * t);
         // Random spread of up to 2 degrees pitch and 2.5 degrees yaw, applied after the lead, so
         // even a standing target is not hit every time.
         var dir = (Quaternion.Euler(Random.Range(-2f, 2f), Random.Range(-2.5f, 2.5f), 0f) * (lead - from).normalized);

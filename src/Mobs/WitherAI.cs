@@ -255,7 +255,7 @@ public class WitherAI : EnemyAI
         // About one shot in eight is the blue skull, at 7 instead of 15.
         var skull = Random.value < 0.12f;  // the occasional slow blue one
         var from = head.position + head.forward * 0.6f + Vector3.up * 0.4f;
-        Fireball.Fire(this, skull ? Fireball.Kind.BlueSkull : Fireball.Kind.WitherSkull, from, (AimAt(at) - from).normalized * (skull ? 7f : 15f));
+        Fireball.Fire(this, skull ? Fireball.Kind.BlueSkull : Fireball.Kind.WitherSkull, from, (AimAt(at) - from).normalized * (skull ? Fireball.BlueSpeed : Fireball.SkullSpeed));
     }
 
     public override void Update()
