@@ -268,7 +268,7 @@ public class EndermanAI : EnemyAI
         // Applied here directly. Send skips client 0, so this call is the only way the host runs
         // it.
         OnGrab(item);
-        Send(0, self, item, default);
+        Send(GrabOp, self, item, default);
         Plugin.Log.LogInfo($"Enderman {NetworkObjectId}: took {g.itemProperties.itemName} at {g.transform.position}");
     }
 
@@ -283,7 +283,7 @@ public class EndermanAI : EnemyAI
         ulong self = NetworkObjectId, item = Held.NetworkObjectId;
         Plugin.Log.LogInfo($"Enderman {NetworkObjectId}: dropped {Held.itemProperties.itemName} at {to}");
         OnDrop(to);
-        Send(1, self, item, to);
+        Send(DropOp, self, item, to);
         nextSteal = Time.time + UnityEngine.Random.Range(25f, 45); // a long wander before the next item
     }
 
