@@ -89,7 +89,7 @@ public class PiglinAI : ZombieAI
     {
         // State indices 1 and 2 are the angry states; the arm pose depends on this order of
         // states.
-        bool angry = currentBehaviourStateIndex == 1 || currentBehaviourStateIndex == 2; // Searching or chasing
+        bool angry = currentBehaviourStateIndex == Chase || currentBehaviourStateIndex == Warn; // Searching or chasing
         // The sword arm swings up high while angry, and with the stride otherwise
         ArmR.localRotation = Quaternion.Euler(angry ? -70f + Mathf.Sin(Time.time * 9f) * 25f : -legSwing, 0f, 0f);
         ArmL.localRotation = Quaternion.Euler(legSwing, 0f, 0f);
