@@ -66,7 +66,7 @@ public class EndermanAI : EnemyAI
 
         // Borrows the output mixer group of the first enemy prefab, across all levels, that has
         // one. If none is found, both sources get null and play without a group.
-        var sfxMixer = System.Linq.Enumerable.Select<SpawnableEnemyWithRarity, EnemyAI>(System.Linq.Enumerable.SelectMany(StartOfRound.Instance.levels, l => l.Enemies), e => e.enemyType?.enemyPrefab?.GetComponent<EnemyAI>()).FirstOrDefault(e => e != null && e.creatureSFX != null && e.creatureSFX.outputAudioMixerGroup != null)?.creatureSFX.outputAudioMixerGroup;
+        var sfxMixer = StartOfRound.Instance.levels.SelectMany(l => l.Enemies).Select(e => e.enemyType?.enemyPrefab?.GetComponent<EnemyAI>()).FirstOrDefault(e => e != null && e.creatureSFX != null && e.creatureSFX.outputAudioMixerGroup != null)?.creatureSFX.outputAudioMixerGroup;
         foreach (var s in new AudioSource[] { creatureSFX, creatureVoice })
         { s.outputAudioMixerGroup = sfxMixer; }
         // Randomised per spawn so several endermen don't idle or blink in step.
@@ -142,7 +142,7 @@ public class EndermanAI : EnemyAI
             nextSteal = Time.time + UnityEngine.Random.Range(20f, 40);
             // The nearest Stealable item within 15 m. Null if there is none, and then he goes on
             // roaming.
-            going = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(System.Linq.Enumerable.Where(UnityEngine.Object.FindObjectsOfType<GrabbableObject>(), Stealable), g => Vector3.Distance(g.transform.position, transform.position) < 15), g => Vector3.Distance(g.transform.position, transform.position)));
+            going = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(Stealable).Where(g => Vector3.Distance(g.transform.position, transform.position) < 15).OrderBy(g => Vector3.Distance(g.transform.position, transform.position)).FirstOrDefault();
             if (going != null)
             {
                 // Searching would override the destination set toward the item, so the search
@@ -208,7 +208,7 @@ public class EndermanAI : EnemyAI
     /// a random AI node at least min away
     Vector3 FarSpot(float min)
     {
-        var nodes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(allAINodes, n => n != null && Vector3.Distance(n.transform.position, transform.position) > min));
+        var nodes = allAINodes.Where(n => n != null && Vector3.Distance(n.transform.position, transform.position) > min).ToList();
         // With no node far enough away, he stays where he is.
         if (nodes.Count == 0) return transform.position;
         return RoundManager.Instance.GetNavMeshPosition(nodes[UnityEngine.Random.Range(0, nodes.Count)].transform.position, default, 3f);
@@ -364,7 +364,7 @@ public class EndermanAI : EnemyAI
         var m = NetworkManager.Singleton;
         // Client id 0 is the server's own id in Netcode, so it is skipped. With no remote clients,
         // nothing is sent.
-        var to = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(m.ConnectedClientsIds, c => c != 0));
+        var to = m.ConnectedClientsIds.Where(c => c != NetworkManager.ServerClientId).ToList();
         if (to.Count == 0) return;
         // 48 bytes covers the payload: 1 + 8 + 8 + 12 = 29.
         using var w = new FastBufferWriter(48, Allocator.Temp);

@@ -1,3 +1,4 @@
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -79,7 +80,7 @@ public class WitherSkeletonAI : ZombieAI
                     SetDestinationToPosition(heardAt, checkForPath: false);
                     // Reaching the noise is not enough: a player must be both near the noise and
                     // within 6 m of the skeleton to be attacked.
-                    var at = System.Linq.Enumerable.FirstOrDefault(StartOfRound.Instance.allPlayerScripts,
+                    var at = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(
                         p => PlayerIsTargetable(p, false, false, true) && Vector3.Distance(p.transform.position, heardAt) < TouchRange
                                                    && Vector3.Distance(p.transform.position, transform.position) < 6f);
                     if (at != null) { Hunt(at); break; }
