@@ -153,9 +153,8 @@ public class Arrow : MonoBehaviour
     void Update()
     {
         if (stuck >= 0f) { if (Time.time - stuck > 10f) Destroy(gameObject); return; }
-        // The lifetime limit reuses Gravity, so an unstuck arrow lasts six seconds; changing
-        // Gravity also changes how long arrows live.
-        if (Time.time - born > Gravity) { Destroy(gameObject); return; }
+        // An arrow that has not stuck lasts six seconds.
+        if (Time.time - born > 6f) { Destroy(gameObject); return; }
         var dt = Time.deltaTime;
         var pos = transform.position;
         // The step uses the velocity from before gravity is applied this frame, so the sweep

@@ -380,7 +380,7 @@ public class BigSlimeAI : EnemyAI
             // Stretch is 1.22 at mid-jump (p = 0.5). Once landed it squashes to 0.8 and recovers
             // linearly over 1/6 s from the landing; after that the Max clamps to 0 and the stretch
             // rests at exactly 1.
-            float stretch = p < 1f ? 1f + CarryHop * Mathf.Sin(p * Mathf.PI) : 1f - 0.2f * Mathf.Max(0f, 1f - (t - landed) * 6f);
+            float stretch = p < 1f ? 1f + 0.22f * Mathf.Sin(p * Mathf.PI) : 1f - 0.2f * Mathf.Max(0f, 1f - (t - landed) * 6f);
             Model.localPosition = Vector3.up * lift;
             // Scaling x and z by 1/sqrt(stretch) keeps the volume constant. At stretch 1.22 the
             // sides shrink to about 0.905, and 0.905² × 1.22 ≈ 1.

@@ -70,7 +70,7 @@ public class EndermanAI : EnemyAI
         foreach (var s in new AudioSource[] { creatureSFX, creatureVoice })
         { s.outputAudioMixerGroup = sfxMixer; }
         // Randomised per spawn so several endermen don't idle or blink in step.
-        nextSay = Time.time + UnityEngine.Random.Range(3f, 10); nextBlink = Time.time + UnityEngine.Random.Range(12f, CalmAfter);
+        nextSay = Time.time + UnityEngine.Random.Range(3f, 10); nextBlink = Time.time + UnityEngine.Random.Range(12f, 30);
         nextSteal = Time.time + UnityEngine.Random.Range(10f, 25);
         lastSeenAt = transform.position;
         agent.speed = 2.5f;
@@ -426,9 +426,9 @@ public class EndermanAI : EnemyAI
         // A blink moves him metres in one frame, so speed is capped at 10.
         float speed = Mathf.Min(s.magnitude, 10);                   // blink jump must not read as a huge stride
         legPhase += Time.deltaTime * speed * 1.6f;
-        // CalmAfter (30) doubles as the swing in degrees. Full swing is reached at 2 m/s. At 1 m/s
+        // The swing is ±30°. Full swing is reached at 2 m/s. At 1 m/s
         // it is ±15°.
-        float swing = Mathf.Sin(legPhase) * CalmAfter * Mathf.Clamp01(speed / 2);
+        float swing = Mathf.Sin(legPhase) * 30f * Mathf.Clamp01(speed / 2);
         LegR.localRotation = Quaternion.Euler(swing, 0, 0);
         LegL.localRotation = Quaternion.Euler(-swing, 0, 0);
         bool use = Held != null;

@@ -462,8 +462,7 @@ namespace MineCompany.Mobs
             sn.requiresLineOfSight = true;
             sn.creatureScanID = -1;
             ai.creatureSFX = CreeperAI.Audio(prefab, 25f);
-            // The voice's range is HideFor, which is 20.
-            ai.creatureVoice = CreeperAI.Audio(prefab, HideFor);
+            ai.creatureVoice = CreeperAI.Audio(prefab, 20f);
             ai.enemyBehaviourStates = new[] { "Wander", "Hunt", "Dormant", "Hide" }
                 .Select(n => new EnemyBehaviourState { name = n, parameterString = "" }).ToArray();
             // HP halves with each size down: the big one gets MagmaCubeHP, the middle a half and

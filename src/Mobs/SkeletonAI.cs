@@ -448,8 +448,8 @@ public class SkeletonAI : EnemyAI, IVisibleThreat
         props.requiresLineOfSight = true;
         props.creatureScanID = -1;
 
-        ai.creatureSFX = CreeperAI.Audio(go, FarRange);
-        ai.creatureVoice = CreeperAI.Audio(go, SightRange);
+        ai.creatureSFX = CreeperAI.Audio(go, 15f);
+        ai.creatureVoice = CreeperAI.Audio(go, 25f);
         ai.enemyBehaviourStates = new[] { "Roam", "Fight" }
             .Select(n => new EnemyBehaviourState { name = n, parameterString = "" }).ToArray();
         ai.enemyHP = Plugin.SkeletonHP;

@@ -332,8 +332,8 @@ namespace MineCompany.Mobs
         }
         protected virtual void Arms(float legSwing)
         {
-            // This wobble uses DoorReach as its frequency: 1.6 rad/s, about a 4 s period, of ±4°.
-            float wobble = Mathf.Sin(Time.time * DoorReach) * 4f;
+            // The wobble runs at 1.6 rad/s, about a 4 s period, of ±4°.
+            float wobble = Mathf.Sin(Time.time * 1.6f) * 4f;
             ArmR.localRotation = Quaternion.Euler(-90f + wobble, 0, 0);
             ArmL.localRotation = Quaternion.Euler(-90f - wobble, 0, 0);
         }
