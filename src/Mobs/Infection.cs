@@ -4,7 +4,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using Vector3 = UnityEngine.Vector3;
 
 namespace MineCompany.Mobs;
 

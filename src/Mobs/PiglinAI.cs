@@ -5,7 +5,6 @@ using MineCompany.Items;
 using MineCompany.Nether;
 using UnityEngine;
 using UnityEngine.AI;
-using Def = MineCompany.Items.Def;
 
 namespace MineCompany.Mobs;
 

@@ -5,7 +5,6 @@ using LethalLib.Modules;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Audio;
-using Levels = LethalLib.Modules.Levels;
 
 namespace MineCompany.Mobs;
 

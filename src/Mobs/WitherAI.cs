@@ -4,7 +4,6 @@ using GameNetcodeStuff;
 using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace MineCompany.Mobs;
 
