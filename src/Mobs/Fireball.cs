@@ -179,7 +179,7 @@ namespace MineCompany.Mobs
             {
                 AudioClip s2 = McSounds.Get(skulled ? "mob/wither/shoot" : "mob/ghast/fireball4");
                 if (s2 != null)
-                    s.creatureSFX.PlayOneShot(s2, k == Kind.Big | skulled ? 1f : 0.5f);
+                    s.creatureSFX.PlayOneShot(s2, k == Kind.Big || skulled ? 1f : 0.5f);
             }
         }
 

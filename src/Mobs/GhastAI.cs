@@ -363,7 +363,7 @@ public class GhastAI : EnemyAI
         script.creatureVoice = CreeperAI.Audio(prefab, 90);
 
         // The indices of these names must match Drift (0) and Attack (1).
-        script.enemyBehaviourStates = new[] { new[] { "Drift", "Attack" }.Select(n => new EnemyBehaviourState { name = n, parameterString = "" }).ToArray() }[0];
+        script.enemyBehaviourStates = new[] { "Drift", "Attack" }.Select(n => new EnemyBehaviourState { name = n, parameterString = "" }).ToArray();
         script.enemyHP = Plugin.GhastHP;
         script.AIIntervalTime = 0.3f;
         script.syncMovementSpeed = 0.2f;

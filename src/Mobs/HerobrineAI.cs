@@ -85,8 +85,7 @@ namespace MineCompany.Mobs
         {
             // Target is whoever owns the enemy. While the server owns it, this resolves to the
             // host player.
-            var p = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(q => q.isPlayerControlled && q.actualClientId == OwnerClientId);
-            return p;
+            return StartOfRound.Instance.allPlayerScripts.FirstOrDefault(q => q.isPlayerControlled && q.actualClientId == OwnerClientId);
         }
         public override void DoAIInterval()
         {

@@ -159,7 +159,7 @@ namespace MineCompany.Mobs
                 .FirstOrDefault(t => t != null && t.Bounds.Contains(transform.position));
             // Edge in whole blocks: 1 for size 2, while the smaller sizes round to 0 or 1.
             int w = Mathf.RoundToInt(8f * Scale / 16f);
-            Vector3 pos = transform.position + Vector3.up * (float)w * b / 2f;
+            Vector3 pos = transform.position + Vector3.up * w * b / 2f;
             Quaternion rot = Quaternion.identity;
             if (tile != null)
             {
@@ -168,7 +168,7 @@ namespace MineCompany.Mobs
                 // half-block offsets; with an odd width it snaps to block centres.
                 float Snap(float v) => w % 2 == 0 ? Mathf.Round(v - 0.5f) + 0.5f : Mathf.Round(v);
                 pos = tile.transform.TransformPoint(new Vector3(Snap(local.x), Mathf.Round(local.y), Snap(local.z)) * b)
-                    + Vector3.up * (float)w * b / 2f;
+                    + Vector3.up * w * b / 2f;
                 // Takes the tile's rotation so the grid lines match a tile that is turned.
                 rot = tile.transform.rotation;
             }

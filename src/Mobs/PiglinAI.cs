@@ -72,9 +72,9 @@ public class PiglinAI : ZombieAI
 
         var tip = new GameObject("Sword");
         tip.transform.SetParent(ArmR, false);
-        float px = Plugin.BlockSize / 16f, da = 5.76f;
+        float px = Plugin.BlockSize / 16f;
         // The offset is given in model pixels and scaled to world units by px.
-        tip.transform.localPosition = new Vector3(2f, -9.5f, da) * px;
+        tip.transform.localPosition = new Vector3(2f, -9.5f, 5.76f) * px;
         // The sword laid along the hand, tilted 10 degrees about x
         Vector3 fwd = new Vector3(1f, 1f, 0f).normalized, up = new Vector3(-1f, 1f, 0f).normalized;
         // Inverting the look rotation turns the item's diagonal (1,1,0) onto the hand's forward
