@@ -91,8 +91,8 @@ public class BlazeAI : EnemyAI
         // While Feuds.Fight returns true it takes over the whole interval, so the blaze neither
         // hunts nor roams.
         if (Feuds.Fight(this, Hover, 1f, 1)) { base.DoAIInterval(); return; }
-        var strong = Seen();
-        if (strong != null) { targetPlayer = strong; lastSeen = Time.time; }
+        var seen = Seen();
+        if (seen != null) { targetPlayer = seen; lastSeen = Time.time; }
         // It keeps the hunt for a few seconds after losing sight of its target.
         if (targetPlayer != null && (Time.time - lastSeen > 6f
             || !PlayerIsTargetable(targetPlayer, false, false, true))) targetPlayer = null;
@@ -109,18 +109,18 @@ public class BlazeAI : EnemyAI
             if (currentBehaviourStateIndex != Fight) SwitchToBehaviourState(Fight);
             if (currentSearch.inProgress) StopSearch(currentSearch);
             agent.speed = 4f;
-            var toMob = targetPlayer.transform.position - transform.position; toMob.y = 0;
-            float dist = toMob.magnitude;
+            var toTarget = targetPlayer.transform.position - transform.position; toTarget.y = 0;
+            float dist = toTarget.magnitude;
             // With the target out of sight or beyond 14 it closes in. Under 8 it backs off 4
             // units, snapped to the navmesh. In between it holds its ground.
-            if (strong == null || dist > FarRange) SetDestinationToPosition(targetPlayer.transform.position);
+            if (seen == null || dist > FarRange) SetDestinationToPosition(targetPlayer.transform.position);
             else if (dist < NearRange)
                 SetDestinationToPosition(RoundManager.Instance.GetNavMeshPosition(
-                    transform.position - toMob.normalized * 4f));
+                    transform.position - toTarget.normalized * 4f));
             else SetDestinationToPosition(transform.position);
             // A burst starts only when the previous one has run out (shotsLeft == 0) and the
             // target is in sight right now. A remembered target alone never sets one off.
-            if (strong != null && Time.time > nextBurst && shotsLeft == 0)
+            if (seen != null && Time.time > nextBurst && shotsLeft == 0)
             {
                 shotsLeft = 3; nextShot = Time.time;
                 // The next burst is 4 to 5.5 seconds away, counted from when this one starts.
@@ -257,9 +257,9 @@ public class BlazeAI : EnemyAI
         var model = new GameObject("Model").transform;
         model.SetParent(prefab.transform, false);
         // Head and rods, built in block pixels.
-        var legs = new CreeperMesh(S, 32);
-        legs.Box(new Vector3(-4, 0, -4), new Vector3(8, 8, 8), 0, 0);
-        blaze.Head = CreeperAI.Part(model, "Head", legs.Mesh("BlazeHead"));
+        var head = new CreeperMesh(S, 32);
+        head.Box(new Vector3(-4, 0, -4), new Vector3(8, 8, 8), 0, 0);
+        blaze.Head = CreeperAI.Part(model, "Head", head.Mesh("BlazeHead"));
         var rods = new CreeperMesh(S, 32);
         rods.Box(new Vector3(-1, 0, -1), new Vector3(2, 8, 2), 0, 16);
         var rodMesh = rods.Mesh("BlazeRod");

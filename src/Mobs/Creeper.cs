@@ -179,9 +179,9 @@ public class CreeperAI : EnemyAI
 
             case Fuse:
                 // Walk away and the fuse goes out.
-                var fleeing = Feuds.TargetOf(this);
+                var foe = Feuds.TargetOf(this);
                 // With the target gone, dead or out of range there is nobody to detonate on, so stand down.
-                bool gone = (fleeing != null ? Vector3.Distance(transform.position, fleeing.transform.position) > CancelRange
+                bool gone = (foe != null ? Vector3.Distance(transform.position, foe.transform.position) > CancelRange
                              : targetPlayer == null || targetPlayer.isPlayerDead || Vector3.Distance(transform.position, targetPlayer.transform.position) > CancelRange);
                 if (gone)
                 { SwitchToBehaviourState(Stalk); break; }

@@ -105,9 +105,9 @@ public class EndermanAI : EnemyAI
         var today = TimeOfDay.Instance;           // outside in daylight he vanishes
         // He only vanishes outside, out of the Nether, with no eclipse, and while the normalised
         // time of day is still below HerobrineDarkFrom. Inside he never vanishes.
-        bool deep = isOutside && !NetherLevel.IsNether && today != null && today.currentLevelWeather != LevelWeatherType.Eclipsed
+        bool daylight = isOutside && !NetherLevel.IsNether && today != null && today.currentLevelWeather != LevelWeatherType.Eclipsed
             && today.normalizedTimeOfDay < Plugin.HerobrineDarkFrom;
-        if (deep)
+        if (daylight)
         {
             Plugin.Log.LogInfo($"Enderman {NetworkObjectId}: daylight, gone");
             Puff(transform.position);

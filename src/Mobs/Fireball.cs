@@ -177,9 +177,9 @@ namespace MineCompany.Mobs
                 Plugin.Log.LogInfo($"Fireball {fid} ({k}) flying from {from}");
             if (s != null)
             {
-                AudioClip s2 = McSounds.Get(skulled ? "mob/wither/shoot" : "mob/ghast/fireball4");
-                if (s2 != null)
-                    s.creatureSFX.PlayOneShot(s2, k == Kind.Big || skulled ? 1f : 0.5f);
+                AudioClip clip = McSounds.Get(skulled ? "mob/wither/shoot" : "mob/ghast/fireball4");
+                if (clip != null)
+                    s.creatureSFX.PlayOneShot(clip, k == Kind.Big || skulled ? 1f : 0.5f);
             }
         }
 

@@ -167,9 +167,9 @@ public class WitherAI : EnemyAI
             return;
         }
 
-        var refresh = Targets().ToList();
+        var targets = Targets().ToList();
         // the nearest target, people preferred
-        target = refresh.OrderBy(x => Vector3.Distance(x.Item2, transform.position) * (x.Item1.GetComponent<PlayerControllerB>() != null ? 0.8f : 1f))
+        target = targets.OrderBy(x => Vector3.Distance(x.Item2, transform.position) * (x.Item1.GetComponent<PlayerControllerB>() != null ? 0.8f : 1f))
             .Select(x => x.Item1).FirstOrDefault();
         targetPlayer = target != null ? target.GetComponent<PlayerControllerB>() : null;
 
