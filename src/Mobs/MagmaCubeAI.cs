@@ -419,11 +419,11 @@ namespace MineCompany.Mobs
             CreeperMesh m = new CreeperMesh(block, 32);
             for (int row = 0; row < 8; row++)
             {
-                int top = 0, bottom = row;
+                int u = 0, v = row;
                 // Rows 2 and 3 take their strip from different spots in the skin texture.
-                if (row == 2) { top = 24; bottom = 10; }
-                else if (row == 3) { top = 24; bottom = 19; }
-                m.Box(new Vector3(-4, 7 - row, -4), new Vector3(8, 1, 8), top, bottom);
+                if (row == 2) { u = 24; v = 10; }
+                else if (row == 3) { u = 24; v = 19; }
+                m.Box(new Vector3(-4, 7 - row, -4), new Vector3(8, 1, 8), u, v);
             }
             m.Box(new Vector3(-2, 2, -2), new Vector3(4, 4, 4), 0, 16);
             CreeperAI.Part(model, "Cube", m.Mesh("MagmaCube"), Vector3.zero);

@@ -70,18 +70,18 @@ public class PiglinAI : ZombieAI
             swordSkin.SetTexture("_MainTex", tex);
         }
 
-        var tip = new GameObject("Sword");
-        tip.transform.SetParent(ArmR, false);
+        var sword = new GameObject("Sword");
+        sword.transform.SetParent(ArmR, false);
         float px = Plugin.BlockSize / 16f;
         // The offset is given in model pixels and scaled to world units by px.
-        tip.transform.localPosition = new Vector3(2f, -9.5f, 5.76f) * px;
+        sword.transform.localPosition = new Vector3(2f, -9.5f, 5.76f) * px;
         // The sword laid along the hand, tilted 10 degrees about x
         Vector3 fwd = new Vector3(1f, 1f, 0f).normalized, up = new Vector3(-1f, 1f, 0f).normalized;
         // Inverting the look rotation turns the item's diagonal (1,1,0) onto the hand's forward
         // axis before the tilt.
-        tip.transform.localRotation = Quaternion.Euler(-10f, 0f, 0f) * Quaternion.Inverse(Quaternion.LookRotation(fwd, up));
-        tip.AddComponent<MeshFilter>().sharedMesh = swordMesh;
-        tip.AddComponent<MeshRenderer>().sharedMaterial = swordSkin;
+        sword.transform.localRotation = Quaternion.Euler(-10f, 0f, 0f) * Quaternion.Inverse(Quaternion.LookRotation(fwd, up));
+        sword.AddComponent<MeshFilter>().sharedMesh = swordMesh;
+        sword.AddComponent<MeshRenderer>().sharedMaterial = swordSkin;
     }
 
     protected override void Arms(float legSwing)

@@ -195,7 +195,7 @@ public class SilverfishAI : EnemyAI
         SilverfishAI mold = agent.gameObject.AddComponent<SilverfishAI>();
         // The body: seven segments down the long axis, each width, height and length in pixels, with its place on the sheet
         int[,] rows = { { 3, 2, 2 }, { 4, 3, 2 }, { 6, 4, 3 }, { 3, 3, 3 }, { 2, 2, 3 }, { 2, 1, 2 }, { 1, 1, 2 } };
-        int[,] tops = { { 0, 0 }, { 0, 4 }, { 0, 9 }, { 0, 16 }, { 0, 22 }, { 11, 0 }, { 13, 4 } };
+        int[,] uvs = { { 0, 0 }, { 0, 4 }, { 0, 9 }, { 0, 16 }, { 0, 22 }, { 11, 0 }, { 13, 4 } };
         Transform model = new GameObject("Model").transform;
         model.SetParent(mold.transform, false);
         float[] zs = new float[7];
@@ -210,8 +210,8 @@ public class SilverfishAI : EnemyAI
         for (int i = 0; i < 7; i++)
         {
             var m = new CreeperMesh(px, 32); // The silverfish sheet is 32 pixels wide
-            float wt = rows[i, 0], wd = rows[i, 1], wh = rows[i, 2];
-            m.Box(new Vector3(-wt / 2, 0, -wh / 2), new Vector3(wt, wd, wh), tops[i, 0], tops[i, 1]);
+            float width = rows[i, 0], height = rows[i, 1], length = rows[i, 2];
+            m.Box(new Vector3(-width / 2, 0, -length / 2), new Vector3(width, height, length), uvs[i, 0], uvs[i, 1]);
             parts.Add(CreeperAI.Part(model, "Segment", m.Mesh("SilverfishSegment"), new Vector3(0, 0, -(zs[i] - mid)) * px));
         }
         mold.Segments = parts.ToArray();
