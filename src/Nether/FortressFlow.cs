@@ -92,7 +92,7 @@ internal static class FortressFlow
         Extended.DungeonName = "Nether Fortress";
         Extended.LevelMatchingProperties = LevelMatchingProperties.Create(Extended);
         // The weight 300 is the same value OnlyOnTheNether gives the flow.
-        Extended.LevelMatchingProperties.planetNames.Add(new("66 Nether", 300));
+        Extended.LevelMatchingProperties.planetNames.Add(new(NetherLevel.Planet, 300));
         return Extended;
     }
 

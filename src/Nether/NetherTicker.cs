@@ -18,7 +18,7 @@ internal class NetherTicker : MonoBehaviour
         // low columns allow pool burning.
         bool burn = o.x < 0
             ? p.transform.position.y < NetherWorld.LavaY
-            : NetherWorld.H[o.x, o.y] < 9 && p.transform.position.y < NetherWorld.LavaY + 0.2f;
+            : NetherWorld.H[o.x, o.y] < NetherWorld.Lava && p.transform.position.y < NetherWorld.LavaY + 0.2f;
         // Lava falls burn anywhere below their source height in that column.
         if (!burn && o.x >= 0 && NetherWorld.Falls.TryGetValue(o, out int r))
             burn = p.transform.position.y < NetherWorld.World(0, r, 0).y;

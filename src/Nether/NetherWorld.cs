@@ -57,7 +57,7 @@ internal static class NetherWorld
     {
         // This runs as a prefix on every scene load and acts only on the Nether scene. Generate
         // must run before any build step, because they all read H, Top and Glow.
-        if (scene.name != "MineCompanyNether") return;
+        if (scene.name != NetherLevel.SceneName) return;
         var t0 = Time.realtimeSinceStartup;
         Root = new GameObject("Environment");
         SceneManager.MoveGameObjectToScene(Root, scene);

@@ -154,7 +154,7 @@ namespace MineCompany.Nether
 
         static void Fortress(Vector2Int c)
         {
-            const int floor = 17, half = 5, height = 7, roof = floor + height;
+            const int floor = Plateau, half = 5, height = 7, roof = floor + height;
             for (int dx = -half; dx <= half; dx++)
                 for (int dz = -half; dz <= half; dz++)
                 {
@@ -255,7 +255,7 @@ namespace MineCompany.Nether
                 {
                     // Runs after the fungi so columns their stems took get no ground plants;
                     // roughly 7% roots and 2% small fungi.
-                    if (Top[i, j] != 3 || H[i, j] <= 9 || taken.Contains(new Vector2Int(i, j)) || Protected(i, j)) continue;
+                    if (Top[i, j] != 3 || H[i, j] <= Lava || taken.Contains(new Vector2Int(i, j)) || Protected(i, j)) continue;
                     int roll = rng.Next(100);
                     if (roll < 7) plants.Add((new Vector3Int(i, H[i, j], j), "crimson_roots"));
                     else if (roll < 9) plants.Add((new Vector3Int(i, H[i, j], j), "crimson_fungus"));
@@ -314,7 +314,7 @@ namespace MineCompany.Nether
             for (int t = 0; t < 600 && pillars < 46; t++)
             {
                 int i = rng.Next(8, S - 8), j = rng.Next(8, S - 8);
-                if (Top[i, j] != 2 || H[i, j] <= 9 || Protected(i, j) || taken.Contains(new Vector2Int(i, j))) continue;
+                if (Top[i, j] != 2 || H[i, j] <= Lava || Protected(i, j) || taken.Contains(new Vector2Int(i, j))) continue;
                 int width = rng.Next(3) == 0 ? 2 : 1;
                 int height = 3 + rng.Next(8);
                 for (int dx = 0; dx < width; dx++)
@@ -387,7 +387,7 @@ namespace MineCompany.Nether
                 {
                     var p = middle + dir * x;
                     int i = Mathf.RoundToInt(p.x), j = Mathf.RoundToInt(p.y);
-                    if (H[i, j] < 9) { high = true; break; }
+                    if (H[i, j] < Lava) { high = true; break; }
                     if (Protected(i, j)) break;
                     for (int w = 0; w < 2; w++)
                     {
@@ -403,7 +403,7 @@ namespace MineCompany.Nether
                 foreach (var col in columns)
                 {
                     int ground = H[col.x, col.y];
-                    if (ground < 9) continue;
+                    if (ground < Lava) continue;
                     Set(col.x, ground - 1, col.y, "lava_flow");
                     // Falls records one above the ground height for each lava column.
                     Falls[col] = ground + 1;
