@@ -74,17 +74,16 @@ namespace MineCompany.Nether
             obj.transform.SetParent(parent, false);
             solid.Apply(obj);
             var plantMesh = new VoxelMesh();
-            float sz = B;
             foreach (var plant in plants)
             {
                 var at = World(plant.at.x, plant.at.y, plant.at.z);
                 for (int diag = 0; diag < 2; diag++)
                 {
-                    var p0 = diag == 0 ? at : at + new Vector3(0, 0, sz);
-                    var p1 = diag == 0 ? at + new Vector3(sz, 0, sz) : at + new Vector3(sz, 0, 0);
+                    var p0 = diag == 0 ? at : at + new Vector3(0, 0, B);
+                    var p1 = diag == 0 ? at + new Vector3(B, 0, B) : at + new Vector3(B, 0, 0);
                     var n = Vector3.Cross(p1 - p0, Vector3.up).normalized;
-                    plantMesh.Quad(p0, p0 + Vector3.up * sz, p1 + Vector3.up * sz, p1, -n, plant.tex);
-                    plantMesh.Quad(p1, p1 + Vector3.up * sz, p0 + Vector3.up * sz, p0, n, plant.tex);
+                    plantMesh.Quad(p0, p0 + Vector3.up * B, p1 + Vector3.up * B, p1, -n, plant.tex);
+                    plantMesh.Quad(p1, p1 + Vector3.up * B, p0 + Vector3.up * B, p0, n, plant.tex);
                 }
             }
             if (plantMesh.Faces > 0)
@@ -93,7 +92,7 @@ namespace MineCompany.Nether
                 plantObj.transform.SetParent(parent, false);
                 plantMesh.Apply(plantObj);
             }
-            McDoor.Build(parent, FireDoorBottom, FireDoorRot, B, sz * 2);
+            McDoor.Build(parent, FireDoorBottom, FireDoorRot, B, B * 2);
 
             var colliderMesh = new VoxelMesh();
             foreach (var kv in cells)
@@ -372,22 +371,21 @@ namespace MineCompany.Nether
         static void Lavafalls()
         {
             var rng = Rng;
-            int centre = S;
-            var middle = new Vector2(centre / 2f, centre / 2f);
+            var middle = new Vector2(S / 2f, S / 2f);
             for (int t = 0; t < 300 && falls < 9; t++)
             {
                 float angle = (float)(rng.NextDouble() * Mathf.PI * 2);
                 var dir = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
                 var side = new Vector2(-dir.y, dir.x);
                 var columns = new List<Vector2Int>();
-                bool high = false;
+                bool reachedLava = false;
                 // Walks inward from 93% to 45% of the half-width along a random ray from the
                 // centre; it must reach ground below height 9 for the fall to count.
-                for (float x = centre / 2f * 0.93f; x > centre / 2f * 0.45f; x -= 0.5f)
+                for (float x = S / 2f * 0.93f; x > S / 2f * 0.45f; x -= 0.5f)
                 {
                     var p = middle + dir * x;
                     int i = Mathf.RoundToInt(p.x), j = Mathf.RoundToInt(p.y);
-                    if (H[i, j] < Lava) { high = true; break; }
+                    if (H[i, j] < Lava) { reachedLava = true; break; }
                     if (Protected(i, j)) break;
                     for (int w = 0; w < 2; w++)
                     {
@@ -398,7 +396,7 @@ namespace MineCompany.Nether
                 }
                 // A fall is kept only if it found lower ground and covers at least 12 columns,
                 // none already used by another fall or a structure.
-                if (!high || columns.Count < 12) continue;
+                if (!reachedLava || columns.Count < 12) continue;
                 if (columns.Any(col => Falls.ContainsKey(col) || taken.Contains(col))) continue;
                 foreach (var col in columns)
                 {
