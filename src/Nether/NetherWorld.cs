@@ -215,11 +215,11 @@ internal static class NetherWorld
     {
         int faces = 0, chunks = 0;
         // ground collider vertices average the four columns around each corner
-        float Corner(int go, int hi)
+        float Corner(int i, int j)
         {
             float s = 0;
             for (int u = -1; u <= 0; u++) for (int v = -1; v <= 0; v++)
-                s += H[Mathf.Clamp(go + u, 0, N - 1), Mathf.Clamp(hi + v, 0, N - 1)];
+                s += H[Mathf.Clamp(i + u, 0, N - 1), Mathf.Clamp(j + v, 0, N - 1)];
             return s / 4;
         }
         blockColliders.Clear();
