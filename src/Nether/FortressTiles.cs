@@ -743,15 +743,14 @@ internal static class FortressTiles
         var (go, v) = NewTile("WartGarden", new Vector3Int(-5, -1, -7), new Vector3Int(5, 5, 7));
         Hollow(v, -5, -1, -7, 5, 5, 7);
 
-        // In this loop the names are swapped: z is the x coordinate and y is the z coordinate. It
-        // gives soul-sand beds three wide at x=-4..-2 and x=2..4, running z=-5..5.
-        foreach (int x in new[] { -4, 2 })
-            for (int z = x; z <= x + 2; z++)
-                for (int y = -5; y <= 5; y++)
+        // Soul-sand beds three wide at x=-4..-2 and x=2..4, running z=-5..5.
+        foreach (int x0 in new[] { -4, 2 })
+            for (int x = x0; x <= x0 + 2; x++)
+                for (int z = -5; z <= 5; z++)
                 {
-                    v.Set(z, -1, y, "soul_sand");
+                    v.Set(x, -1, z, "soul_sand");
                     // About four cells in five grow wart, in a pattern fixed per cell.
-                    if (Hash(z, 0, y) % 5 != 0) v.Plants.Add(new(new Vector3Int(z, 0, y), "nether_wart_stage2"));
+                    if (Hash(x, 0, z) % 5 != 0) v.Plants.Add(new(new Vector3Int(x, 0, z), "nether_wart_stage2"));
                 }
 
         Opening(go, v, Vector3Int.back, 0, 0, true);
