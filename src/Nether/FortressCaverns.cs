@@ -168,7 +168,7 @@ internal static class FortressCaverns
 
         // Biome dressing: trees and vines on the fungus biomes, bone arches and soul fire pits on soul sand,
         // basalt pillars and lit lava pools on the basalt plains.
-        int lava = 0;
+        int lights = 0;
         switch (biome)
         {
             case Biome.Crimson:
@@ -217,7 +217,7 @@ internal static class FortressCaverns
                         {
                             v.Plants.Add(new Value(new Vector3Int(x, f, z), crimson ? "crimson_roots" : "warped_roots"));
                         }
-                        else if (roll < R)
+                        else if (roll < 17)
                         {
                             v.Plants.Add(new Value(new Vector3Int(x, f, z), crimson ? "crimson_fungus" : "warped_fungus"));
                         }
@@ -337,12 +337,12 @@ internal static class FortressCaverns
                             lit++;
                         }
                     }
-                    // lava counts the small lights in this room; it is not limited to lava. At
-                    // most six are added, and only for pits that actually lit at least one cell.
-                    if (lit > 0 && lava < 6)
+                    // lights counts the room's small lights, pits' and pools' alike. At most six
+                    // are added, and only for pits that actually lit at least one cell.
+                    if (lit > 0 && lights < 6)
                     {
                         FortressTiles.Light(t, Voxels.At(x, floor[x + R, z + R] + 3.5f, z), new Color(0.35f, 0.85f, 1f), 600f, 13f);
-                        lava++;
+                        lights++;
                     }
                 }
                 FortressTiles.Light(t, Voxels.At(0f, 13f, 0f), new Color(0.3f, 0.65f, 0.8f), 1800f, 34f);
@@ -400,10 +400,10 @@ internal static class FortressCaverns
                     // division rounds toward zero, so the cells on either side of zero merge into
                     // one 7-wide cell.
                     var cell = new Vector2Int(pool.x / 4, pool.y / 4);
-                    if (lantern.Add(cell) && lava < 6)
+                    if (lantern.Add(cell) && lights < 6)
                     {
                         FortressTiles.Light(t, Voxels.At(pool.x, f + 1f, pool.y), new Color(1f, 0.45f, 0.15f), 1300f, 14f);
-                        lava++;
+                        lights++;
                     }
                 }
                 FortressTiles.Light(t, Voxels.At(0f, 13f, 0f), new Color(0.55f, 0.5f, 0.55f), 1500f, 34f);
