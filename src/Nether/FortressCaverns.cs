@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DunGen;
 using UnityEngine;
-using Value = System.ValueTuple<UnityEngine.Vector3Int, string>;
 
 namespace MineCompany.Nether;
 
@@ -215,22 +214,22 @@ internal static class FortressCaverns
                         int roll = FortressTiles.Hash(x, f, z) % 100;
                         if (roll < 14)
                         {
-                            v.Plants.Add(new Value(new Vector3Int(x, f, z), crimson ? "crimson_roots" : "warped_roots"));
+                            v.Plants.Add(new(new Vector3Int(x, f, z), crimson ? "crimson_roots" : "warped_roots"));
                         }
                         else if (roll < 17)
                         {
-                            v.Plants.Add(new Value(new Vector3Int(x, f, z), crimson ? "crimson_fungus" : "warped_fungus"));
+                            v.Plants.Add(new(new Vector3Int(x, f, z), crimson ? "crimson_fungus" : "warped_fungus"));
                         }
                         else if (!crimson && roll < 24)
                         {
-                            v.Plants.Add(new Value(new Vector3Int(x, f, z), "nether_sprouts"));
+                            v.Plants.Add(new(new Vector3Int(x, f, z), "nether_sprouts"));
                         }
                         else if (!crimson && roll < 27)
                         {
                             int height = 1 + FortressTiles.Hash(x, 9, z) % 5;
                             for (int h = 0; h < height && f + h < ceiling[x + R, z + R] - 1; h++)
                             {
-                                v.Plants.Add(new Value(new Vector3Int(x, f + h, z), h == height - 1 ? "twisting_vines" : "twisting_vines_plant"));
+                                v.Plants.Add(new(new Vector3Int(x, f + h, z), h == height - 1 ? "twisting_vines" : "twisting_vines_plant"));
                             }
                         }
                     }
@@ -252,7 +251,7 @@ internal static class FortressCaverns
                         }
                         for (int h = 1; h <= len && roof - h > floor[x + R, z + R] + 2; h++)
                         {
-                            v.Plants.Add(new Value(new Vector3Int(x, roof - h, z), h == len ? "weeping_vines" : "weeping_vines_plant"));
+                            v.Plants.Add(new(new Vector3Int(x, roof - h, z), h == len ? "weeping_vines" : "weeping_vines_plant"));
                         }
                     }
                 }
@@ -333,7 +332,7 @@ internal static class FortressCaverns
                                 continue;
                             }
                             v.Set(px, f - 1, pz, "soul_soil");
-                            v.Plants.Add(new Value(new Vector3Int(px, f, pz), "soul_fire_0"));
+                            v.Plants.Add(new(new Vector3Int(px, f, pz), "soul_fire_0"));
                             lit++;
                         }
                     }
@@ -532,10 +531,10 @@ internal static class FortressCaverns
                     {
                         continue;
                     }
-                    float outer = Mathf.Abs(dx - cx) - (stemThickness - 1) / 2f;
-                    float far = Mathf.Abs(dz - cx) - (stemThickness - 1) / 2f;
-                    bool rimCell = Mathf.Max(outer, far) >= radius - 0.01f;
-                    bool cornerCut = outer >= radius - 0.01f && far >= radius - 0.01f;
+                    float ex = Mathf.Abs(dx - cx) - (stemThickness - 1) / 2f;
+                    float ez = Mathf.Abs(dz - cx) - (stemThickness - 1) / 2f;
+                    bool rimCell = Mathf.Max(ex, ez) >= radius - 0.01f;
+                    bool cornerCut = ex >= radius - 0.01f && ez >= radius - 0.01f;
                     // Only the top layer is filled solid. The layers below keep just their outer
                     // ring, so the cap is hollow underneath.
                     if (i > 0 && !rimCell)
@@ -559,7 +558,7 @@ internal static class FortressCaverns
                         int drop = 1 + r.Next(4);
                         for (int d = 1; d <= drop && y - d > ground + 1; d++)
                         {
-                            v.Plants.Add(new Value(new Vector3Int(px, y - d, pz), d == drop ? "weeping_vines" : "weeping_vines_plant"));
+                            v.Plants.Add(new(new Vector3Int(px, y - d, pz), d == drop ? "weeping_vines" : "weeping_vines_plant"));
                         }
                     }
                 }
@@ -610,12 +609,12 @@ internal static class FortressCaverns
                     (k - R - 0.5f) * B));
             }
         }
-        int verts2 = n - 1;
-        int Index(int i, int k) => i * verts2 + k;
+        int perRow = n - 1;
+        int Index(int i, int k) => i * perRow + k;
         var triangles = new List<int>();
-        for (int i = 0; i < verts2 - 1; i++)
+        for (int i = 0; i < perRow - 1; i++)
         {
-            for (int k = 0; k < verts2 - 1; k++)
+            for (int k = 0; k < perRow - 1; k++)
             {
                 int a = Index(i, k), b = Index(i, k + 1), c = Index(i + 1, k), d = Index(i + 1, k + 1);
                 // This is two triangles per quad. Their winding is set to face upward for Unity's
