@@ -1,6 +1,5 @@
 using DunGen;
 using HarmonyLib;
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -88,7 +87,7 @@ internal static class Fortress
 
         // The first tile whose name starts with "StartRoom" is taken; without one, the entrance
         // dressing and globes are skipped.
-        var start = System.Linq.Enumerable.FirstOrDefault(dungeon.AllTiles, (Tile t) => t != null && t.name.StartsWith("StartRoom"));
+        var start = dungeon.AllTiles.FirstOrDefault(t => t != null && t.name.StartsWith("StartRoom"));
         if (start != null)
         {
             // Bounds is a struct, so Expand changes only this local copy and leaves the tile's own
@@ -98,7 +97,7 @@ internal static class Fortress
             // steel doors.
             foreach (var r in dungeon.GetComponentsInChildren<MeshRenderer>(true).Concat(
                 Object.FindObjectsOfType<EntranceTeleport>().Where(e => !e.isEntranceToBuilding)
-                    .SelectMany((Func<EntranceTeleport, IEnumerable<MeshRenderer>>)(e => e.GetComponentsInChildren<MeshRenderer>(true)))
+                    .SelectMany(e => e.GetComponentsInChildren<MeshRenderer>(true))
                     .Concat(Object.FindObjectsOfType<MeshRenderer>().Where(r => r.transform.parent != null && r.transform.parent.name.StartsWith("SteelDoorFake"))))
                 .Where(r => r != null && reach.Intersects(r.bounds)).Distinct())
                 entranceSurfaces += Apply(r, entrance);
