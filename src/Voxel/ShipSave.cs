@@ -10,7 +10,7 @@ internal static class ShipSave
     /// <summary>
     /// Only these two block groups count as the ship area for saving, loading and firing.
     /// </summary>
-    private static readonly int[] groups = { 1, 4 };
+    private static readonly int[] groups = { BlockGroup.Ship, BlockGroup.ShipFine };
     private const string Key = "MineCompany.ShipBlocks";
 
     [HarmonyPostfix, HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.SaveItemsInShip))]
