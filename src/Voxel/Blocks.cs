@@ -25,10 +25,10 @@ public static class Blocks
         Def(Block.Snow, 2, 0, "snow", null, null); Def(Block.Leaves, 1, 0, "oak_leaves", null, null);
         // The chest gets a fourth face, its front, which Def cannot express, so it replaces the
         // three-face entry set just before.
-        Def(Block.Chest, 2, 0, "chest_top", "chest_side", "chest_top"); Faces[22] = new[] { "chest_top", "chest_side", "chest_top", "chest_front" };
+        Def(Block.Chest, 2, 0, "chest_top", "chest_side", "chest_top"); Faces[(int)Block.Chest] = new[] { "chest_top", "chest_side", "chest_top", "chest_front" };
         // Torch through TorchNZ must stay contiguous in the enum, since both this loop and IsTorch
         // rely on that range.
-        for (Block b = Block.Torch; (byte)b <= (byte)Block.TorchNZ; b++) Def(b, 1, 0, "torch", null, null);
+        for (Block b = Block.Torch; b <= Block.TorchNZ; b++) Def(b, 1, 0, "torch", null, null);
         Def(Block.Netherrack, 2, 0, "netherrack", null, null); Def(Block.NetherBricks, 5, 1, "nether_bricks", null, null);
         Def(Block.NetherQuartzOre, 5, 1, "nether_quartz_ore", null, null); Def(Block.NetherGoldOre, 5, 1, "nether_gold_ore", null, null);
         Def(Block.Glowstone, 1, 0, "glowstone", null, null); Def(Block.SoulSand, 2, 0, "soul_sand", null, null);
