@@ -249,7 +249,7 @@ namespace MineCompany.Voxel
             aiNodes = GameObject.FindGameObjectsWithTag("AINode").Select(n => n.transform.position).ToList();
             // The first main-path tile is the start room; it gets no ore and no chest, and its
             // doorways are never blocked.
-            Tile ship = dungeon.MainPathTiles.Count > 0 ? dungeon.MainPathTiles[0] : null;
+            Tile startRoom = dungeon.MainPathTiles.Count > 0 ? dungeon.MainPathTiles[0] : null;
             rejects.Clear();
             // AllTiles is sorted by rounded position, so a room's index, and with it its rolls, is
             // the same on every machine whatever order the list comes in.
@@ -263,7 +263,7 @@ namespace MineCompany.Voxel
                 // is in the same state when it reaches TryOre or TryChest, and a room's placement
                 // depends only on its index in the sorted list.
                 double ore = r.NextDouble(), chest = r.NextDouble();
-                if (tile == ship) { continue; }
+                if (tile == startRoom) { continue; }
                 if (ore < Plugin.OreRoomChance) { TryOre(tile, i, r, exits, scrapSpots); }
                 else if (chest < Plugin.ChestRoomChance) { TryChest(tile, i, r, exits, scrapSpots); }
             }
@@ -301,7 +301,7 @@ namespace MineCompany.Voxel
                 // Doorways that roll high or already have a door stay open.
                 if (door >= Plugin.DoorBlockChance || hasDoor) { continue; }
                 // Keep the start room reachable.
-                if (c.A.Tile == ship || c.B.Tile == ship) { continue; }
+                if (c.A.Tile == startRoom || c.B.Tile == startRoom) { continue; }
                 // 64 is 8 m squared: doorways within 8 m of an exit stay open.
                 if (exits.Any(e => (e - c.A.transform.position).sqrMagnitude < 64)) { continue; }
                 TryDoor(c.A, i, r);
@@ -461,7 +461,7 @@ namespace MineCompany.Voxel
             if (spot == null) { return; }
             bool nether = NetherLevel.IsNether;
             var g = BlockGroup.Create(OreIds + ti, BlockGroup.Kind.Ore, Root.transform, spot.Value.corner, spot.Value.rot,
-                Vector3.one * S, true, nether ? "Rock" : "Rock");
+                Vector3.one * S, true, "Rock");
             var cells = new List<Vector3Int>();
             // A solid block of stone; the corners of the top layer stay only a
             // third of the time.
