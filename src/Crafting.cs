@@ -26,7 +26,7 @@ public class Recipe
     /// listed before items.
     /// </summary>
     public string Cost => string.Join(", ",
-        Blocks.Select(b => $"{b.Item2} {Mining.Name(b.Item1)}")
+        Blocks.Select(b => $"{b.Count} {Mining.Name(b.Block)}")
             .Concat(Items.Select(i => $"{i.Count} {MineCompany.Items.Content.Get(i.Id).Name}")));
 }
 
