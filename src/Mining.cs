@@ -143,10 +143,10 @@ namespace MineCompany
             if (g != targetGroup || cell != target) { targetGroup = g; target = cell; hits = 0; }
             // Hits needed is hardness over speed, rounded up, and at least 1. Hardness 3 at speed
             // 1.5 needs 2 hits; a punch at speed 0.5 needs 6.
-            int need2 = Mathf.Max(1, Mathf.CeilToInt(hard / speed));
-            if (++hits < need2)
+            int hitsNeeded = Mathf.Max(1, Mathf.CeilToInt(hard / speed));
+            if (++hits < hitsNeeded)
             {
-                Tip(Name(b) + "  " + new string('#', hits) + new string('-', need2 - hits), 1.5f);
+                Tip(Name(b) + "  " + new string('#', hits) + new string('-', hitsNeeded - hits), 1.5f);
                 return false;
             }
             hits = 0;
