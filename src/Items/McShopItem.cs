@@ -123,7 +123,7 @@ namespace MineCompany.Items
             var eye = Eye;
             // The pearl spawns 0.6 ahead of the eye so it starts clear of the thrower, and flies
             // at 24 units per second along the look.
-            Thrown.Throw(Thrown.Kind.Pearl, playerHeldBy, eye.position + eye.forward * 0.6f, eye.forward * 24f);
+            Thrown.Throw(Thrown.Kind.Pearl, playerHeldBy, eye.position + eye.forward * 0.6f, eye.forward * Thrown.PearlSpeed);
             UseUp();
         }
     }

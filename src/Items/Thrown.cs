@@ -72,7 +72,7 @@ public class Thrown : MonoBehaviour
         var mr = model.AddComponent<MeshRenderer>();
         mr.sharedMaterials = r.sharedMaterials;
         model.transform.localScale =
-            Vector3.one * (k == Kind.Tnt ? TntSize / 0.35f : 1f);
+            Vector3.one * (k == Kind.Tnt ? TntSize / Content.TntItemSize : 1f);
 
         var t = g.AddComponent<Thrown>();
         t.kind = k; t.thrower = p; t.velocity = v; t.born = Time.time;
@@ -109,7 +109,7 @@ public class Thrown : MonoBehaviour
             }
             bool on = Mathf.Repeat(age * (age > 2.5f ? 4f : 2f), 1f) < 0.5f;
             body.sharedMaterials = on ? normal.Select(_ => flash).ToArray() : normal;
-            body.transform.localScale = Vector3.one * TntSize / 0.35f
+            body.transform.localScale = Vector3.one * TntSize / Content.TntItemSize
                 * (1 + (age > Fuse - 0.5f ? (age - Fuse + 0.5f) * 0.3f : 0));
             if (resting) return;
         }
