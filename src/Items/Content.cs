@@ -263,15 +263,15 @@ public static class Content
         scanCol.isTrigger = true;
         scanCol.size = Vector3.one * 0.5f;
         var props = scanNode.AddComponent<ScanNodeProperties>();
-        bool only = (!d.Tool || d.Scrap) && !d.Shop;
+        bool isScrap = (!d.Tool || d.Scrap) && !d.Shop;
         props.headerText = d.Name;
-        props.subText = only ? "Value: " : "";
+        props.subText = isScrap ? "Value: " : "";
         props.maxRange = 13;
         props.minRange = 1;
         props.requiresLineOfSight = true;
         // Node type 2 marks an object as scrap in the scan display.
-        props.nodeType = only ? 2 : 0;
-        if (!only) scanNode.SetActive(false);
+        props.nodeType = isScrap ? 2 : 0;
+        if (!isScrap) scanNode.SetActive(false);
 
         GrabbableObject c;
         if (d.Shop)
