@@ -78,7 +78,7 @@ namespace MineCompany.Dev
                 }
                 // State 1 after turning is taken as the fuse. The extra 0.9 s lets the screenshot
                 // catch it mid-fuse.
-                if (c.currentBehaviourStateIndex == 1 && turned) { yield return new WaitForSeconds(0.9f); AutoTest.Shot("15b-fuse"); break; }
+                if (c.currentBehaviourStateIndex == CreeperAI.Fuse && turned) { yield return new WaitForSeconds(0.9f); AutoTest.Shot("15b-fuse"); break; }
                 t += 0.25f;
                 yield return new WaitForSeconds(0.25f);
             }

@@ -69,8 +69,8 @@ internal static class EndermanTest
             {
                 // Aiming stops once it stares, so it is not held on the face for the whole hunt.
                 if (stare < 0f) HerobrineScreen.Aim(local, em.Head.position + Vector3.up * .25f);
-                if (stare < 0f && em.currentBehaviourStateIndex == 1) { stare = t; AutoTest.Shot("e1-stare"); }
-                if (hunt < 0f && em.currentBehaviourStateIndex == 2) hunt = t;
+                if (stare < 0f && em.currentBehaviourStateIndex == EndermanAI.Stare) { stare = t; AutoTest.Shot("e1-stare"); }
+                if (hunt < 0f && em.currentBehaviourStateIndex == EndermanAI.Hunt) hunt = t;
                 if (Vector3.Distance(at, em.transform.position) > 3f) blinks++;
                 at = em.transform.position;
                 // Happens once, two seconds after the hunt starts, to see whether it follows across

@@ -138,7 +138,7 @@ namespace MineCompany.Dev
             waited = 0f;
             // Polls every 0.25 s until the behaviour index reaches 2 or 15 s pass, then logs
             // whatever index it has.
-            while (enderman.currentBehaviourStateIndex != 2 && waited < 15f) { waited += 0.25f; yield return new WaitForSeconds(0.25f); }
+            while (enderman.currentBehaviourStateIndex != EndermanAI.Hunt && waited < 15f) { waited += 0.25f; yield return new WaitForSeconds(0.25f); }
             Plugin.Log.LogInfo($"[mp] host: enderman state {enderman.currentBehaviourStateIndex} after {waited}s, hunting {enderman.targetPlayer?.playerUsername ?? "none"} (the client is {other.playerUsername})");
             yield return new WaitForSeconds(2f);
             enderman.KillEnemyOnOwnerClient(true);
@@ -324,7 +324,7 @@ namespace MineCompany.Dev
                     yield return new WaitForSeconds(1f);
                     // Aiming stops once the Enderman leaves state 0, or after 6 s of frame time.
                     // waited then holds the staring time that is logged.
-                    for (waited = 0f; eye != null && eye.currentBehaviourStateIndex == 0 && waited < 6f; waited += Time.deltaTime)
+                    for (waited = 0f; eye != null && eye.currentBehaviourStateIndex == EndermanAI.Roam && waited < 6f; waited += Time.deltaTime)
                     {
                         HerobrineScreen.Aim(me, eye.Head.position + Vector3.up * 0.25f, 1f);
                         yield return null;

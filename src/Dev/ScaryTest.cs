@@ -104,7 +104,7 @@ namespace MineCompany.Dev
                 {
                     // State 2 is taken as dormant; seenDormant stays -1 if it never appears within 25
                     // s.
-                    if (cube.currentBehaviourStateIndex == 2) { seenDormant = r; break; }
+                    if (cube.currentBehaviourStateIndex == MagmaCubeAI.Dormant) { seenDormant = r; break; }
                     yield return new WaitForSeconds(0.25f);
                 }
                 Log($"magma cube: dormant after {seenDormant:F1} s at {cube.transform.position} ({Vector3.Distance(cube.transform.position, me):F1} m from the entrance), disguise shown {cube.transform.Find("Disguise")?.gameObject.activeSelf}, model shown {cube.Model.gameObject.activeSelf}");
@@ -138,7 +138,7 @@ namespace MineCompany.Dev
                 yield return new WaitForSeconds(2f);
                 // Size 1 is counted as a medium cube.
                 var kids = Object.FindObjectsOfType<MagmaCubeAI>().Where(c => !c.isEnemyDead && c.Size == 1).ToList();
-                Log($"split: {kids.Count} medium, hunting {kids.Count(c => c.currentBehaviourStateIndex == 1)}");
+                Log($"split: {kids.Count} medium, hunting {kids.Count(c => c.currentBehaviourStateIndex == MagmaCubeAI.Hunt)}");
                 // Kills every live cube, parents and splits alike, so none carries into the piglin
                 // runs.
                 foreach (var c in Object.FindObjectsOfType<MagmaCubeAI>().Where(c => !c.isEnemyDead)) c.KillEnemyOnOwnerClient(true);

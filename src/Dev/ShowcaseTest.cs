@@ -76,9 +76,9 @@ namespace MineCompany.Dev
                 Tip("Creeper", "...but once you see it, or it is close, it slows to a creeper's walk.");
                 t = 0f;
                 // Ends on state 2, on the creeper's death or destruction, or after 25 s.
-                while (c != null && !c.isEnemyDead && c.currentBehaviourStateIndex != 2 && t < 25f)
+                while (c != null && !c.isEnemyDead && c.currentBehaviourStateIndex != CreeperAI.Exploded && t < 25f)
                 {
-                    if (c.currentBehaviourStateIndex == 1 && t < 100f)
+                    if (c.currentBehaviourStateIndex == CreeperAI.Fuse && t < 100f)
                     {
                         Tip("Creeper", "Ssss... it hisses, swells and flashes, then blows like a landmine.");
                         // Jumping t past 25 shows the hiss tip only once and ends the loop on the
@@ -173,7 +173,7 @@ namespace MineCompany.Dev
                 Plugin.Log.LogInfo($"[showcase] glance: stare {h.Stare:F2}, static {HerobrineScreen.Shown:F2}, visible {h.Visible}");
                 // The look-away beat only runs if the glance neither locked the view nor moved him
                 // out of state 0.
-                if (!HerobrineScreen.Locked && h.currentBehaviourStateIndex == 0)
+                if (!HerobrineScreen.Locked && h.currentBehaviourStateIndex == HerobrineAI.Passive)
                 {
                     var at = h.eye.position;
                     // The point opposite him through the camera, e.g. camera at (0,0,0) and eye at

@@ -76,7 +76,7 @@ internal static class SkeletonTest
                 if (t > 3f) { minD = Mathf.Min(minD, d); maxD = Mathf.Max(maxD, d); }
                 // Only one screenshot is taken, after 4 s and while the skeleton is in state 1; one
                 // frame is yielded so the aim lands before the capture.
-                if (!shot && t > 4f && sk.currentBehaviourStateIndex == 1) { shot = true; HerobrineScreen.Aim(p, sk.eye.position); yield return null; AutoTest.Shot("19-skeleton"); }
+                if (!shot && t > 4f && sk.currentBehaviourStateIndex == SkeletonAI.Fight) { shot = true; HerobrineScreen.Aim(p, sk.eye.position); yield return null; AutoTest.Shot("19-skeleton"); }
                 yield return null;
             }
             Plugin.Log.LogInfo($"[skeletontest] standing 10 s: state {sk.currentBehaviourStateIndex}, hit {hits} times, kept {minD:F1}-{maxD:F1} m");

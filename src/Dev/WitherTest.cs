@@ -193,7 +193,7 @@ internal static class WitherTest
 
             var dashed = 0;
             // Sampled four times a second, so dashed / 4 is seconds spent in state 2.
-            for (float t = 0f; t < 15f; t += 0.25f) { if (witherOut.currentBehaviourStateIndex == 2) dashed++; yield return new WaitForSeconds(0.25f); }
+            for (float t = 0f; t < 15f; t += 0.25f) { if (witherOut.currentBehaviourStateIndex == WitherAI.Dash) dashed++; yield return new WaitForSeconds(0.25f); }
             Log($"armoured for 15 s: {dashed/4f:F1} s dashing, player health {player.health}");
             var nstarsBefore = Count("nether_star");
             witherOut.KillEnemyOnOwnerClient(false);

@@ -57,12 +57,12 @@ namespace MineCompany.Dev
             try
             {
                 yield return new WaitForSeconds(1f);
-                Plugin.Log.LogInfo($"[zombietest] idle before the hit: {all.Count(z => z.currentBehaviourStateIndex == 0)} of {all.Count}");
+                Plugin.Log.LogInfo($"[zombietest] idle before the hit: {all.Count(z => z.currentBehaviourStateIndex == ZombieAI.Idle)} of {all.Count}");
                 // Hitting the zombie nearest the player should switch the group from idle (state 0) to
                 // chasing (state 1).
                 all.OrderBy(z => Vector3.Distance(z.transform.position, me)).First().HitEnemyOnLocalClient(1, Vector3.forward, p);
                 yield return new WaitForSeconds(0.6f);
-                Plugin.Log.LogInfo($"[zombietest] hit one: chasing {all.Count(z => z.currentBehaviourStateIndex == 1)} of {all.Count}");
+                Plugin.Log.LogInfo($"[zombietest] hit one: chasing {all.Count(z => z.currentBehaviourStateIndex == ZombieAI.Chase)} of {all.Count}");
                 for (float t = 0; t < 8; t += 0.5f)
                 {
                     // Dead zombies are left out; Min throws if none are alive.
@@ -126,7 +126,7 @@ namespace MineCompany.Dev
                 var go = all.Where(z => z != null && z.isOutside).OrderBy(z => Vector3.Distance(z.transform.position, p.transform.position)).FirstOrDefault();
                 if (go != null) { HerobrineScreen.Aim(p, go.eye.position, 1f); yield return null; AutoTest.Shot("18b-zombie-outside"); }
                 Plugin.Log.LogInfo($"[zombietest] 12 s after walking off: outside {all.Count(z => z != null && z.isOutside)}, " +
-                    $"nearest {(go ? Vector3.Distance(go.transform.position, p.transform.position) : -1):F1} m, chasing {all.Count(z => z != null && z.currentBehaviourStateIndex == 1)}");
+                    $"nearest {(go ? Vector3.Distance(go.transform.position, p.transform.position) : -1):F1} m, chasing {all.Count(z => z != null && z.currentBehaviourStateIndex == ZombieAI.Chase)}");
                 // back inside through the door, then see whether the nearest zombie outside follows
                 inDoor.TeleportPlayer(); yield return new WaitForSeconds(0.5f);
                 Plugin.Log.LogInfo($"[zombietest] back inside: inside factory {p.isInsideFactory}, at {p.transform.position}, dead {p.isPlayerDead}");
