@@ -115,7 +115,7 @@ namespace MineCompany.Dev
                 eye = other.gameplayCamera.transform.position;
                 Vector3 from = eye + new Vector3(16f, 8f, 0f);
                 // Shot 0 is the big fireball at 13 m/s; shot 1 is the small one at 16 m/s.
-                Fireball.Fire(ghast, shot == 0 ? Fireball.Kind.Big : Fireball.Kind.Small, from, (eye - from).normalized * (shot == 0 ? 13f : 16f));
+                Fireball.Fire(ghast, shot == 0 ? Fireball.Kind.Big : Fireball.Kind.Small, from, (eye - from).normalized * (shot == 0 ? Fireball.BigSpeed : Fireball.SmallSpeed));
                 Plugin.Log.LogInfo("[mp] host fired a " + (shot == 0 ? "big" : "small") + " fireball at the client");
                 yield return new WaitForSeconds(4f);
             }
@@ -298,7 +298,7 @@ namespace MineCompany.Dev
                 {
                     // Only cells with height below 9 and no cover qualify. The player is dropped
                     // at 8.5, in the middle of the cell (+0.5 on x and z).
-                    if (NetherWorld.H[x, z] >= 9) continue;
+                    if (NetherWorld.H[x, z] >= NetherWorld.Lava) continue;
                     if (NetherWorld.Covered.Contains(new Vector2Int(x, z))) continue;
                     // Distance is measured at height 9 for every cell, so the choice depends on
                     // horizontal position only.

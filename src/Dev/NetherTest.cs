@@ -348,11 +348,11 @@ internal static class NetherTest
         var col = NetherWorld.Col(s.outsideShipSpawnPosition.position);
         // Scans the whole 256x256 column grid; a column lower than 9 that is not covered is taken
         // as open lava.
-        for (var x = 0; x < 256; x++)
+        for (var x = 0; x < NetherWorld.N; x++)
         {
-            for (var z = 0; z < 256; z++)
+            for (var z = 0; z < NetherWorld.N; z++)
             {
-                if (NetherWorld.H[x, z] < 9 && !NetherWorld.Covered.Contains(new Vector2Int(x, z)))
+                if (NetherWorld.H[x, z] < NetherWorld.Lava && !NetherWorld.Covered.Contains(new Vector2Int(x, z)))
                 {
                     // Squared distance is enough for picking the nearest pool, since it keeps the
                     // order of real distances.

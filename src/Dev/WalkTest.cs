@@ -30,7 +30,7 @@ internal static class WalkTest
         for (int x = 20; x < 236; x += 7)
             for (int z = 20; z < 236; z += 7)
             {
-                if (NetherWorld.H[x, z] < 9)
+                if (NetherWorld.H[x, z] < NetherWorld.Lava)
                     continue;
                 Vector3 w = NetherWorld.World(x + 0.5f, 0, z + 0.5f);
                 // The cast starts 0.6 blocks above the expected top and reaches one block down, so
