@@ -36,7 +36,7 @@ internal static class ShopTest
   }
 
   // The first shop item with this id that is neither held nor deactivated.
-  internal static McShopItem mm(string id) =>
+  internal static McShopItem ShopItem(string id) =>
     Object.FindObjectsOfType<McShopItem>().FirstOrDefault(g => g.Def?.Id == id && !g.isHeld && !g.deactivated);
 
   // A camera spot about 2.5 m from the mob with nothing in the way, tried in 30 degree steps;
@@ -106,25 +106,25 @@ internal static class ShopTest
     yield return null;
     AutoTest.Shot("s1-shop-items");
 
-    var pearl = mm("ender_pearl");
+    var pearl = ShopItem("ender_pearl");
     yield return ItemTest.Grab(p, pearl);
     Look(p, 0);
     yield return new WaitForSeconds(0.5f);
     AutoTest.Shot("s2-pearl-held");
     Look(p, -12);
     yield return null;
-    var path = p.transform.position;
+    var start = p.transform.position;
     var was = p.health;
     // The pearl is thrown at a pitch of -12, slightly upward, and given 4 s to land before the
     // move is measured.
     p.currentlyHeldObjectServer.UseItemOnClient();
     yield return new WaitForSeconds(4);
-    Log($"pearl: moved {Vector3.Distance(path, p.transform.position):F1} m (horizontal {Vector3.Distance(new Vector3(path.x, 0, path.z), new Vector3(p.transform.position.x, 0, p.transform.position.z)):F1}), health {was} -> {p.health}, pearls left {Object.FindObjectsOfType<EnderPearlItem>().Count(g => !g.deactivated)}");
+    Log($"pearl: moved {Vector3.Distance(start, p.transform.position):F1} m (horizontal {Vector3.Distance(new Vector3(start.x, 0, start.z), new Vector3(p.transform.position.x, 0, p.transform.position.z)):F1}), health {was} -> {p.health}, pearls left {Object.FindObjectsOfType<EnderPearlItem>().Count(g => !g.deactivated)}");
 
     p.TeleportPlayer(outside + Vector3.up, true, 180, false, true);
     yield return new WaitForSeconds(1);
-    yield return ItemTest.Grab(p, mm("totem_of_undying"));
-    yield return ItemTest.Grab(p, mm("shield"));
+    yield return ItemTest.Grab(p, ShopItem("totem_of_undying"));
+    yield return ItemTest.Grab(p, ShopItem("shield"));
     // The totem is grabbed first and the shield second, so the totem is in a slot but the shield
     // is expected in hand when KillPlayer runs.
     Log($"totem: slots {string.Join(", ", p.ItemSlots.Select(g => g == null ? "-" : g.itemProperties.itemName))}, holding {p.currentlyHeldObjectServer?.itemProperties.itemName}");
@@ -159,7 +159,7 @@ internal static class ShopTest
     stand.y = outside.y + 1;
     p.TeleportPlayer(stand, true, 180, false, true);
     yield return new WaitForSeconds(0.5f);
-    yield return ItemTest.Grab(p, mm("tnt"));
+    yield return ItemTest.Grab(p, ShopItem("tnt"));
     HerobrineScreen.Aim(p, target, 1);
     yield return null;
     Log($"tnt: aiming at wall block {target}, {Vector3.Distance(p.gameplayCamera.transform.position, target):F1} m");
@@ -287,16 +287,16 @@ internal static class ShopTest
       // A Piglin: calm at first, then hit to make it chase.
       var w = rm.GetNavMeshPosition(me + p.transform.forward * 3, default, 2f);
       rm.SpawnEnemyGameObject(w, 0, -1, PiglinAI.Type).TryGet(out NetworkObject piglin);
-      var pigpos = piglin.GetComponent<PiglinAI>();
+      var pig = piglin.GetComponent<PiglinAI>();
       yield return new WaitForSeconds(2);
-      Vector3 pigMy = ClearView(pigpos.transform, s);
-      yield return NetherTest.CleanShot(pigMy, Quaternion.LookRotation(pigpos.transform.position + Vector3.up * 1.1f - pigMy), "s7-piglin-calm");
-      pigpos.HitEnemyOnLocalClient(0, Vector3.forward, p);
+      Vector3 camAt = ClearView(pig.transform, s);
+      yield return NetherTest.CleanShot(camAt, Quaternion.LookRotation(pig.transform.position + Vector3.up * 1.1f - camAt), "s7-piglin-calm");
+      pig.HitEnemyOnLocalClient(0, Vector3.forward, p);
       yield return new WaitForSeconds(1.5f);
-      pigMy = ClearView(pigpos.transform, s);
-      yield return NetherTest.CleanShot(pigMy, Quaternion.LookRotation(pigpos.transform.position + Vector3.up * 1.1f - pigMy), "s8-piglin-angry");
-      Log($"piglin: state {pigpos.currentBehaviourStateIndex} (chase {1})");
-      pigpos.KillEnemyOnOwnerClient(true);
+      camAt = ClearView(pig.transform, s);
+      yield return NetherTest.CleanShot(camAt, Quaternion.LookRotation(pig.transform.position + Vector3.up * 1.1f - camAt), "s8-piglin-angry");
+      Log($"piglin: state {pig.currentBehaviourStateIndex} (chase {1})");
+      pig.KillEnemyOnOwnerClient(true);
     }
     // Ends the KeepAlive loop, however the run ends; health stops being restored from here on.
     finally { alive = false; }
