@@ -22,7 +22,7 @@ namespace MineCompany.Dev
             return Crafting.Table == null ? "none" : s.elevatorTransform.InverseTransformPoint(Crafting.Table.position).ToString("F2");
         }
 
-        static Vector3 me0(StartOfRound s) { return GameNetworkManager.Instance.localPlayerController.transform.position; }
+        static Vector3 LocalPosition(StartOfRound s) { return GameNetworkManager.Instance.localPlayerController.transform.position; }
 
         static bool OnNether(StartOfRound s) { return s.currentLevel == NetherLevel.Level; }
 
@@ -71,7 +71,7 @@ namespace MineCompany.Dev
             PlaceableShipObject table = Crafting.Table?.GetComponentInChildren<PlaceableShipObject>();
             if (table != null)
             {
-                Vector3 mine = me0(s);
+                Vector3 mine = LocalPosition(s);
                 yield return BuildMode.Move(table, s.elevatorTransform.TransformPoint(Crafting.Floor(s.elevatorTransform, new Vector3(1.5f, 0f, -6.2f))), "mp-table");
                 Plugin.Log.LogInfo($"[mp] host moved the table (allowed {BuildMode.Allowed}): now ship-local {TableLocal(s)}");
                 // BuildMode.Move may move the player, so the host is sent back to where it stood
