@@ -45,10 +45,9 @@ namespace MineCompany.Dev
                         BoxCollider bc = lava.GetComponent<BoxCollider>();
                         Vector3 center = bc.transform.TransformPoint(bc.center);
                         // The overhead camera sits 6 up and 3 to the hall's right of the lava centre;
-                        // fp is the direction from that point back to the centre.
+                        // the shot looks from there back at the centre.
                         Vector3 from = center + Vector3.up * 6f + hall.transform.right * 3f;
-                        Vector3 fp = center - (center + Vector3.up * 6f + hall.transform.right * 3f);
-                        yield return NetherTest.CleanShot(from, Quaternion.LookRotation(fp), $"c{shot + 1}-{hall.name.Replace("(Clone)", "")}-above");
+                        yield return NetherTest.CleanShot(from, Quaternion.LookRotation(center - from), $"c{shot + 1}-{hall.name.Replace("(Clone)", "")}-above");
                         shot++;
                         Vector3 near = center + Vector3.up * 1.2f + hall.transform.forward * 6f;
                         // The low shot is 1.2 up and 6 along the hall's forward, aimed at a point 3

@@ -155,7 +155,7 @@ internal static class SkeletonTest
                 0f, -1, baboonType)).Select(r => r.TryGet(out NetworkObject n) ? n.GetComponent<BaboonBirdAI>() : null)
                 .Where(b => b != null).ToList();
             yield return new WaitForSeconds(12f);
-            Plugin.Log.LogInfo($"[skeletontest] {baboons.Count} baboon hawks by a skeleton for 12 s: focused on it {baboons.Count(b => (b.focusedThreat?.threatScript as SkeletonAI) is SkeletonAI || b.focusedThreat?.threatScript is SkeletonThreat)}, skeleton hp {sk2.enemyHP}, dead {sk2.isEnemyDead}; baboons hp {string.Join(",", baboons.Select(b => b.enemyHP))}");
+            Plugin.Log.LogInfo($"[skeletontest] {baboons.Count} baboon hawks by a skeleton for 12 s: focused on it {baboons.Count(b => b.focusedThreat?.threatScript is SkeletonAI || b.focusedThreat?.threatScript is SkeletonThreat)}, skeleton hp {sk2.enemyHP}, dead {sk2.isEnemyDead}; baboons hp {string.Join(",", baboons.Select(b => b.enemyHP))}");
             if (!sk2.isEnemyDead)
             {
                 HerobrineScreen.Aim(p, sk2.eye.position);

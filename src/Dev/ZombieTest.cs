@@ -41,9 +41,6 @@ namespace MineCompany.Dev
             rm.SpawnEnemyGameObject(rm.GetNavMeshPosition(node), 0f, -1, ZombieAI.Type);
             yield return new WaitForSeconds(1.5f);
             var all = Object.FindObjectsOfType<ZombieAI>().ToList();
-            // Picks the first zombie that still counts against the power level; removedPowerLevel
-            // marks the others, logged as free.
-            var auth = all.FirstOrDefault(z => !z.removedPowerLevel);
             Plugin.Log.LogInfo($"[zombietest] group of {all.Count}: free {all.Count(z => z.removedPowerLevel)}, " +
                 $"spread {all.Max(z => Vector3.Distance(z.transform.position, node)):F1} m, power {power} -> {rm.currentEnemyPower}, " +
                 $"counted {counted} -> {ZombieAI.Type.numberSpawned}");
