@@ -11,7 +11,7 @@ using Random = UnityEngine.Random;
 
 namespace MineCompany.Dev;
 
-/// <summary>F10: enter the dungeon through the main entrance, pick a pickaxe, mine the nearest ore chunk, break the nearest chest,
+/// <summary>Enter the dungeon through the main entrance, pick a pickaxe, mine the nearest ore chunk, break the nearest chest,
 /// chop through the nearest blocked doorway with a shovel, then place torches on the floor and on a wall.</summary>
 internal static class InsideTest
 {
