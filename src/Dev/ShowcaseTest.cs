@@ -245,18 +245,18 @@ namespace MineCompany.Dev
 
         private static void Enter()
         {
-            var p = Object.FindObjectsOfType<EntranceTeleport>()
+            var door = Object.FindObjectsOfType<EntranceTeleport>()
                 .FirstOrDefault(e => e.isEntranceToBuilding && e.entranceId == 0);
             // Entrance 0 is taken as the main entrance; if none is found the player stays where
             // they are.
-            p?.TeleportPlayer();
+            door?.TeleportPlayer();
         }
 
         private static void Exit()
         {
-            var p = Object.FindObjectsOfType<EntranceTeleport>()
+            var door = Object.FindObjectsOfType<EntranceTeleport>()
                 .FirstOrDefault(e => !e.isEntranceToBuilding && e.entranceId == 0);
-            p?.TeleportPlayer();
+            door?.TeleportPlayer();
         }
 
         private static IEnumerator Look(Func<Vector3> at, float seconds)

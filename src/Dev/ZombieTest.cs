@@ -118,19 +118,19 @@ namespace MineCompany.Dev
                         Plugin.Log.LogInfo($"[zombietest]   {t + 2f:F0} s: zombie {z.NetworkObjectId} {Vector3.Distance(z.transform.position, p.transform.position):F1} m off, " +
                             $"speed {z.agent.velocity.magnitude:F1}, on navmesh {z.agent.isOnNavMesh}, path {z.agent.pathStatus}, moving to player {z.movingTowardsTargetPlayer}");
                 }
-                // go is the nearest zombie outside, or null; it is also the one watched for following
+                // follower is the nearest zombie outside, or null; it is also the one watched for following
                 // the player back in.
-                var go = all.Where(z => z != null && z.isOutside).OrderBy(z => Vector3.Distance(z.transform.position, p.transform.position)).FirstOrDefault();
-                if (go != null) { HerobrineScreen.Aim(p, go.eye.position, 1f); yield return null; AutoTest.Shot("18b-zombie-outside"); }
+                var follower = all.Where(z => z != null && z.isOutside).OrderBy(z => Vector3.Distance(z.transform.position, p.transform.position)).FirstOrDefault();
+                if (follower != null) { HerobrineScreen.Aim(p, follower.eye.position, 1f); yield return null; AutoTest.Shot("18b-zombie-outside"); }
                 Plugin.Log.LogInfo($"[zombietest] 12 s after walking off: outside {all.Count(z => z != null && z.isOutside)}, " +
-                    $"nearest {(go ? Vector3.Distance(go.transform.position, p.transform.position) : -1):F1} m, chasing {all.Count(z => z != null && z.currentBehaviourStateIndex == ZombieAI.Chase)}");
+                    $"nearest {(follower ? Vector3.Distance(follower.transform.position, p.transform.position) : -1):F1} m, chasing {all.Count(z => z != null && z.currentBehaviourStateIndex == ZombieAI.Chase)}");
                 // back inside through the door, then see whether the nearest zombie outside follows
                 inDoor.TeleportPlayer(); yield return new WaitForSeconds(0.5f);
                 Plugin.Log.LogInfo($"[zombietest] back inside: inside factory {p.isInsideFactory}, at {p.transform.position}, dead {p.isPlayerDead}");
                 for (float t = 0; t < 45; t += 0.5f)
                 {
-                    // With no zombie outside, go is null and this waits the full 45 s.
-                    if (go != null && !go.isOutside) { Plugin.Log.LogInfo($"[zombietest] back inside after the player in {t:F1} s"); break; }
+                    // With no zombie outside, follower is null and this waits the full 45 s.
+                    if (follower != null && !follower.isOutside) { Plugin.Log.LogInfo($"[zombietest] back inside after the player in {t:F1} s"); break; }
                     yield return new WaitForSeconds(0.5f);
                 }
                 if (p.isPlayerDead) Plugin.Log.LogInfo($"[zombietest] player died: {p.causeOfDeath}");
