@@ -22,7 +22,7 @@ namespace MineCompany.Dev
             return Crafting.Table == null ? "none" : s.elevatorTransform.InverseTransformPoint(Crafting.Table.position).ToString("F2");
         }
 
-        static Vector3 me0(StartOfRound s) { return GameNetworkManager.Instance.localPlayerController.transform.position; }
+        static Vector3 LocalPosition(StartOfRound s) { return GameNetworkManager.Instance.localPlayerController.transform.position; }
 
         static bool OnNether(StartOfRound s) { return s.currentLevel == NetherLevel.Level; }
 
@@ -71,7 +71,7 @@ namespace MineCompany.Dev
             PlaceableShipObject table = Crafting.Table?.GetComponentInChildren<PlaceableShipObject>();
             if (table != null)
             {
-                Vector3 mine = me0(s);
+                Vector3 mine = LocalPosition(s);
                 yield return BuildMode.Move(table, s.elevatorTransform.TransformPoint(Crafting.Floor(s.elevatorTransform, new Vector3(1.5f, 0f, -6.2f))), "mp-table");
                 Plugin.Log.LogInfo($"[mp] host moved the table (allowed {BuildMode.Allowed}): now ship-local {TableLocal(s)}");
                 // BuildMode.Move may move the player, so the host is sent back to where it stood
@@ -115,7 +115,7 @@ namespace MineCompany.Dev
                 eye = other.gameplayCamera.transform.position;
                 Vector3 from = eye + new Vector3(16f, 8f, 0f);
                 // Shot 0 is the big fireball at 13 m/s; shot 1 is the small one at 16 m/s.
-                Fireball.Fire(ghast, shot == 0 ? Fireball.Kind.Big : Fireball.Kind.Small, from, (eye - from).normalized * (shot == 0 ? 13f : 16f));
+                Fireball.Fire(ghast, shot == 0 ? Fireball.Kind.Big : Fireball.Kind.Small, from, (eye - from).normalized * (shot == 0 ? Fireball.BigSpeed : Fireball.SmallSpeed));
                 Plugin.Log.LogInfo("[mp] host fired a " + (shot == 0 ? "big" : "small") + " fireball at the client");
                 yield return new WaitForSeconds(4f);
             }
@@ -138,7 +138,7 @@ namespace MineCompany.Dev
             waited = 0f;
             // Polls every 0.25 s until the behaviour index reaches 2 or 15 s pass, then logs
             // whatever index it has.
-            while (enderman.currentBehaviourStateIndex != 2 && waited < 15f) { waited += 0.25f; yield return new WaitForSeconds(0.25f); }
+            while (enderman.currentBehaviourStateIndex != EndermanAI.Hunt && waited < 15f) { waited += 0.25f; yield return new WaitForSeconds(0.25f); }
             Plugin.Log.LogInfo($"[mp] host: enderman state {enderman.currentBehaviourStateIndex} after {waited}s, hunting {enderman.targetPlayer?.playerUsername ?? "none"} (the client is {other.playerUsername})");
             yield return new WaitForSeconds(2f);
             enderman.KillEnemyOnOwnerClient(true);
@@ -298,7 +298,7 @@ namespace MineCompany.Dev
                 {
                     // Only cells with height below 9 and no cover qualify. The player is dropped
                     // at 8.5, in the middle of the cell (+0.5 on x and z).
-                    if (NetherWorld.H[x, z] >= 9) continue;
+                    if (NetherWorld.H[x, z] >= NetherWorld.Lava) continue;
                     if (NetherWorld.Covered.Contains(new Vector2Int(x, z))) continue;
                     // Distance is measured at height 9 for every cell, so the choice depends on
                     // horizontal position only.
@@ -324,7 +324,7 @@ namespace MineCompany.Dev
                     yield return new WaitForSeconds(1f);
                     // Aiming stops once the Enderman leaves state 0, or after 6 s of frame time.
                     // waited then holds the staring time that is logged.
-                    for (waited = 0f; eye != null && eye.currentBehaviourStateIndex == 0 && waited < 6f; waited += Time.deltaTime)
+                    for (waited = 0f; eye != null && eye.currentBehaviourStateIndex == EndermanAI.Roam && waited < 6f; waited += Time.deltaTime)
                     {
                         HerobrineScreen.Aim(me, eye.Head.position + Vector3.up * 0.25f, 1f);
                         yield return null;

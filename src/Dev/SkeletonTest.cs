@@ -76,7 +76,7 @@ internal static class SkeletonTest
                 if (t > 3f) { minD = Mathf.Min(minD, d); maxD = Mathf.Max(maxD, d); }
                 // Only one screenshot is taken, after 4 s and while the skeleton is in state 1; one
                 // frame is yielded so the aim lands before the capture.
-                if (!shot && t > 4f && sk.currentBehaviourStateIndex == 1) { shot = true; HerobrineScreen.Aim(p, sk.eye.position); yield return null; AutoTest.Shot("19-skeleton"); }
+                if (!shot && t > 4f && sk.currentBehaviourStateIndex == SkeletonAI.Fight) { shot = true; HerobrineScreen.Aim(p, sk.eye.position); yield return null; AutoTest.Shot("19-skeleton"); }
                 yield return null;
             }
             Plugin.Log.LogInfo($"[skeletontest] standing 10 s: state {sk.currentBehaviourStateIndex}, hit {hits} times, kept {minD:F1}-{maxD:F1} m");
@@ -155,7 +155,7 @@ internal static class SkeletonTest
                 0f, -1, baboonType)).Select(r => r.TryGet(out NetworkObject n) ? n.GetComponent<BaboonBirdAI>() : null)
                 .Where(b => b != null).ToList();
             yield return new WaitForSeconds(12f);
-            Plugin.Log.LogInfo($"[skeletontest] {baboons.Count} baboon hawks by a skeleton for 12 s: focused on it {baboons.Count(b => (b.focusedThreat?.threatScript as SkeletonAI) is SkeletonAI || b.focusedThreat?.threatScript is SkeletonThreat)}, skeleton hp {sk2.enemyHP}, dead {sk2.isEnemyDead}; baboons hp {string.Join(",", baboons.Select(b => b.enemyHP))}");
+            Plugin.Log.LogInfo($"[skeletontest] {baboons.Count} baboon hawks by a skeleton for 12 s: focused on it {baboons.Count(b => b.focusedThreat?.threatScript is SkeletonAI || b.focusedThreat?.threatScript is SkeletonThreat)}, skeleton hp {sk2.enemyHP}, dead {sk2.isEnemyDead}; baboons hp {string.Join(",", baboons.Select(b => b.enemyHP))}");
             if (!sk2.isEnemyDead)
             {
                 HerobrineScreen.Aim(p, sk2.eye.position);
