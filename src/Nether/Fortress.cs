@@ -187,7 +187,7 @@ internal static class Fortress
         }
     }
 
-    static int Apply(Renderer r, Dictionary<string, (string, float)> with)
+    static int Apply(Renderer r, Dictionary<string, (string tex, float tiling)> with)
     {
         // Shared materials are swapped, not per-renderer instances, so every renderer using the
         // same original ends up on the same cached copy.
@@ -206,14 +206,14 @@ internal static class Fortress
         return n;
     }
 
-    static Material Skin(Material m, Dictionary<string, (string, float)> with)
+    static Material Skin(Material m, Dictionary<string, (string tex, float tiling)> with)
     {
         if (m == null || !with.TryGetValue(m.name, out var skin)) return m;
         // A cached copy is reused only while it still exists; a destroyed copy compares equal to
         // null under Unity's overload, so it is rebuilt.
         if (made.TryGetValue(m, out var mat) && mat != null) return mat;
 
-        if (skin.Item1 == Hidden)
+        if (skin.tex == Hidden)
         {
             // Alpha zero before the cutout, so the surface is clipped away completely.
             var zero = new Material(m) { name = m.name + " (nether)" };
@@ -224,7 +224,7 @@ internal static class Fortress
             return made[m] = zero;
         }
 
-        var tex = McAssets.Tiled(skin.Item1);
+        var tex = McAssets.Tiled(skin.tex);
         // With no texture available the original material is kept and not cached, so a later call
         // tries again.
         if (tex == null) return m;
@@ -232,7 +232,7 @@ internal static class Fortress
         var n = new Material(m) { name = m.name + " (nether)" };
         // The new tiling multiplies the original scale, e.g. an original (2, 2) with factor 1.6
         // gives (3.2, 3.2).
-        var scale = (m.HasProperty("_BaseColorMap") ? m.GetTextureScale("_BaseColorMap") : Vector2.one) * skin.Item2;
+        var scale = (m.HasProperty("_BaseColorMap") ? m.GetTextureScale("_BaseColorMap") : Vector2.one) * skin.tiling;
 
         n.SetTexture("_BaseColorMap", tex);
         n.SetTextureScale("_BaseColorMap", scale);
