@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace MineCompany.Dev
 {
-    // Silverfish + infection verification (auto-test line 2 "silverfishtest"):
+    // Silverfish + infection verification (auto-test line 2 "silverfish"):
     // spawn a silverfish near the player in the facility, wait until the player
     // is infected, then hit it twice if it is still there. Then leave the
     // facility for the ship and check for hatched silverfish.

@@ -11,7 +11,7 @@ using Random = UnityEngine.Random;
 namespace MineCompany.Dev;
 
 /// <summary>
-/// "skeletontest": a skeleton is spawned ten to fourteen metres away and in
+/// "skeleton": a skeleton is spawned ten to fourteen metres away and in
 /// view, the local player is kept at full health and the hits are counted, the
 /// shooting is photographed, the player strafes and is rushed up close, a
 /// zombie is spawned between them and the feud is traced until one dies, and
