@@ -152,7 +152,7 @@ namespace MineCompany.Dev
             rm.SpawnEnemyGameObject(spot(8f), 0f, -1, PiglinAI.Type);
             yield return new WaitForSeconds(5f);
             var piglins = Object.FindObjectsOfType<PiglinAI>().Where(z => !z.isEnemyDead).ToList();
-            Plugin.Log.LogInfo($"[mp] host: {piglins.Count} piglins, {piglins.Count(z => z.currentBehaviourStateIndex == 1 && z.targetPlayer == other)} chasing the client");
+            Plugin.Log.LogInfo($"[mp] host: {piglins.Count} piglins, {piglins.Count(z => z.currentBehaviourStateIndex == PiglinAI.Chase && z.targetPlayer == other)} chasing the client");
             foreach (var piglin in piglins) piglin.KillEnemyOnOwnerClient(true);
             yield return new WaitForSeconds(2f);
             // Raw gold beside a far Enderman, which steals it and drops it again.

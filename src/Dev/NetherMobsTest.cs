@@ -130,14 +130,14 @@ internal static class NetherMobsTest
             yield return new WaitForSeconds(4);
             AutoTest.Shot("m3-piglin");
             // State index 1 is counted as angry in both this log and the next one.
-            Plugin.Log.LogInfo($"[nethermobs] piglins: a group of {pack.Count}; next to one for 5 s: {pack.Count(z => z.currentBehaviourStateIndex == 1)} angry, player hit {hits} times");
+            Plugin.Log.LogInfo($"[nethermobs] piglins: a group of {pack.Count}; next to one for 5 s: {pack.Count(z => z.currentBehaviourStateIndex == PiglinAI.Chase)} angry, player hit {hits} times");
             // A single hit on one Piglin is what the next log checks for the rest of the group turning
             // angry.
             piglin.HitEnemyOnLocalClient(1, piglin.transform.position - p.transform.position, p, true);
             hits = 0; by = "piglin (angry)";
             yield return new WaitForSeconds(2);
             AutoTest.Shot("m4-piglin-angry");
-            Plugin.Log.LogInfo($"[nethermobs] hit one: {pack.Count(z => z.currentBehaviourStateIndex == 1)} of {pack.Count} angry, after " +
+            Plugin.Log.LogInfo($"[nethermobs] hit one: {pack.Count(z => z.currentBehaviourStateIndex == PiglinAI.Chase)} of {pack.Count} angry, after " +
                 $"{string.Join(",", pack.Select(z => z.targetPlayer?.playerUsername ?? "-").Distinct())}; player hit {hits} times in 2 s");
             foreach (var z in pack.Where(z => z != null && !z.isEnemyDead)) z.KillEnemyOnOwnerClient(true);
             yield return new WaitForSeconds(0.5f);

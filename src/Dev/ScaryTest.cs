@@ -154,7 +154,7 @@ namespace MineCompany.Dev
                     rm.SpawnEnemyGameObject(place(8f, true), 0f, -1, PiglinAI.Type).TryGet(out _);
                     yield return new WaitForSeconds(1.5f);
                     var pigs = Object.FindObjectsOfType<PiglinAI>().Where(z => !z.isEnemyDead).ToList();
-                    Log($"piglins (run {run}): {pigs.Count}, angry before gold {pigs.Count(z => z.currentBehaviourStateIndex != 0)}");
+                    Log($"piglins (run {run}): {pigs.Count}, angry before gold {pigs.Count(z => z.currentBehaviourStateIndex != PiglinAI.Idle)}");
                     var ingot = Items.Content.Spawn(gold, local.gameplayCamera.transform.position + local.gameplayCamera.transform.forward * 0.8f, 100, true);
                     yield return ItemTest.Grab(local, ingot);
                     // Indexing throws if no live piglin was found.
@@ -163,13 +163,13 @@ namespace MineCompany.Dev
                     while (t < 4f)
                     {
                         // Records only the first time any piglin enters state 2.
-                        if (warned < 0f && pigs.Any(z => z.currentBehaviourStateIndex == 2)) warned = t;
+                        if (warned < 0f && pigs.Any(z => z.currentBehaviourStateIndex == PiglinAI.Warn)) warned = t;
                         // Only on the second run: once warned, drops the held item; the null check
                         // makes this happen once.
                         if (run == 1 && warned >= 0f && local.currentlyHeldObjectServer != null) { local.DiscardHeldObject(false); Log("dropped the gold"); }
                         t += 0.1f; yield return new WaitForSeconds(0.1f);
                     }
-                    Log($"gold held (run {run}, {(run == 0 ? "kept" : "dropped when warned")}): warned after {warned:F1} s; now {pigs.Count(z => z.currentBehaviourStateIndex == 1)} chasing, {pigs.Count(z => z.currentBehaviourStateIndex == 2)} warning, {pigs.Count(z => z.currentBehaviourStateIndex == 0)} calm; player hit {Hits} times");
+                    Log($"gold held (run {run}, {(run == 0 ? "kept" : "dropped when warned")}): warned after {warned:F1} s; now {pigs.Count(z => z.currentBehaviourStateIndex == PiglinAI.Chase)} chasing, {pigs.Count(z => z.currentBehaviourStateIndex == PiglinAI.Warn)} warning, {pigs.Count(z => z.currentBehaviourStateIndex == PiglinAI.Idle)} calm; player hit {Hits} times");
                     if (run == 0) AutoTest.Shot("s4-piglins-gold");
                     // The null check covers piglins already destroyed.
                     foreach (var z in pigs.Where(z => z != null && !z.isEnemyDead)) z.KillEnemyOnOwnerClient(true);

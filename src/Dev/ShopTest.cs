@@ -295,7 +295,7 @@ internal static class ShopTest
       yield return new WaitForSeconds(1.5f);
       camAt = ClearView(pig.transform, s);
       yield return NetherTest.CleanShot(camAt, Quaternion.LookRotation(pig.transform.position + Vector3.up * 1.1f - camAt), "s8-piglin-angry");
-      Log($"piglin: state {pig.currentBehaviourStateIndex} (chase {1})");
+      Log($"piglin: state {pig.currentBehaviourStateIndex} (chase {PiglinAI.Chase})");
       pig.KillEnemyOnOwnerClient(true);
     }
     // Ends the KeepAlive loop, however the run ends; health stops being restored from here on.
